@@ -1,0 +1,8 @@
+using LanroZa.Core.Store;
+
+namespace LanroZa.Desktop;
+
+/// <summary>
+/// Result from search
+/// </summary>
+public sealed record SearchResult(NodeRecord Node, string Location);

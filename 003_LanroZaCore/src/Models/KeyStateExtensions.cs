@@ -1,0 +1,10 @@
+namespace LanroZa.Core.Models;
+
+/// <summary>Helpers for <see cref="KeyState"/>.</summary>
+public static class KeyStateExtensions
+{
+    /// <summary>True when the device holds keys — file bytes to a protected drive
+    /// must then be client-encrypted.</summary>
+    public static bool RequiresEncryptedWrites(this KeyState state) =>
+        state is KeyState.Ready or KeyState.Migrating;
+}

@@ -29,7 +29,7 @@ public sealed record ActivityItem(DateTimeOffset At, ActivityKind Kind, string N
 public sealed record EncryptionStatus(
     EncryptionKind Kind,
     bool HasFiles = false,
-    Core.Models.KeyState State = Core.Models.KeyState.Missing,
+    Core.Models.KeyState State = Core.Models.KeyState.Unknown,
     string? Message = null)
 {
     /// <summary>

@@ -9,3 +9,11 @@ public sealed class DesktopAuthException(DesktopAuthFailure failure, string? mes
     /// </summary>
     public DesktopAuthFailure Failure { get; } = failure;
 }
+
+/// <summary>Why a sign-in callback was refused.</summary>
+public enum DesktopAuthFailure
+{
+    InvalidCallback,
+    Denied,
+    StateMismatch,
+}

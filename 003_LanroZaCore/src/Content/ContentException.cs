@@ -18,3 +18,18 @@ public sealed class ContentException : Exception
 
     public string? CurrentVersionId { get; init; }
 }
+
+/// <summary>
+/// Locked: no keys to decrypt with. Integrity: bytes that fail authentication. ShortRead: fewer
+/// bytes than the file's size. NotFound: no such node or object. Http: storage refused. VersionChanged:
+/// the node moved on to another version while it was read.
+/// </summary>
+public enum ContentErrorKind
+{
+    Locked,
+    Integrity,
+    ShortRead,
+    NotFound,
+    Http,
+    VersionChanged,
+}

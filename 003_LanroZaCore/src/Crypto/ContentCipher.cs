@@ -351,7 +351,7 @@ public sealed class ContentCipher : IDisposable
     {
         // Bad input lengths count as Invalid when encrypting and as Authentication when
         // decrypting.
-        var failure = encrypt ? E2ECryptoError.Invalid : E2ECryptoError.Authentication;
+        var failure = encrypt ? E2ECryptoError.InvalidInput : E2ECryptoError.Authentication;
         // EncryptedChunkSize fits both the plaintext and the ciphertext of any chunk.
         var input = ArrayPool<byte>.Shared.Rent(ContentLayout.EncryptedChunkSize);
         var output = ArrayPool<byte>.Shared.Rent(ContentLayout.EncryptedChunkSize);

@@ -4,6 +4,8 @@ public static class ContentLayout
 {
     public const int ChunkSize = 1048576;
     public const int CipherChunkSize = ChunkSize + E2E.TagSize;
+    public const int EncryptedChunkSize = CipherChunkSize;
+    public const int NonceSize = E2E.NonceSize;
 
     public static long ChunkCount(long size)
     {

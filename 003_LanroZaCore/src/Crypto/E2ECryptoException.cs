@@ -1,5 +1,15 @@
 namespace LanroZa.Core.Crypto;
 
+/// <summary>Why a crypto call failed; <see cref="E2ECryptoException.Code"/> gives each its fixed code.</summary>
+public enum E2ECryptoError
+{
+    InvalidInput,
+    UnsupportedFormat,
+    Authentication,
+    Checksum,
+    Commitment,
+}
+
 public sealed class E2ECryptoException : Exception
 {
     public E2ECryptoException(E2ECryptoError error, string? message = null, Exception? innerException = null)

@@ -42,7 +42,7 @@ public sealed class KeyManager
             // This path is taken only for a connectivity failure and only when the stored keys
             // belong to the same user. Any other failure propagates. The state comes from the
             // stored write flag, not from the server.
-            return KeyStatus.Ready(stored.EncryptsWrites ? KeyState.Enabled : KeyState.SetUp);
+            return KeyStatus.Ready(stored.EncryptsWrites ? KeyState.Enabled : KeyState.Disabling);
         }
         // No bundle means the account has no keys, so any local copy is stale.
         if (bundle is null)

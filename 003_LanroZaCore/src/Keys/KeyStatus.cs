@@ -28,6 +28,9 @@ public readonly record struct KeyStatus(KeyStatusKind Kind, KeyState State = Key
 /// </summary>
 public sealed class KeyManagerException : Exception
 {
+    public KeyManagerException(KeyManagerError error, Exception? innerException = null)
+        : base(Describe(error), innerException) => Error = error;
+
     public KeyManagerError Error { get; }
 
     /// <summary>
@@ -49,3 +52,29 @@ public sealed class KeyManagerException : Exception
             _ => error.ToString(),
         };
 }
+
+/// <summary>What <see cref="KeyStatus"/> tells the UI to show.</summary>
+public enum KeyStatusKind
+{
+    NotSetUp,
+    NeedsApproval,
+    Ready,
+}
+
+/// <summary>The failures of <see cref="KeyManager"/> that a person can act on.</summary>
+public enum KeyManagerError
+{
+    NotSetUp,
+    Locked,
+    InvalidRecoveryKey,
+    WrongRecoveryKey,
+    OwnerProofMismatch,
+    KeysChanged,
+    PairingDenied,
+    PairingExpired,
+    PairingInvalid,
+    PairingNotReadyToApprove,
+}
+
+/// <summary>Thrown when a call needs the account's keys and this device doesn't hold them.</summary>
+public sealed class KeysLockedException() : Exception("This PC doesn't have your encryption keys yet.");

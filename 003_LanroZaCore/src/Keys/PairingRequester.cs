@@ -12,3 +12,14 @@ public sealed record PairingRequester(
 
 /// <summary>Delivered while waiting, so the UI can prompt before the wait finishes.</summary>
 public readonly record struct PairingProgress(PairingProgressKind Kind, string? Sas = null);
+
+/// <summary>
+/// Waiting: the other device hasn't answered yet. Confirm: both devices show the code in
+/// <see cref="PairingProgress.Sas"/> to compare. Approved: this device holds the keys.
+/// </summary>
+public enum PairingProgressKind
+{
+    Waiting,
+    Confirm,
+    Approved,
+}

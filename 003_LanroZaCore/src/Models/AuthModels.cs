@@ -19,6 +19,15 @@ public sealed record User(
 /// </summary>
 public sealed class AuthTokens
 {
+    public AuthTokens() { }
+
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public AuthTokens(string accessToken, string refreshToken)
+    {
+        AccessToken = accessToken;
+        RefreshToken = refreshToken;
+    }
+
     /// <summary>Opaque access token (sent as a `Bearer` token).</summary>
     [JsonPropertyName("accessToken")]
     public required string AccessToken { get; init; }

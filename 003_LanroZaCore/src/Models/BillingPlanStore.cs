@@ -75,6 +75,10 @@ public sealed record BillingMe
     /// <summary>The price line for the current tier.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public int? MonthlyPriceUsd => Tier is { } t ? t * Billing.CentsPerTB / 100 : null;
+
+    /// <summary>A paid tier is in force.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsSubscriber => Tier is not null;
 }
 
 /// <summary>The body of a checkout request.</summary>

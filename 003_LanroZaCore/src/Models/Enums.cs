@@ -108,6 +108,9 @@ public enum DriveErrorCode
     [JsonStringEnumMemberName("E2E_STATE")] E2EState = 26,
     [JsonStringEnumMemberName("SHARE_UPLOADING")] ShareUploading = 27,
     [JsonStringEnumMemberName("WRITE_CONFLICT")] WriteConflict = 28,
+    [JsonStringEnumMemberName("SESSION_UNUSABLE")] SessionUnusable = 29,
+    [JsonStringEnumMemberName("UPLOAD_REMOVED")] UploadRemoved = 30,
+    [JsonStringEnumMemberName("PAIRING_RATE_LIMITED")] PairingRateLimited = 31,
 }
 
 [JsonConverter(typeof(WireEnumConverter<ShareStatus>))]
@@ -130,4 +133,34 @@ public static class ShareLimits
     public const int EmailMaxRecipients = 10;
     public const int EmailDailyLimit = 50;
     public const int EmailMessageMax = 1000;
+}
+
+[JsonConverter(typeof(WireEnumConverter<DevicePlatform>))]
+public enum DevicePlatform
+{
+    Unknown = 0,
+    [JsonStringEnumMemberName("windows")] Windows = 1,
+    [JsonStringEnumMemberName("mac")] Mac = 2,
+    [JsonStringEnumMemberName("android")] Android = 3,
+}
+
+/// <summary>
+/// Unknown has no wire name; it is the state of an account that never had a subscription.
+/// </summary>
+[JsonConverter(typeof(WireEnumConverter<BillingStatus>))]
+public enum BillingStatus
+{
+    Unknown = 0,
+    [JsonStringEnumMemberName("active")] Active = 1,
+    [JsonStringEnumMemberName("past_due")] PastDue = 2,
+    [JsonStringEnumMemberName("unpaid")] Unpaid = 3,
+    [JsonStringEnumMemberName("canceled")] Canceled = 4,
+}
+
+[JsonConverter(typeof(WireEnumConverter<BillingRedirectKind>))]
+public enum BillingRedirectKind
+{
+    Unknown = 0,
+    [JsonStringEnumMemberName("checkout")] Checkout = 1,
+    [JsonStringEnumMemberName("portal")] Portal = 2,
 }

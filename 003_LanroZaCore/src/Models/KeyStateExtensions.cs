@@ -6,5 +6,5 @@ public static class KeyStateExtensions
     /// <summary>True when the device holds keys — file bytes to a protected drive
     /// must then be client-encrypted.</summary>
     public static bool RequiresEncryptedWrites(this KeyState state) =>
-        state is KeyState.Ready or KeyState.Migrating;
+        state is KeyState.Enabled or KeyState.Migrating;
 }

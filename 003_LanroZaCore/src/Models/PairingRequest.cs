@@ -61,8 +61,8 @@ public sealed record PairingRequest
             // Only these three statuses count as open, so any other value, including one added to
             // PairingStatus later without updating this list, reads as closed.
             return
-                value is PairingStatus.Initialising or PairingStatus.Waiting or
-                    PairingStatus.Reveal;
+                value is PairingStatus.Pending or PairingStatus.Responded or
+                    PairingStatus.Revealed;
         }
     }
 #pragma warning restore SA1516

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using LanroZa.Core.Helpers;
 
 namespace LanroZa.Core.Models;
 

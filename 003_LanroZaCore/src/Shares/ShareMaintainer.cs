@@ -20,7 +20,7 @@ public sealed class ShareMaintainer : IDisposable
     /// </summary>
     private readonly SemaphoreSlim _signal = new(0, 1);
 
-    internal ShareMaintainer(Func<CancellationToken, Task<ShareMaintenanceReport>> pass,
+    public ShareMaintainer(Func<CancellationToken, Task<ShareMaintenanceReport>> pass,
         TimeSpan interval, TimeProvider? time = null)
     {
         _pass = pass;

@@ -28,6 +28,9 @@ public sealed class ShareException : Exception
     /// </summary>
     public ShareException(ShareError error, string message) : base(message) => Error = error;
 
+    public ShareException(ShareError error, Exception? innerException = null)
+        : base(Describe(error), innerException) => Error = error;
+
     public ShareError Error { get; }
 
     private static string Describe(ShareError error) => error switch

@@ -17,7 +17,7 @@ internal sealed class Db
     private readonly SqliteConnection _connection;
     private readonly SqliteTransaction? _transaction;
 
-    public Db(SqliteConnection connection, SqliteTransaction? transaction)
+    public Db(SqliteConnection connection, SqliteTransaction? transaction = null)
     {
         _connection = connection;
         _transaction = transaction;

@@ -2,22 +2,6 @@ using LanroZa.Core.Models;
 
 namespace LanroZa.Core.Store;
 
-/// <summary>Upload states.</summary>
-public enum UploadStatus
-{
-    PendingSeal,
-    QueuedSeal,
-    Sealing,
-    Uploading,
-    Quarantined,
-    Failed,
-    Done,
-}
-
-/// <summary>
-/// The content this row was queued with, captured the moment it was queued.
-/// </summary>
-public readonly record struct LocalContentStamp(long Size, long Modified, long Created);
 
 /// <summary>The row, new as `Upload.Row`.</summary>
 public sealed record UploadRecord

@@ -38,6 +38,9 @@ public sealed partial class SyncEngine : IAsyncDisposable
     private CancellationTokenSource _lifetime = new();
     private (CancellationTokenSource Cancel, Task Task)? _loop;
 
+    /// <summary>True from Start until Stop, or until the loop ends by itself.</summary>
+    private bool IsLoopRunning { get { lock (_lock) return _loop is not null; } }
+
     public SyncEngine(
         ApiClient api,
         DriveStore store,

@@ -1,21 +1,10 @@
 namespace LanroZa.Core.Sync;
 
-/// <summary>Coarse engine state for the UI/tray.</summary>
-public enum SyncStatusKind
-{
-    Idle,
-    Syncing,
-    Reconnecting,
-    Paused,
-    RequiresSignIn,
-    Failed,
-}
-
 public sealed record SyncStatus(
     SyncStatusKind Kind,
     long Cursor = 0,
-    TimeSpan RetryIn = default,
-    string? Message = null)
+    TimeSpan Delay = default,
+    string? Error = null)
 {
     public static SyncStatus Idle { get; } = new(SyncStatusKind.Idle);
 }

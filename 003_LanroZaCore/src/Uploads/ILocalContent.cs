@@ -5,10 +5,10 @@ namespace LanroZa.Core.Uploads;
 public interface ILocalContent
 {
     /// <summary>
-    /// After creation, a snapshot is reached only by its name through the open, exists, delete and
+    /// Null when the file is gone or not fully on this PC, so there is nothing to send. After creation, a snapshot is reached only by its name through the open, exists, delete and
     /// list members.
     /// </summary>
-    ValueTask<LocalSnapshot> CreateSnapshotAsync(
+    ValueTask<LocalSnapshot?> CreateSnapshotAsync(
         UploadRecord upload,
         CancellationToken cancellationToken);
 

@@ -11,7 +11,9 @@ public enum UploadErrorKind
     SnapshotMissing,
     SnapshotChanged,
     SessionUnusable,
-    UploadRemoved
+    UploadRemoved,
+    /// <summary>The upload has no folder to land in, so it has no node to share yet.</summary>
+    NoDestination
 }
 
 /// <summary>Lifecycle state of one upload, as emitted to progress consumers.</summary>
@@ -32,12 +34,3 @@ internal enum UploadPhase
     Session
 }
 
-/// <summary>
-/// Transient is 0 and is therefore the default value.
-/// </summary>
-internal enum UploadFailureKind
-{
-    Transient,
-    Restart,
-    Permanent
-}

@@ -6,8 +6,6 @@ using LanroZa.Core.Crypto;
 using LanroZa.Core.Keys;
 using LanroZa.Core.Models;
 
-/// State of one file in the upload queue.
-public enum UploadProgressState { Queued, Uploading, Finished, Error }
 
 /// What to do with a failed attempt.
 public enum UploadFailureKind

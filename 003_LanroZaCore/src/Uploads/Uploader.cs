@@ -329,7 +329,8 @@ public sealed class Uploader(
 
         // The snapshot is frozen first so the session's size is the snapshot's size, not that of
         // the live file.
-        var frozen = await _local.CreateSnapshotAsync(record, cancellationToken).ConfigureAwait(false);
+        var frozen = await _local.CreateSnapshotAsync(record, cancellationToken).ConfigureAwait(false)
+            ?? throw new UploadException(UploadErrorKind.SnapshotMissing, "The file is no longer on this PC");
         // Dirty is cleared because this snapshot now holds the file's current changes.
         record = Modify(record.Id, r => r.ResetSession() with { Dirty = false, ReplacesUploadId = replaced });
         payload = EncryptedPayload(record, frozen.Size);
@@ -530,7 +531,7 @@ public sealed class Uploader(
         // after it is stored.
         var updated = _store.ModifyUpload(id, r => {
             r = r with { LastError = error.Message };
-            if (kind is not UploadFailureKind.Retry) {
+            if (kind is not UploadFailureKind.Transient) {
                 // Anything but a plain retry starts over with a fresh snapshot, so this one is dropped.
                 snapshot = r.SnapshotName;
             }
@@ -557,8 +558,8 @@ public sealed class Uploader(
         if (updated is not null) {
             if (updated.NodeId is { } node) {
                 _store.SetLocalState(node, kind is UploadFailureKind.Permanent
-                    ? NodeLocalState.StorageFailed
-                    : NodeLocalState.UploadQueued);
+                    ? NodeLocalState.UploadFailed
+                    : NodeLocalState.Modified);
             }
             var bytesSent = Math.Min(updated.CompletedParts.Count * updated.PartSize ?? 0, updated.Size);
             Emit(updated, bytesSent,

@@ -75,6 +75,3 @@ public enum KeyManagerError
     PairingInvalid,
     PairingNotReadyToApprove,
 }
-
-/// <summary>Thrown when a call needs the account's keys and this device doesn't hold them.</summary>
-public sealed class KeysLockedException() : Exception("This PC doesn't have your encryption keys yet.");

@@ -421,7 +421,7 @@ public sealed partial class DriveFolder
         {
             node = await _services.Nodes.CreateFolderAsync(parentId, name, cancellationToken).ConfigureAwait(false);
         }
-        catch (ApiException e) when (e.Code == DriveErrorCode.Conflict)
+        catch (ApiException e) when (e.Code == DriveErrorCode.NameConflict)
         {
             // The server already has a folder by that name: keep the user's under a free name and create that instead.
             var suggested = LocalLayout.FreeName(name, candidate => Directory.Exists(Path.Combine(Path.GetDirectoryName(path)!, candidate)) || File.Exists(Path.Combine(Path.GetDirectoryName(path)!, candidate))
@@ -621,7 +621,7 @@ public sealed partial class DriveFolder
             await _services.Nodes.MoveAsync(node.Id, newName, newParentId, timeout.Token).ConfigureAwait(false);
             return true;
         }
-        catch (ApiException e) when (e.Code == DriveErrorCode.Conflict)
+        catch (ApiException e) when (e.Code == DriveErrorCode.NameConflict)
         {
             Failed(path, $"\"{Path.GetFileName(targetPath)}\" already exists there in LanroZa.");
             return false;

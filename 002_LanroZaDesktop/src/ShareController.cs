@@ -259,7 +259,7 @@ public sealed partial class ShareController : ObservableObject
     /// <summary>
     /// Sets or removes the password, then rebuilds the link from the server's new record.
     /// </summary>
-    public async Task SetPasswordAsync(string password)
+    public async Task SetPasswordAsync(string? password)
     {
         if (Share is not { } share || _model.ShareSealer is not { } sealer) return;
         // An empty field means removing the password; the sealer receives null for that.
@@ -285,7 +285,7 @@ public sealed partial class ShareController : ObservableObject
     /// Emails the link. The recipients, an optional note, the name and the address go to
     /// the server. The returned number is what is left of the daily allowance.
     /// </summary>
-    public async Task<int> SendEmailAsync(IReadOnlyList<string> recipients, string message)
+    public async Task<int> SendEmailAsync(IReadOnlyList<string> recipients, string? message)
     {
         // This method does not go through PerformAsync, so every exception, including this one,
         // reaches the caller.

@@ -111,7 +111,7 @@ public sealed partial class ShareController : ObservableObject
     public string? Warning => Share?.Status switch
     {
         ShareStatus.Expired => "This link has expired. Choose a new expiry to turn it back on.",
-        ShareStatus.Trashed => $"“{Name}” is in the trash, so the link doesn't work. Restore it to turn the link back on.",
+        ShareStatus.Unavailable => $"“{Name}” is in the trash, so the link doesn't work. Restore it to turn the link back on.",
         _ => null,
     };
 
@@ -271,7 +271,7 @@ public sealed partial class ShareController : ObservableObject
                 var updated = await sealer.SetPasswordAsync(password, share, progress);
                 Apply(updated);
             }
-            catch (ShareException error) when (error.Error == ShareError.Stale)
+            catch (ShareException error) when (error.Error == ShareError.Changed)
             {
                 // Someone else changed it; show what the server now says.
                 await ReloadAsync();
@@ -290,7 +290,7 @@ public sealed partial class ShareController : ObservableObject
         // This method does not go through PerformAsync, so every exception, including this one,
         // reaches the caller.
         if (Share is not { } share || Link is not { } link)
-            throw new ShareException(ShareError.NoKey);
+            throw new ShareException(ShareError.KeysUnavailable);
         var response = await _model.Api.EmailShareAsync(share.Id, new ShareEmailPayload
         {
             Recipients = recipients,

@@ -168,13 +168,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         if (IsSignedIn)
         {
             CurrentUserId = Settings.Current.LastUserId;
-            try
-            {
-                await RefreshAccountAsync();
-                await ResolveKeysAsync();
-            }
-            // Offline, or the folder failed to start: the state says so, and the app runs on.
-            catch (Exception error) { Log.Error("launch: the session didn't start", error); }
+            await RefreshAndResolveAsync();
         }
         if (!IsSignedIn || !OnboardingCompleted) _shell.ShowOnboarding();
     }
@@ -240,12 +234,19 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
             _shell.ShowAlert("Couldn't sign in. " + Formatting.Error(error));
             return;
         }
-        try
-        {
-            await RefreshAccountAsync();
-            await ResolveKeysAsync();
-        }
-        catch (Exception error) { Log.Error("after sign-in: the session didn't start", error); }
+        await RefreshAndResolveAsync();
+    }
+
+    /// <summary>
+    /// Offline, the keys this PC holds still start the session; a folder that fails to start
+    /// shows in <see cref="HostError"/>. Either way the app runs on.
+    /// </summary>
+    private async Task RefreshAndResolveAsync()
+    {
+        try { await RefreshAccountAsync(); }
+        catch (Exception error) { Log.Warn("the account wasn't refreshed: " + error.Message); }
+        try { await ResolveKeysAsync(); }
+        catch (Exception error) { Log.Error("the session didn't start", error); }
     }
 
     // ---- The session --------------------------------------------------------------------

@@ -24,7 +24,7 @@ namespace LanroZa.Core.Models
         public string? Name { get; init; }
 
         /// <summary>
-        /// Encrypted does not feed IsGone or DisplayName; those test only Name.
+        /// Encrypted does not feed DisplayName, which tests only Name.
         /// </summary>
         public bool Encrypted { get; init; }
 
@@ -62,9 +62,9 @@ namespace LanroZa.Core.Models
         [JsonIgnore]
         public bool IsFolder => Type == DriveNodeType.Folder;
 
-        /// <summary>True when the node has no readable name.</summary>
+        /// <summary>True when the node is trashed or deleted: it leaves the local tree.</summary>
         [JsonIgnore]
-        public bool IsGone => Name is null;
+        public bool IsGone => Deleted || TrashedAt is not null;
 
         /// <summary>The plaintext name, or "Unreadable item &lt;id>".</summary>
         [JsonIgnore]

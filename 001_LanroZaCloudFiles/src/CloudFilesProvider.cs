@@ -45,7 +45,7 @@ public sealed partial class CloudFilesProvider : IDisposable
     sealed record Fetch(long TransferKey, long Offset, long End, CancellationTokenSource Cancel);
 
     /// <summary>Creates the provider without connecting; handlers must be registered before
-    /// <see cref="StartAsync"/>, since the engine calls back from then on.</summary>
+    /// <see cref="Connect"/>, since the engine calls back from then on.</summary>
     /// <param name="root">The sync root directory.</param>
     /// <param name="fetcher">Serves file content.</param>
     /// <param name="changes">Queued deletions and renames.</param>
@@ -71,6 +71,36 @@ public sealed partial class CloudFilesProvider : IDisposable
     /// <summary>Progress of a fetch in flight: the path, the bytes hydrated so far and the file
     /// size.</summary>
     public event Action<string, long, long>? Progress;
+
+    /// <summary>Connects to the sync root and registers the callbacks. Process info is required, since own
+    /// operations are told apart by process id, and full paths, since the callbacks work with them.</summary>
+    public unsafe void Connect()
+    {
+        _self = GCHandle.Alloc(this);
+        var table = stackalloc CF_CALLBACK_REGISTRATION[]
+        {
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_FETCH_DATA, Callback = &OnFetchData },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA, Callback = &OnCancelFetchData },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_VALIDATE_DATA, Callback = &OnValidateData },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_DELETE, Callback = &OnNotifyDelete },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_DELETE_COMPLETION, Callback = &OnNotifyDeleteCompletion },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_RENAME, Callback = &OnNotifyRename },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_RENAME_COMPLETION, Callback = &OnNotifyRenameCompletion },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NONE },
+        };
+        CF_CONNECTION_KEY key;
+        HRESULT hr;
+        fixed (char* root = _root)
+            hr = PInvoke.CfConnectSyncRoot(new(root), table, (void*)GCHandle.ToIntPtr(_self), CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_PROCESS_INFO
+                | CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH, &key);
+        if (hr.Failed)
+        {
+            _self.Free();
+            Placeholders.ThrowIfFailed(hr, $"CfConnectSyncRoot {_root}");
+        }
+        _connection = key;
+        _connected = true;
+    }
 
     /// <summary>Marks a sync as active or idle.</summary>
     /// <param name="syncing">Whether sync activity is in progress.</param>

@@ -67,7 +67,7 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
         _log = services.Log ?? (_ => { }); 
         // Root never ends in a separator; IsInside, Relative and Full all rely on that, e.g. Root
         // "C:\Drive" with "C:\Drive\a.txt" gives "a.txt".
-        Root = Path.GetFullPath(_options.RootPath).TrimEnd('\\');
+        Root = Path.GetFullPath(_options.RootPath).TrimEnd(Path.DirectorySeparatorChar);
     }
 
     /// <summary>How content is fetched: 16 MiB segments, up to eight at a time.</summary>
@@ -145,10 +145,10 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
         SetStatus(DriveFolderState.Stopped);
     }
 
-    public async Task UnregisterAsync(bool deleteFiles)
+    public async Task UnregisterAsync(bool deleteContents)
     {
         await StopAsync().ConfigureAwait(false);
-        if (_syncRootId is not null) SyncRoot.Unregister(_syncRootId, Root, deleteFiles);
+        if (_syncRootId is not null) SyncRoot.Unregister(_syncRootId, Root, deleteContents);
 
         // Node ids and paths in the index would no longer match anything on disk.
         lock (_indexLock)
@@ -167,7 +167,7 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
     /// <summary>The stable identifier of a local file or folder, or <see langword="null"/> when it isn't ours.</summary>
     public string? ResolvePath(string fullPath)
     {
-        var target = Path.GetFullPath(fullPath).TrimEnd('\\');
+        var target = Path.GetFullPath(fullPath).TrimEnd(Path.DirectorySeparatorChar);
         // The root itself maps to the "root" id; paths compare case-insensitively, as Windows
         // paths do.
         if (string.Equals(target, Root, StringComparison.OrdinalIgnoreCase)) return "root";
@@ -202,7 +202,7 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
         {
             // Only a folder is pinned recursively; the store then records the pin for a real node,
             // never for "root".
-            Placeholders.SetPinState(path, pinned: true, recursive: Directory.Exists(path));
+            Placeholders.SetPinState(path, pinned: true, recurse: Directory.Exists(path));
             var id = ResolvePath(path);
             if (id is not null and not "root") _store.Pin(id);
             // Hydration blocks per file, so it runs on the thread pool; the token only stops a run
@@ -216,7 +216,7 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
     {
         foreach (var path in paths)
         {
-            Placeholders.SetPinState(path, pinned: false, recursive: Directory.Exists(path));
+            Placeholders.SetPinState(path, pinned: false, recurse: Directory.Exists(path));
             var id = ResolvePath(path);
             if (id is not null and not "root") _store.Unpin(id);
             await Task.Run(() => DehydrateTree(path), cancellationToken).ConfigureAwait(false);
@@ -300,11 +300,11 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
     /// isn't inside.
     /// </summary>
     private bool IsInside(string full) =>
-        full.Length > Root.Length && full.StartsWith(Root, StringComparison.OrdinalIgnoreCase) && full[Root.Length] == '\\';
+        full.Length > Root.Length && full.StartsWith(Root, StringComparison.OrdinalIgnoreCase) && full[Root.Length] == Path.DirectorySeparatorChar;
 
     private string Relative(string full)
     {
-        var normalized = Path.GetFullPath(full).TrimEnd('\\');
+        var normalized = Path.GetFullPath(full).TrimEnd(Path.DirectorySeparatorChar);
         // Root gives "", and "C:\Drive\a\b.txt" gives "a\b.txt". Nothing here checks the path is
         // under Root.
         return normalized.Length > Root.Length ? normalized[(Root.Length + 1)..] : "";
@@ -315,11 +315,11 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
     /// <summary>
     /// Join("", "x") is "x"; Join("a", "x") is "a\x".
     /// </summary>
-    private static string Join(string relativeDir, string name) => relativeDir.Length == 0 ? name : relativeDir + "\\" + name;
+    private static string Join(string relativeDir, string name) => relativeDir.Length == 0 ? name : relativeDir + Path.DirectorySeparatorChar + name;
 
     private static string ParentOf(string relative)
     {
-        var separator = relative.LastIndexOf('\\');
+        var separator = relative.LastIndexOf(Path.DirectorySeparatorChar);
         // ParentOf("a\b\c") is "a\b"; a top-level "c" gives "", the root.
         return separator >= 0 ? relative[..separator] : "";
     }

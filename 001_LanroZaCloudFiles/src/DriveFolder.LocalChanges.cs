@@ -799,7 +799,7 @@ public sealed partial class DriveFolder
         var state = Placeholders.TryInspect(path);
         // Only a regular file is converted; an existing placeholder just gets the new identity
         // below.
-        if (state is null) Placeholders.Convert(path, identity, isDirectory: false, markInSync: untouched);
+        if (state is null) Placeholders.Convert(path, identity, dehydrate: false, markInSync: untouched);
 
         if (untouched)
         {
@@ -807,11 +807,11 @@ public sealed partial class DriveFolder
             Placeholders.Update(
                 path,
                 identity,
-                isDirectory: false,
+                isFolder: false,
                 size: node.Size,
-                createdAt: node.CreatedAt,
-                updatedAt: node.UpdatedAt,
-                markInSync: false);
+                created: node.CreatedAt,
+                modified: node.UpdatedAt,
+                dehydrate: false);
         }
         else if (state is not null) Placeholders.UpdateIdentity(path, identity);
 
@@ -880,7 +880,7 @@ public sealed partial class DriveFolder
     /// </remarks>
     public async Task<LocalShareTarget?> ShareTargetAsync(string fullPath, CancellationToken cancellationToken = default)
     {
-        var full = Path.GetFullPath(fullPath).TrimEnd('\\');
+        var full = Path.GetFullPath(fullPath).TrimEnd(Path.DirectorySeparatorChar);
         // The root itself and ignored names are never shared.
         if (!IsInside(full) || string.Equals(full, Root, StringComparison.OrdinalIgnoreCase) || IsIgnored(Path.GetFileName(full)))
             return null;

@@ -238,7 +238,7 @@ public sealed partial class DriveFolder
     /// </summary>
     private static bool IsSameOrBelow(string path, string ancestor) =>
         string.Equals(path, ancestor, StringComparison.OrdinalIgnoreCase)
-        || (path.Length > ancestor.Length && path.StartsWith(ancestor, StringComparison.OrdinalIgnoreCase) && path[ancestor.Length] == '\\');
+        || (path.Length > ancestor.Length && path.StartsWith(ancestor, StringComparison.OrdinalIgnoreCase) && path[ancestor.Length] == Path.DirectorySeparatorChar);
 
     /// <summary>
     /// The node a folder had here last sync, so its contents can be matched to the store before anything is changed
@@ -409,6 +409,18 @@ public sealed partial class DriveFolder
         lock (_setAside) _setAside.Add(destination);
         DeleteSetAside();
     }
+
+    /// <summary>Deletes what was set aside; what is still in use stays for a later pass.</summary>
+    private void DeleteSetAside()
+    {
+        lock (_setAside)
+            _setAside.RemoveWhere(path =>
+            {
+                try { File.Delete(path); return true; }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+            });
+    }
+
     private void CreatePlaceholder(NodeRecord node, string relativeDir, string name)
     {
         Placeholders.Create(
@@ -464,7 +476,7 @@ public sealed partial class DriveFolder
         {
             try
             {
-                Placeholders.Update(path, PlaceholderIdentity.For(node), false, node.Size, node.CreatedAt, node.UpdatedAt, markInSync: true);
+                Placeholders.Update(path, PlaceholderIdentity.For(node), false, node.Size, node.CreatedAt, node.UpdatedAt, dehydrate: true);
             }
             catch (Win32Exception e) when (e.NativeErrorCode == ErrorUserMappedFile)
             {

@@ -75,6 +75,16 @@ public sealed record DriveFolderOptions
 /// <summary>Where sync stands, for status display and the hydration circuit breaker.</summary>
 public sealed record DriveFolderStatus(DriveFolderState State, string? Message = null);
 
+/// <summary>What the drive folder is doing.</summary>
+public enum DriveFolderState
+{
+    Stopped,
+    Idle,
+    Reconciling,
+    Syncing,
+    Error,
+}
+
 /// <summary>A local change that could not be uploaded (or deleted) server-side, with the reason —
 /// surfaced to the UI instead of being silently dropped so the user sees what did not sync.</summary>
 public sealed record LocalChangeFailure(string Path, string Message);

@@ -17,6 +17,19 @@ public readonly record struct LocalEntry(string Name, string? NodeId, bool IsFol
 /// names. Node names the node to locate by kind, and is null for a park step:
 /// those move by NodeId alone.
 /// </summary>
+/// <summary>What a folder step does: keep an entry, rename it, park it out of the way, move it in from another
+/// folder, move a foreign entry aside, create a placeholder, or adopt a matching file as the node's.</summary>
+public enum FolderStepKind
+{
+    Keep,
+    Rename,
+    Park,
+    MoveIn,
+    RenameLocal,
+    Create,
+    Adopt,
+}
+
 public sealed record FolderStep(FolderStepKind Kind, string To, string? From = null,
     NodeRecord? Node = null, string? NodeId = null);
 

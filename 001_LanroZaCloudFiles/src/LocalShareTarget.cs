@@ -4,4 +4,4 @@ namespace LanroZa.CloudFiles;
 /// What a local file offered to the cloud is attached for: a node, and the
 /// upload row when there is one.
 /// </summary>
-public sealed record LocalShareTarget(string NodeId, long? UploadRowId);
+public sealed record LocalShareTarget(string? NodeId, long? UploadRowId);

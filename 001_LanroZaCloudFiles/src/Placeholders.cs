@@ -122,6 +122,48 @@ public static partial class Placeholders
     public static PlaceholderState Inspect(string path) =>
         TryInspect(path) ?? throw new IOException($"{path} is not a cloud placeholder");
 
+    /// <summary>
+    /// The placeholder state of a file or directory, or null when it is missing or not a cloud file. The
+    /// attributes come with the pin state; the rest, with the identity, from the placeholder's standard info.
+    /// </summary>
+    public static unsafe PlaceholderState? TryInspect(string path)
+    {
+        using var handle = TryOpen(path, write: false);
+        if (handle is null)
+        {
+            return null;
+        }
+
+        FILE_ATTRIBUTE_TAG_INFO tag;
+        if (!PInvoke.GetFileInformationByHandleEx(Handle(handle), FILE_INFO_BY_HANDLE_CLASS.FileAttributeTagInfo,
+                &tag, (uint)sizeof(FILE_ATTRIBUTE_TAG_INFO)))
+        {
+            throw new Win32Exception(Marshal.GetLastPInvokeError(), $"GetFileInformationByHandleEx {path}");
+        }
+
+        // Room for the largest identity a placeholder can hold (4 KiB).
+        var identityOffset = (int)Marshal.OffsetOf<CF_PLACEHOLDER_STANDARD_INFO>(nameof(CF_PLACEHOLDER_STANDARD_INFO.FileIdentity));
+        var buffer = new byte[identityOffset + 4096];
+        fixed (byte* pinnedBuffer = buffer)
+        {
+            uint returned;
+            var hr = PInvoke.CfGetPlaceholderInfo(Handle(handle), CF_PLACEHOLDER_INFO_CLASS.CF_PLACEHOLDER_INFO_STANDARD,
+                pinnedBuffer, (uint)buffer.Length, &returned);
+            if (hr == HResultFromWin32(ErrorNotACloudFile))
+            {
+                return null;
+            }
+            ThrowIfFailed(hr, $"CfGetPlaceholderInfo {path}");
+
+            var info = (CF_PLACEHOLDER_STANDARD_INFO*)pinnedBuffer;
+            var identity = buffer.AsSpan(identityOffset, (int)info->FileIdentityLength).ToArray();
+            return new PlaceholderState((FileAttributes)tag.FileAttributes, info->OnDiskDataSize, info->ValidatedDataSize,
+                info->ModifiedDataSize, (tag.FileAttributes & FileAttributePinned) != 0,
+                (tag.FileAttributes & FileAttributeUnpinned) != 0,
+                info->InSyncState == CF_IN_SYNC_STATE.CF_IN_SYNC_STATE_IN_SYNC, identity);
+        }
+    }
+
     /// <summary>The ranges of the file that are stored locally.</summary>
     public static unsafe IReadOnlyList<(long Offset, long Length)> OnDiskRanges(string path)
     {

@@ -1,0 +1,63 @@
+// Stand-in for the Win32 foundation types (HRESULT, NTSTATUS, HANDLE, PCWSTR, SECURITY_ATTRIBUTES) that the
+// Microsoft.Windows.CsWin32 generator emits on Windows; compiled into LanroZa.CloudFiles everywhere else.
+namespace Windows.Win32.Foundation;
+
+/// <summary>A COM/Win32 result code; negative values are failures.</summary>
+internal readonly struct HRESULT(int value) : IEquatable<HRESULT>
+{
+    public readonly int Value = value;
+
+    public static readonly HRESULT S_OK = new(0);
+
+    public bool Succeeded => Value >= 0;
+    public bool Failed => Value < 0;
+
+    /// <summary>HRESULT_FROM_WIN32: 183 becomes 0x800700B7.</summary>
+    public static HRESULT FromWin32(int error) => new(error <= 0 ? error : unchecked((int)0x80070000) | (error & 0xFFFF));
+
+    public static implicit operator HRESULT(int value) => new(value);
+    public static bool operator ==(HRESULT a, HRESULT b) => a.Value == b.Value;
+    public static bool operator !=(HRESULT a, HRESULT b) => a.Value != b.Value;
+    public bool Equals(HRESULT other) => Value == other.Value;
+    public override bool Equals(object? obj) => obj is HRESULT other && Equals(other);
+    public override int GetHashCode() => Value;
+    public override string ToString() => $"0x{Value:X8}";
+}
+
+/// <summary>A kernel status code, as the cloud files engine takes it back in CfExecute.</summary>
+internal readonly struct NTSTATUS(int value) : IEquatable<NTSTATUS>
+{
+    public readonly int Value = value;
+
+    public static implicit operator NTSTATUS(int value) => new(value);
+    public static bool operator ==(NTSTATUS a, NTSTATUS b) => a.Value == b.Value;
+    public static bool operator !=(NTSTATUS a, NTSTATUS b) => a.Value != b.Value;
+    public bool Equals(NTSTATUS other) => Value == other.Value;
+    public override bool Equals(object? obj) => obj is NTSTATUS other && Equals(other);
+    public override int GetHashCode() => Value;
+    public override string ToString() => $"0x{Value:X8}";
+}
+
+/// <summary>An open handle; here a file descriptor.</summary>
+internal readonly struct HANDLE(IntPtr value) : IEquatable<HANDLE>
+{
+    public readonly IntPtr Value = value;
+
+    public static HANDLE Null => default;
+
+    public static explicit operator IntPtr(HANDLE handle) => handle.Value;
+    public static explicit operator HANDLE(IntPtr value) => new(value);
+    public static bool operator ==(HANDLE a, HANDLE b) => a.Value == b.Value;
+    public static bool operator !=(HANDLE a, HANDLE b) => a.Value != b.Value;
+    public bool Equals(HANDLE other) => Value == other.Value;
+    public override bool Equals(object? obj) => obj is HANDLE other && Equals(other);
+    public override int GetHashCode() => Value.GetHashCode();
+}
+
+/// <summary>A pointer to a NUL-terminated UTF-16 string.</summary>
+internal readonly unsafe struct PCWSTR(char* value)
+{
+    public readonly char* Value = value;
+
+    public override string ToString() => Value is null ? "" : new string(Value);
+}

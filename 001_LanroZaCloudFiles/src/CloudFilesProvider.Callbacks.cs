@@ -229,7 +229,7 @@ public sealed partial class CloudFilesProvider
         try
         {
             var file = PlaceholderIdentity.ReadFile(request.Identity)
-                ?? throw new ContentException(ContentErrorKind.MissingContent, "placeholder has no file identity");
+                ?? throw new ContentException(ContentErrorKind.NotFound, "placeholder has no file identity");
             await foreach (var segment in _fetcher.ReadAsync(file, offset, length, cancellationToken)
                 .ConfigureAwait(false))
             {
@@ -264,9 +264,9 @@ public sealed partial class CloudFilesProvider
             // aligned offset, which can lie before the required offset.
             if (offset + transferred < requiredEnd)
                 Fail(request, StatusFor(error));
-            // BoundMoved both fails the fetch, if the required range was still open, and flags the
-            // placeholder as stale.
-            if (error is ContentException { Kind: ContentErrorKind.BoundMoved })
+            // A changed version or a short read both fails the fetch, if the required range was still
+            // open, and flags the placeholder as stale.
+            if (error is ContentException { Kind: ContentErrorKind.VersionChanged or ContentErrorKind.ShortRead })
                 Stale?.Invoke(request.Path);
         }
 
@@ -288,10 +288,10 @@ public sealed partial class CloudFilesProvider
 
     static NTSTATUS StatusFor(Exception error) => error switch
     {
-        ContentException { Kind: ContentErrorKind.MissingContent } => Status.CLOUD_FILE_UNSUCCESSFUL,
-        ContentException { Kind: ContentErrorKind.BoundMoved } => Status.CLOUD_FILE_UNSUCCESSFUL,
-        ContentException { Kind: ContentErrorKind.ContentMismatch } => Status.CLOUD_FILE_VALIDATION_FAILED,
-        ContentException { Kind: ContentErrorKind.AccessDenied } => Status.CLOUD_FILE_ACCESS_DENIED,
+        ContentException { Kind: ContentErrorKind.NotFound } => Status.CLOUD_FILE_UNSUCCESSFUL,
+        ContentException { Kind: ContentErrorKind.VersionChanged or ContentErrorKind.ShortRead } => Status.CLOUD_FILE_UNSUCCESSFUL,
+        ContentException { Kind: ContentErrorKind.Integrity } => Status.CLOUD_FILE_VALIDATION_FAILED,
+        ContentException { Kind: ContentErrorKind.Locked } => Status.CLOUD_FILE_ACCESS_DENIED,
         HttpRequestException or TimeoutException or IOException => Status.CLOUD_FILE_NETWORK_UNAVAILABLE,
         _ => Status.CLOUD_FILE_UNSUCCESSFUL,
     };

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using LanroZa.Core.Auth;
 using LanroZa.Core.Models;
 using static LanroZa.StandInServer.StandInServer;
@@ -19,12 +20,14 @@ internal static class AccountRoutes
                     Pkce.ChallengeFor(body.CodeVerifier) != code.Challenge)
                     throw Fail(400, DriveErrorCode.InvalidCode, "The sign-in code is invalid or expired.");
                 var account = s.Account(code.Email);
-                var deviceId = body.DeviceId ?? StandInState.NewId();
-                var platform = WireEnumConverter<DevicePlatform>.FromWire(code.Platform) ?? default;
-                if (!account.Devices.TryGetValue(deviceId, out var device))
-                    account.Devices[deviceId] = device = new(deviceId, code.DeviceName, platform);
+                var clientId = body.DeviceId ?? StandInState.NewId();
+                // Only the Windows app signs in through this page; a missing platform is taken as Windows.
+                var platform = WireEnumConverter<DevicePlatform>.FromWire(code.Platform ?? "windows") ?? default;
+                // The session is bound to the server's id for the device the client names.
+                var device = account.Devices.Values.FirstOrDefault(d => d.ClientId == clientId);
+                if (device is null) account.Devices[(device = new(clientId, code.DeviceName, platform)).Id] = device;
                 (device.Name, device.Platform, device.AppVersion) = (code.DeviceName, platform, body.AppVersion);
-                return Json(new AuthResponse(account.User, s.NewSession(account, deviceId)));
+                return Json(new AuthResponse(account.User, s.NewSession(account, device.Id)));
             }
         });
         v1.MapPost("/auth/refresh", async (HttpContext c) =>
@@ -47,11 +50,6 @@ internal static class AccountRoutes
         });
 
         v1.MapGet("/me", (HttpContext c) => s.Run(c, u => Json(u.Account.User)));
-        v1.MapPatch("/me", async (HttpContext c) =>
-        {
-            var body = await Read<UpdateProfilePayload>(c);
-            return s.Run(c, u => Json(u.Account.User = u.Account.User with { DisplayName = body.DisplayName }));
-        });
         v1.MapGet("/devices", (HttpContext c) => s.Run(c, u => Json(new ItemsResponse<Device>(
             u.Account.Devices.Values.Select(d => new Device
             {
@@ -76,25 +74,13 @@ internal static class AccountRoutes
         v1.MapGet("/billing/me", (HttpContext c) => s.Run(c, u =>
         {
             long used = s.Used(u.Account), limit = StandInState.Limit(u.Account);
-            // Unpaid (the free plan) unless a test set otherwise.
-            var billing = u.Account.Billing ?? new BillingMe { Enabled = true, Status = BillingStatus.Unpaid };
-            return Json(billing with { Used = used, Limit = limit, OverLimit = used > limit });
+            // The free plan, never paid for, unless a test set otherwise. Such an account's status is Unknown,
+            // which has no wire name: the field is left out.
+            var billing = (u.Account.Billing ?? new BillingMe()) with { Used = used, Limit = limit, OverLimit = used > limit };
+            var json = JsonSerializer.SerializeToNode(billing.Status == BillingStatus.Unknown ? billing with { Status = BillingStatus.Active } : billing,
+                LanroZaJson.Default.BillingMe)!.AsObject();
+            if (billing.Status == BillingStatus.Unknown) json.Remove("status");
+            return Results.Text(json.ToJsonString(), "application/json");
         }));
-        v1.MapGet("/billing/plans", (HttpContext c) => s.Run(c, _ => Json(new BillingPlansResponse(
-            new FreePlan(Billing.FreeStorageBytes),
-            Billing.Tiers.Select(t => new BillingPlan
-            {
-                Tier = t, StorageBytes = t * Billing.TBBytes, Amount = t * Billing.CentsPerTB, Currency = "usd",
-                Interval = "month", LookupKey = Billing.LookupKey(t),
-            }).ToList()))));
-        // Checkout and portal lead to a page that takes no payment; nothing here changes the plan.
-        v1.MapPost("/billing/checkout", async (HttpContext c) =>
-        {
-            var body = await Read<BillingCheckoutPayload>(c);
-            return s.Run(c, _ => Json(new BillingRedirect(
-                $"{c.Request.Scheme}://{c.Request.Host}/billing/checkout?tier={body.Tier}", BillingRedirectKind.Checkout)));
-        });
-        v1.MapPost("/billing/portal", (HttpContext c) => s.Run(c, _ => Json(new BillingRedirect(
-            $"{c.Request.Scheme}://{c.Request.Host}/billing/portal", BillingRedirectKind.Portal))));
     }
 }

@@ -24,9 +24,6 @@ internal static class DriveRoutes
             return Json(new SyncChangesResponse(items, more ? items[^1].Seq : Math.Max(from, s.Seq), more));
         }));
 
-        v1.MapGet("/nodes", (HttpContext c, string? parentId) => s.Run(c, u => Json(new ItemsResponse<DriveNode>(
-            u.Account.Nodes.Values.Select(e => e.Node)
-                .Where(n => n.ParentId == parentId && !n.Deleted && n.TrashedAt is null).ToList()))));
         v1.MapGet("/nodes/{id}", (HttpContext c, string id) => s.Run(c, u =>
         {
             var node = Live(u.Account, id, trashed: true);

@@ -17,9 +17,12 @@ internal static class KeyRoutes
     public static void Map(RouteGroupBuilder v1, StandInState s, ILogger log)
     {
         v1.MapGet("/keys", (HttpContext c) => s.Run(c, u => Json(u.Account.Bundle ?? throw NotFound("Key bundle"))));
+        // The client names itself by its own id; the answer carries the server's id for it.
         v1.MapGet("/keys/device/{id}", (HttpContext c, string id) => s.Run(c, u =>
-            u.Account.DeviceKeys.TryGetValue(id, out var keys) ? Json(keys)
-            : u.Account.Devices.ContainsKey(id) ? Json(new DeviceKeys { DeviceId = id }) : throw NotFound("Device")));
+        {
+            var device = u.Account.Devices.Values.FirstOrDefault(d => d.Id == id || d.ClientId == id) ?? throw NotFound("Device");
+            return Json(u.Account.DeviceKeys.GetValueOrDefault(device.Id) ?? new DeviceKeys { DeviceId = device.Id });
+        }));
         v1.MapPost("/keys/setup", async (HttpContext c) =>
         {
             var body = await Read<KeySetupPayload>(c);

@@ -49,7 +49,6 @@ public static class StandInServer
             }
             return Results.Redirect($"lanroza://auth/callback?code={Uri.EscapeDataString(code)}&state={Uri.EscapeDataString(state)}");
         });
-        app.MapGet("/billing/{page}", (string page) => Results.Text("The stand-in server takes no payments.\n"));
 
         app.MapPut("/storage/parts/{uploadId}/{part:int}", async (HttpContext c, string uploadId, int part) =>
         {

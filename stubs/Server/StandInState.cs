@@ -99,7 +99,8 @@ public sealed class StandInState(string email = StandInState.DefaultEmail)
     internal static long Limit(Account account) =>
         account.Billing?.Tier is { } tier ? tier * Billing.TBBytes : Billing.FreeStorageBytes;
 
-    internal static string NewId() => Base64Url.Encode(RandomNumberGenerator.GetBytes(12));
+    /// <summary>A new id in the server's form, 24 hex digits, which the client's crypto binds to.</summary>
+    internal static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
 
     static string NewToken() => Base64Url.Encode(RandomNumberGenerator.GetBytes(32));
 }
@@ -134,9 +135,11 @@ internal sealed class Account(User user)
     }
 }
 
-internal sealed class DeviceEntry(string id, string name, DevicePlatform platform)
+/// <summary>A device of the account: the server's id for it, and the id the client itself sends.</summary>
+internal sealed class DeviceEntry(string clientId, string name, DevicePlatform platform)
 {
-    public string Id { get; } = id;
+    public string Id { get; } = StandInState.NewId();
+    public string ClientId { get; } = clientId;
     public string Name { get; set; } = name;
     public DevicePlatform Platform { get; set; } = platform;
     public string? AppVersion { get; set; }

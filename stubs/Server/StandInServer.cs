@@ -25,6 +25,8 @@ public static class StandInServer
         var builder = WebApplication.CreateBuilder(args);
         // Single uploads reach 32 MiB plus tags, above Kestrel's default body limit.
         builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = 1L << 30);
+        // Per-request lines would bury the reset codes the stand-in logs.
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var s = state ?? new StandInState(builder.Configuration["email"] ?? StandInState.DefaultEmail);
         var app = builder.Build();
         app.Use(async (context, next) =>

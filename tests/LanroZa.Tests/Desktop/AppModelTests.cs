@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using Xunit;
 using System.Text.RegularExpressions;
 using LanroZa.Core.Api;
 using LanroZa.Desktop;
@@ -39,8 +39,9 @@ public sealed class AppModelTests
         Assert.False(app.Model.KeysResolved);
         Assert.Null(app.Model.Host);
 
-        await app.Model.KeepPlaintextAsync();
+        await app.Model.TurnOnEncryptionAsync();
 
+        Assert.True(app.Model.KeysResolved);
         Assert.True(app.Model.IsReady);
         Assert.Null(app.Model.HostError);
         Assert.NotNull(app.Model.ShareSealer);
@@ -64,7 +65,7 @@ public sealed class AppModelTests
         Assert.Equal(100_000, new SettingsStore(app.Paths.Settings).Current.UploadLimitBytesPerSecond);
 
         // The first file takes two seconds of the allowance, so the second waits that long.
-        var clock = Stopwatch.StartNew();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         await app.AddFileAsync("first.bin", 200_000);
         await app.AddFileAsync("second.txt");
 

@@ -1,3 +1,4 @@
+using Xunit;
 using LanroZa.App.Services;
 using LanroZa.Desktop;
 using LanroZa.Tests.Support;
@@ -53,11 +54,12 @@ internal sealed class DesktopApp : IAsyncDisposable
         Assert.True(Model.IsSignedIn);
     }
 
-    /// <summary>Signs in and keeps files unencrypted, which starts the session.</summary>
+    /// <summary>Signs in and turns encryption on, as onboarding does for a new account, which starts the session.</summary>
     public async Task StartAsync()
     {
         await SignInAsync();
-        await Model.KeepPlaintextAsync();
+        await Model.TurnOnEncryptionAsync();
+        Model.RecoveryKeySaved();
         Assert.True(Model.IsReady);
     }
 

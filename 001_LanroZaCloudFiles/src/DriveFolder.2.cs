@@ -233,9 +233,13 @@ public sealed partial class DriveFolder : ISyncSink, ILocalContent, IPlaceholder
             try
             {
                 var state = Placeholders.TryInspect(file);
-                // Only files whose content isn't local are fetched; one file's failure is logged
-                // and the rest still go.
+                // Only files whose content isn't local are fetched; one file's failure is recorded,
+                // so RetryFailures fetches it again, and the rest still go.
                 if (state is not null && state.NeedsRecall) Placeholders.Hydrate(file);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception)
+            {
+                RecordFailure(file, "Downloading it", e, terminal: true);
             }
             catch (Exception e) { _log($"hydrate {file}: {e.Message}"); }
     }

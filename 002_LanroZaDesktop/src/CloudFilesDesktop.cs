@@ -35,7 +35,7 @@ public interface ICloudFilesHost : IAsyncDisposable
     string? PathForNode(string nodeId);
 
     /// <summary>The share target for a file under the root.</summary>
-    Task<ShareTarget> ShareTargetAsync(string fullPath, CancellationToken cancellationToken = default);
+    Task<ShareTarget?> ShareTargetAsync(string fullPath, CancellationToken cancellationToken = default);
 
     Task PinAsync(IReadOnlyList<string> paths, CancellationToken cancellationToken = default);
     Task FreeUpAsync(IReadOnlyList<string> paths, CancellationToken cancellationToken = default);

@@ -55,7 +55,7 @@ internal sealed class CloudFilesHostFactory : ICloudFilesHostFactory
 
 /// <summary>
 /// Exposes a drive folder to the engine as its sync sink and its local content,
-/// and reports finished hydrations and failed local changes as activity.
+/// and reports finished and failed hydrations and failed local changes as activity.
 /// </summary>
 internal sealed class CloudFilesHost : ICloudFilesHost, IAsyncDisposable
 {
@@ -71,13 +71,19 @@ internal sealed class CloudFilesHost : ICloudFilesHost, IAsyncDisposable
         _folder = folder;
         _folder.HydrationProgress += (path, done, total) =>
         {
-            // Only completion is reported: 40 of 100 is silent, 100 of 100 raises Done, and a
+            // Only completion is reported: 40 of 100 is silent, 100 of 100 raises Downloaded, and a
             // total of 0 never reports.
             if (total > 0 && done >= total)
-                Activity?.Invoke(new(HostActivityKind.Done, Path.GetFileName(path), done, total, null));
+                Activity?.Invoke(new(HostActivityKind.Downloaded, Path.GetFileName(path), done, total, null));
+        };
+        // A read the provider could not serve is reported at once; RetryFailures fetches it again.
+        _folder.Fetched += fetch =>
+        {
+            if (fetch.Outcome.StartsWith("failed", StringComparison.Ordinal))
+                Activity?.Invoke(new(HostActivityKind.DownloadFailed, Path.GetFileName(fetch.Path), 0, 0, fetch.Outcome));
         };
         _folder.LocalChangeFailed += failure =>
-            Activity?.Invoke(new(HostActivityKind.Error, Path.GetFileName(failure.Path), 0, 0, failure.Message));
+            Activity?.Invoke(new(HostActivityKind.LocalChangeFailed, Path.GetFileName(failure.Path), 0, 0, failure.Message));
     }
 
     /// <summary>
@@ -110,39 +116,4 @@ internal sealed class CloudFilesHost : ICloudFilesHost, IAsyncDisposable
         _folder.UnregisterAsync(deleteContents: true);
 
     public ValueTask DisposeAsync() => _folder.DisposeAsync();
-}
-
-internal static class InstallHooks
-{
-    /// <summary>Registers the shell integration for the installed version.</summary>
-    public static void Installed()
-    {
-        var paths = AppPaths.Current();
-        // With no sync root path in the settings, the default root is registered.
-        var settings = new SettingsStore(paths.Settings).Current;
-        ShellIntegration.Register(paths, SystemIntegration.ExecutablePath,
-            settings.SyncRootPath ?? paths.DefaultSyncRoot, settings.LaunchAtLogin);
-    }
-
-    /// <summary>Unregisters the sync roots and the shell integration, deletes the
-    /// device keys, then the local data. Each step runs even if an earlier one
-    /// failed.</summary>
-    public static void Uninstalling()
-    {
-        var paths = AppPaths.Current();
-        Try(() => SyncRoot.UnregisterAll(paths.SyncRootPrefix));
-        Try(() => ShellIntegration.Unregister(paths, SystemIntegration.ExecutablePath));
-        Try(() => new CngKeyStore(paths.DeviceKeyName, paths.MasterKey).DeleteAll());
-        Try(() => Directory.Delete(paths.DataDirectory, recursive: true));
-    }
-
-    static void Try(Action action)
-    {
-        // Each failure is written to standard error and swallowed, so the next step still runs.
-        try { action(); }
-        catch (Exception e)
-        {
-            Console.Error.WriteLine($"uninstall step failed: {e.GetType().Name}: {e.Message}");
-        }
-    }
 }

@@ -1,0 +1,216 @@
+using System.Reflection;
+using System.Security.Cryptography;
+using LanroZa.App.Services;
+using LanroZa.CloudFiles;
+using LanroZa.Core.Keys;
+using LanroZa.Desktop;
+using LanroZa.StandInServer;
+using LanroZa.Tests.Desktop;
+using LanroZa.Tests.Support;
+using Windows.Win32.Storage.CloudFilters;
+
+namespace LanroZa.Tests.CloudFiles;
+
+/// <summary>
+/// The folder the app keeps in sync: a DriveFolder started by the app's CloudFilesHostFactory for an AppModel
+/// with encryption on, against the stand-in server and the stand-in cloud-files API.
+/// </summary>
+public sealed class CloudFilesHostTests
+{
+    [Fact]
+    public async Task ARemoteFile_AppearsAsAPlaceholderAfterAPull_AndPinningFillsItWithItsBytes()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        var recoveryKey = await StartEncryptedAsync(app);
+        await using var other = await SecondDevice.StartAsync(app.Server, recoveryKey);
+        var content = RandomNumberGenerator.GetBytes(300_000);
+        await File.WriteAllBytesAsync(Path.Combine(other.Model.SyncRootPath, "remote.bin"), content);
+
+        var path = Path.Combine(app.Model.SyncRootPath, "remote.bin");
+        await DesktopApp.Until(() => Placeholders.TryInspect(path) is { NeedsRecall: true }, "the placeholder");
+        Assert.Equal(content.Length, new FileInfo(path).Length);
+        Assert.Equal(0, Placeholders.TryInspect(path)!.OnDiskDataSize);
+
+        await app.Model.Host!.PinAsync([path]);
+
+        Assert.Equal(content, await File.ReadAllBytesAsync(path));
+        var state = Placeholders.TryInspect(path)!;
+        Assert.True(state is { Pinned: true, InSync: true, NeedsRecall: false, OnDiskDataSize: 300_000 }, state.ToString());
+    }
+
+    [Fact]
+    public async Task AFileWrittenIntoTheFolder_IsUploadedAfterTheSettleDelay_AndAppearsOnTheServer()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await StartEncryptedAsync(app);
+        var content = RandomNumberGenerator.GetBytes(5000);
+        var path = Path.Combine(app.Model.SyncRootPath, "notes.txt");
+        await File.WriteAllBytesAsync(path, content);
+
+        var id = await UploadedAsync(app, path);
+
+        var node = await app.Model.Api.NodeAsync(id);
+        Assert.Equal("notes.txt", NameOf(app, node.EncryptedName));
+        Assert.Equal(content.Length, node.Size);
+        Assert.Equal("root", node.ParentId ?? "root");
+        Assert.Equal(content, await File.ReadAllBytesAsync(path));
+    }
+
+    [Fact]
+    public async Task ARenameAndADelete_ReachTheServer()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await StartEncryptedAsync(app);
+        var path = Path.Combine(app.Model.SyncRootPath, "draft.txt");
+        await File.WriteAllTextAsync(path, "draft");
+        var id = await UploadedAsync(app, path);
+
+        var renamed = Path.Combine(app.Model.SyncRootPath, "final.txt");
+        FileManager.Move(path, renamed);
+
+        Assert.Equal("final.txt", NameOf(app, (await app.Model.Api.NodeAsync(id)).EncryptedName));
+        Assert.Equal(id, app.Model.Host!.NodeIdForPath(renamed));
+        await DesktopApp.Until(() => Placeholders.TryInspect(renamed) is { InSync: true }, "in sync again");
+
+        FileManager.Delete(renamed);
+
+        Assert.NotNull((await app.Model.Api.NodeAsync(id)).TrashedAt);
+        Assert.False(File.Exists(renamed));
+    }
+
+    [Fact]
+    public async Task FreeUp_TurnsAFullFileBackIntoAPlaceholder()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await StartEncryptedAsync(app);
+        var path = Path.Combine(app.Model.SyncRootPath, "photo.jpg");
+        await File.WriteAllBytesAsync(path, RandomNumberGenerator.GetBytes(40_000));
+        await UploadedAsync(app, path);
+        Assert.Equal(40_000, Placeholders.TryInspect(path)!.OnDiskDataSize);
+
+        await app.Model.Host!.FreeUpAsync([path]);
+
+        var state = Placeholders.TryInspect(path)!;
+        Assert.True(state is { NeedsRecall: true, OnDiskDataSize: 0, Unpinned: true, InSync: true }, state.ToString());
+        Assert.Equal(40_000, new FileInfo(path).Length);
+    }
+
+    [Fact]
+    public async Task ADownloadFailure_IsReportedAsHostActivity_AndRetryFailuresRetriesIt()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await StartEncryptedAsync(app);
+        var content = RandomNumberGenerator.GetBytes(20_000);
+        var path = Path.Combine(app.Model.SyncRootPath, "report.pdf");
+        await File.WriteAllBytesAsync(path, content);
+        var id = await UploadedAsync(app, path);
+        await app.Model.Host!.FreeUpAsync([path]);
+        var activity = new List<HostActivity>();
+        app.Model.Host.Activity += a => { lock (activity) activity.Add(a); };
+
+        var versionId = (await app.Model.Api.NodeAsync(id)).VersionId!;
+        var blob = TakeBlob(app.Server, versionId);
+        await app.Model.Host.PinAsync([path]);
+
+        lock (activity)
+            Assert.Contains(activity, a => a is { Kind: HostActivityKind.DownloadFailed, Name: "report.pdf" });
+        Assert.True(Placeholders.TryInspect(path)!.NeedsRecall);
+
+        PutBlob(app.Server, versionId, blob);
+        app.Model.Host.RetryFailures();
+
+        await DesktopApp.Until(() => Placeholders.TryInspect(path) is { NeedsRecall: false }, "downloaded again");
+        Assert.Equal(content, await File.ReadAllBytesAsync(path));
+    }
+
+    /// <summary>Signs in and turns encryption on, which starts the session; returns the recovery key.</summary>
+    private static async Task<string> StartEncryptedAsync(DesktopApp app)
+    {
+        await app.SignInAsync();
+        await app.Model.TurnOnEncryptionAsync();
+        var recoveryKey = app.Model.PendingRecoveryKey!;
+        app.Model.RecoveryKeySaved();
+        Assert.True(app.Model.IsReady);
+        return recoveryKey;
+    }
+
+    /// <summary>Waits until the file at <paramref name="path"/> is a placeholder of its uploaded node, in sync.</summary>
+    private static async Task<string> UploadedAsync(DesktopApp app, string path)
+    {
+        string? id = null;
+        await DesktopApp.Until(() => (id = app.Model.Host!.NodeIdForPath(path)) is not null
+            && Placeholders.TryInspect(path) is { InSync: true }, Path.GetFileName(path) + " uploaded");
+        return id!;
+    }
+
+    private static string? NameOf(DesktopApp app, string? encryptedName) =>
+        new KeyRing(app.Model.KeyStore).DecryptName(encryptedName!);
+
+    /// <summary>Removes a stored object from the stand-in server, as storage that lost it would answer 404;
+    /// the server keeps its objects in internal state, which a test reaches by reflection.</summary>
+    private static byte[] TakeBlob(StubServer server, string versionId)
+    {
+        lock (Gate(server))
+        {
+            var blobs = Blobs(server);
+            var blob = blobs[versionId];
+            blobs.Remove(versionId);
+            return blob;
+        }
+    }
+
+    private static void PutBlob(StubServer server, string versionId, byte[] blob)
+    {
+        lock (Gate(server)) Blobs(server)[versionId] = blob;
+    }
+
+    private static Lock Gate(StubServer server) => (Lock)Field(server, "Gate");
+
+    private static Dictionary<string, byte[]> Blobs(StubServer server) => (Dictionary<string, byte[]>)Field(server, "Blobs");
+
+    private static object Field(StubServer server, string name) =>
+        typeof(StandInState).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(server.State)!;
+
+    /// <summary>A second PC of the same account, launched as <see cref="DesktopApp"/> launches one, on the
+    /// same server, unlocked with the recovery key.</summary>
+    private sealed class SecondDevice : IAsyncDisposable
+    {
+        private readonly string _directory;
+
+        private SecondDevice(string directory, AppModel model)
+        {
+            _directory = directory;
+            Model = model;
+        }
+
+        public AppModel Model { get; }
+
+        public static async Task<SecondDevice> StartAsync(StubServer server, string recoveryKey)
+        {
+            var directory = Directory.CreateTempSubdirectory("lanroza-second-").FullName;
+            var paths = new AppPaths(Path.Combine(directory, "Data"), Path.Combine(directory, "LanroZa"),
+                "t" + Guid.NewGuid().ToString("N")[..8]);
+            new SettingsStore(paths.Settings).Update(s =>
+            {
+                s.ApiBaseUrl = server.ApiUrl.AbsoluteUri;
+                s.WebUrl = server.WebUrl.AbsoluteUri;
+            });
+            var shell = new TestShell();
+            var model = new AppModel(shell, new CloudFilesHostFactory(), paths);
+            shell.Model = model;
+            await model.LaunchAsync();
+            model.SignIn();
+            await shell.Browsing!;
+            await model.RecoverAsync(recoveryKey);
+            Assert.True(model.IsReady);
+            return new SecondDevice(directory, model);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Model.DisposeAsync();
+            try { Directory.Delete(_directory, recursive: true); }
+            catch (IOException) { }
+        }
+    }
+}

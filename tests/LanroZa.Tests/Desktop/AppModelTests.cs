@@ -150,7 +150,7 @@ public sealed class AppModelTests
 
         var results = app.Model.Search("report");
 
-        Assert.Equal(["Report 2024.txt", "report-final.txt"], results.Select(r => r.Node.Name).Order());
+        Assert.Equal(["Report 2024.txt", "report-final.txt"], results.Select(r => r.Node.Name).Order(StringComparer.Ordinal));
         Assert.All(results, r => Assert.Equal(app.Model.Host!.RootPath, r.Location));
     }
 }

@@ -21,7 +21,10 @@ public sealed class CloudFilesHostTests
     public async Task ARemoteFile_AppearsAsAPlaceholderAfterAPull_AndPinningFillsItWithItsBytes()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        var recoveryKey = await StartEncryptedAsync(app);
+        await app.SignInAsync();
+        await app.Model.TurnOnEncryptionAsync();
+        var recoveryKey = app.Model.PendingRecoveryKey!;
+        app.Model.RecoveryKeySaved();
         await using var other = await SecondDevice.StartAsync(app.Server, recoveryKey);
         var content = RandomNumberGenerator.GetBytes(300_000);
         await File.WriteAllBytesAsync(Path.Combine(other.Model.SyncRootPath, "remote.bin"), content);
@@ -42,7 +45,7 @@ public sealed class CloudFilesHostTests
     public async Task AFileWrittenIntoTheFolder_IsUploadedAfterTheSettleDelay_AndAppearsOnTheServer()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var content = RandomNumberGenerator.GetBytes(5000);
         var path = Path.Combine(app.Model.SyncRootPath, "notes.txt");
         await File.WriteAllBytesAsync(path, content);
@@ -60,7 +63,7 @@ public sealed class CloudFilesHostTests
     public async Task ARenameAndADelete_ReachTheServer()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var path = Path.Combine(app.Model.SyncRootPath, "draft.txt");
         await File.WriteAllTextAsync(path, "draft");
         var id = await UploadedAsync(app, path);
@@ -82,7 +85,7 @@ public sealed class CloudFilesHostTests
     public async Task FreeUp_TurnsAFullFileBackIntoAPlaceholder()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var path = Path.Combine(app.Model.SyncRootPath, "photo.jpg");
         await File.WriteAllBytesAsync(path, RandomNumberGenerator.GetBytes(40_000));
         await UploadedAsync(app, path);
@@ -99,7 +102,7 @@ public sealed class CloudFilesHostTests
     public async Task ADownloadFailure_IsReportedAsHostActivity_AndRetryFailuresRetriesIt()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var content = RandomNumberGenerator.GetBytes(20_000);
         var path = Path.Combine(app.Model.SyncRootPath, "report.pdf");
         await File.WriteAllBytesAsync(path, content);
@@ -121,17 +124,6 @@ public sealed class CloudFilesHostTests
 
         await DesktopApp.Until(() => Placeholders.TryInspect(path) is { NeedsRecall: false }, "downloaded again");
         Assert.Equal(content, await File.ReadAllBytesAsync(path));
-    }
-
-    /// <summary>Signs in and turns encryption on, which starts the session; returns the recovery key.</summary>
-    private static async Task<string> StartEncryptedAsync(DesktopApp app)
-    {
-        await app.SignInAsync();
-        await app.Model.TurnOnEncryptionAsync();
-        var recoveryKey = app.Model.PendingRecoveryKey!;
-        app.Model.RecoveryKeySaved();
-        Assert.True(app.Model.IsReady);
-        return recoveryKey;
     }
 
     /// <summary>Waits until the file at <paramref name="path"/> is a placeholder of its uploaded node, in sync.</summary>

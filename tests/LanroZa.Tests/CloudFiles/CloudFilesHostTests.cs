@@ -60,6 +60,27 @@ public sealed class CloudFilesHostTests
     }
 
     [Fact]
+    public async Task AnEditOfASyncedFile_IsUploadedAsANewVersionOfItsNode()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await app.StartAsync();
+        var path = Path.Combine(app.Model.SyncRootPath, "todo.txt");
+        await File.WriteAllTextAsync(path, "milk");
+        var id = await UploadedAsync(app, path);
+        var first = (await app.Model.Api.NodeAsync(id)).VersionId;
+
+        await File.AppendAllTextAsync(path, ", eggs");
+
+        await DesktopApp.Until(() => Placeholders.TryInspect(path) is { InSync: true } state
+            && PlaceholderIdentity.ReadNode(state.Identity)?.VersionId != first, "the edit uploaded");
+        var node = await app.Model.Api.NodeAsync(id);
+        Assert.NotEqual(first, node.VersionId);
+        Assert.Equal(PlaceholderIdentity.ReadNode(Placeholders.TryInspect(path)!.Identity)?.VersionId, node.VersionId);
+        Assert.Equal("milk, eggs".Length, node.Size);
+        Assert.Equal(id, app.Model.Host!.NodeIdForPath(path));
+    }
+
+    [Fact]
     public async Task ARenameAndADelete_ReachTheServer()
     {
         await using var app = await DesktopApp.LaunchAsync();
@@ -115,8 +136,11 @@ public sealed class CloudFilesHostTests
         var blob = TakeBlob(app.Server, versionId);
         await app.Model.Host.PinAsync([path]);
 
-        lock (activity)
-            Assert.Contains(activity, a => a is { Kind: HostActivityKind.DownloadFailed, Name: "report.pdf" });
+        // The fetch reports its outcome after failing the hydration it served.
+        await DesktopApp.Until(() =>
+        {
+            lock (activity) return activity.Any(a => a is { Kind: HostActivityKind.DownloadFailed, Name: "report.pdf" });
+        }, "the failure reported");
         Assert.True(Placeholders.TryInspect(path)!.NeedsRecall);
 
         PutBlob(app.Server, versionId, blob);

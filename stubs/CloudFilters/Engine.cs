@@ -30,11 +30,13 @@ internal static unsafe class Engine
     static readonly ConcurrentDictionary<long, Request> Requests = new();
     static long _nextKey;
 
-    sealed class Connection(long key, string root, Dictionary<CF_CALLBACK_TYPE, nint> callbacks, nint context,
-        CF_CONNECT_FLAGS flags)
+    sealed class Connection(long key, string root, string canonical, Dictionary<CF_CALLBACK_TYPE, nint> callbacks,
+        nint context, CF_CONNECT_FLAGS flags)
     {
         public long Key { get; } = key;
         public string Root { get; } = root;
+        /// <summary>The root with symbolic links resolved, as paths read back from open files spell it.</summary>
+        public string Canonical { get; } = canonical;
         public Dictionary<CF_CALLBACK_TYPE, nint> Callbacks { get; } = callbacks;
         public nint Context { get; } = context;
         public CF_CONNECT_FLAGS Flags { get; } = flags;
@@ -214,7 +216,10 @@ internal static unsafe class Engine
         lock (Gate)
         {
             if (Connections.Values.Any(c => c.Root == root)) return Win32(ErrorAlreadyConnected);
-            var connection = new Connection(Interlocked.Increment(ref _nextKey), root, callbacks, (nint)context, flags);
+            var fd = Native.Open(root, Native.O_RDONLY | Native.O_CLOEXEC);
+            var canonical = fd >= 0 ? Native.PathOf(fd) ?? root : root;
+            if (fd >= 0) Native.Close(fd);
+            var connection = new Connection(Interlocked.Increment(ref _nextKey), root, canonical, callbacks, (nint)context, flags);
             Connections[connection.Key] = connection;
             key->Internal = connection.Key;
         }
@@ -243,8 +248,14 @@ internal static unsafe class Engine
     public static HRESULT ReportProgress(long key) =>
         Connections.ContainsKey(key) ? HRESULT.S_OK : Win32(ErrorInvalidParameter);
 
-    static Connection? ConnectionFor(string path) =>
-        Connections.Values.FirstOrDefault(c => path.StartsWith(c.Root + "/", StringComparison.Ordinal));
+    static Connection? ConnectionFor(string path) => Connections.Values.FirstOrDefault(c =>
+        path.StartsWith(c.Root + "/", StringComparison.Ordinal) || path.StartsWith(c.Canonical + "/", StringComparison.Ordinal));
+
+    /// <summary>A path under the root as the provider spells its root.</summary>
+    static string AsConnected(Connection connection, string path) =>
+        path.StartsWith(connection.Canonical + "/", StringComparison.Ordinal) && connection.Canonical != connection.Root
+            ? connection.Root + path[connection.Canonical.Length..]
+            : path;
 
     /// <summary>Calls a provider callback the way the engine does, with the info and parameters it reads.</summary>
     static bool Raise(Connection connection, CF_CALLBACK_TYPE type, string path, long size, byte[] identity,
@@ -252,6 +263,7 @@ internal static unsafe class Engine
     {
         if (!connection.Callbacks.TryGetValue(type, out var callback)) return false;
         var image = byShell ? "explorer.exe" : Environment.ProcessPath ?? "dotnet";
+        path = AsConnected(connection, path);
         fixed (char* volume = "", full = path, imagePath = image)
         fixed (byte* id = identity)
         {

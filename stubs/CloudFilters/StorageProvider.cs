@@ -30,25 +30,17 @@ namespace Windows.Storage.Provider
 {
     public enum StorageProviderHydrationPolicy
     {
-        Partial = 0,
         Progressive = 1,
-        Full = 2,
-        AlwaysFull = 3,
     }
 
     [Flags]
     public enum StorageProviderHydrationPolicyModifier : uint
     {
-        None = 0,
-        ValidationRequired = 1,
-        StreamingAllowed = 2,
         AutoDehydrationAllowed = 4,
-        AllowFullRestartHydration = 8,
     }
 
     public enum StorageProviderPopulationPolicy
     {
-        Full = 1,
         AlwaysFull = 2,
     }
 

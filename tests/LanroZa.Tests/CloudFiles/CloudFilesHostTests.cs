@@ -21,11 +21,7 @@ public sealed class CloudFilesHostTests
     public async Task ARemoteFile_AppearsAsAPlaceholderAfterAPull_AndPinningFillsItWithItsBytes()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await app.SignInAsync();
-        await app.Model.TurnOnEncryptionAsync();
-        var recoveryKey = app.Model.PendingRecoveryKey!;
-        app.Model.RecoveryKeySaved();
-        await using var other = await SecondDevice.StartAsync(app.Server, recoveryKey);
+        await using var other = await SecondDevice.StartAsync(app);
         var content = RandomNumberGenerator.GetBytes(300_000);
         await File.WriteAllBytesAsync(Path.Combine(other.Model.SyncRootPath, "remote.bin"), content);
 
@@ -39,6 +35,29 @@ public sealed class CloudFilesHostTests
         Assert.Equal(content, await File.ReadAllBytesAsync(path));
         var state = Placeholders.TryInspect(path)!;
         Assert.True(state is { Pinned: true, InSync: true, NeedsRecall: false, OnDiskDataSize: 300_000 }, state.ToString());
+    }
+
+    [Fact]
+    public async Task ARemoteRenameAndDelete_AreAppliedToTheFolder()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await using var other = await SecondDevice.StartAsync(app);
+        var there = Path.Combine(other.Model.SyncRootPath, "plan.txt");
+        await File.WriteAllTextAsync(there, "plan");
+        var id = await UploadedAsync(other.Model, there);
+        var path = Path.Combine(app.Model.SyncRootPath, "plan.txt");
+        await DesktopApp.Until(() => File.Exists(path), "the placeholder");
+
+        FileManager.Move(there, Path.Combine(other.Model.SyncRootPath, "plan v2.txt"));
+
+        var renamed = Path.Combine(app.Model.SyncRootPath, "plan v2.txt");
+        await DesktopApp.Until(() => File.Exists(renamed) && !File.Exists(path), "the rename applied");
+        Assert.Equal(id, app.Model.Host!.NodeIdForPath(renamed));
+        Assert.True(Placeholders.TryInspect(renamed)!.InSync);
+
+        FileManager.Delete(Path.Combine(other.Model.SyncRootPath, "plan v2.txt"));
+
+        await DesktopApp.Until(() => !File.Exists(renamed), "the delete applied");
     }
 
     [Fact]
@@ -151,10 +170,12 @@ public sealed class CloudFilesHostTests
     }
 
     /// <summary>Waits until the file at <paramref name="path"/> is a placeholder of its uploaded node, in sync.</summary>
-    private static async Task<string> UploadedAsync(DesktopApp app, string path)
+    private static Task<string> UploadedAsync(DesktopApp app, string path) => UploadedAsync(app.Model, path);
+
+    private static async Task<string> UploadedAsync(AppModel model, string path)
     {
         string? id = null;
-        await DesktopApp.Until(() => (id = app.Model.Host!.NodeIdForPath(path)) is not null
+        await DesktopApp.Until(() => (id = model.Host!.NodeIdForPath(path)) is not null
             && Placeholders.TryInspect(path) is { InSync: true }, Path.GetFileName(path) + " uploaded");
         return id!;
     }
@@ -188,7 +209,7 @@ public sealed class CloudFilesHostTests
         typeof(StandInState).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(server.State)!;
 
     /// <summary>A second PC of the same account, launched as <see cref="DesktopApp"/> launches one, on the
-    /// same server, unlocked with the recovery key.</summary>
+    /// same server, unlocked with the first PC's recovery key.</summary>
     private sealed class SecondDevice : IAsyncDisposable
     {
         private readonly string _directory;
@@ -201,8 +222,14 @@ public sealed class CloudFilesHostTests
 
         public AppModel Model { get; }
 
-        public static async Task<SecondDevice> StartAsync(StubServer server, string recoveryKey)
+        /// <summary>Starts <paramref name="app"/> with encryption on, then this PC with its recovery key.</summary>
+        public static async Task<SecondDevice> StartAsync(DesktopApp app)
         {
+            await app.SignInAsync();
+            await app.Model.TurnOnEncryptionAsync();
+            var recoveryKey = app.Model.PendingRecoveryKey!;
+            app.Model.RecoveryKeySaved();
+            var server = app.Server;
             var directory = Directory.CreateTempSubdirectory("lanroza-second-").FullName;
             var paths = new AppPaths(Path.Combine(directory, "Data"), Path.Combine(directory, "LanroZa"),
                 "t" + Guid.NewGuid().ToString("N")[..8]);

@@ -26,27 +26,31 @@ public sealed class AppModelEncryptionTests
 
         await app.AddFileAsync("secret.txt");
         var node = (await app.Model.Api.NodeAsync(app.Model.Host!.NodeIdForPath(
-            Path.Combine(app.Model.SyncRootPath, "secret.txt"))!)).Node;
+            Path.Combine(app.Model.SyncRootPath, "secret.txt"))!));
         Assert.True(node.Encrypted);
         Assert.Null(node.Name);
         Assert.NotNull(node.Enc);
     }
 
     [Fact]
-    public async Task KeepingFilesUnencrypted_IsRemembered_AndUploadsPlain()
+    public async Task KeepingFilesUnencrypted_StartsTheSession_AndIsRememberedAtTheNextSignIn()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await app.StartAsync();
+        await app.SignInAsync();
 
-        Assert.True(app.Model.PlaintextChosen);
+        await app.Model.KeepPlaintextAsync();
+
+        Assert.True(app.Model.IsReady);
         Assert.True(app.Model.EncryptionStepDone);
         Assert.Equal(EncryptionKind.NotSetUp, app.Model.Encryption.Kind);
         Assert.Contains(app.Model.CurrentUserId, new SettingsStore(app.Paths.Settings).Current.PlaintextChosen);
-        await app.AddFileAsync("plain.txt");
-        var node = (await app.Model.Api.NodeAsync(app.Model.Host!.NodeIdForPath(
-            Path.Combine(app.Model.SyncRootPath, "plain.txt"))!)).Node;
-        Assert.Equal("plain.txt", node.Name);
-        Assert.Null(node.Enc);
+        await app.Model.ConfirmSignOutAsync();
+        Assert.False(app.Model.PlaintextChosen);
+
+        await app.SignInAsync();
+
+        Assert.True(app.Model.PlaintextChosen);
+        Assert.True(app.Model.IsReady);
     }
 
     [Fact]

@@ -21,15 +21,18 @@ internal sealed class DesktopApp : IAsyncDisposable
         Model = model;
     }
 
+    private bool _ownsServer;
+
     public StubServer Server { get; }
     public string Directory { get; }
     public AppPaths Paths { get; }
     public TestShell Shell { get; }
     public AppModel Model { get; }
 
-    public static async Task<DesktopApp> LaunchAsync()
+    /// <summary>Launches on a server of its own, or as another PC of <paramref name="server"/>'s accounts.</summary>
+    public static async Task<DesktopApp> LaunchAsync(StubServer? shared = null)
     {
-        var server = await StubServer.StartAsync();
+        var server = shared ?? await StubServer.StartAsync();
         var directory = System.IO.Directory.CreateTempSubdirectory("lanroza-desktop-").FullName;
         // A profile of its own keeps each run's sync root apart from the others'.
         var paths = new AppPaths(Path.Combine(directory, "Data"), Path.Combine(directory, "LanroZa"),
@@ -43,7 +46,7 @@ internal sealed class DesktopApp : IAsyncDisposable
         var model = new AppModel(shell, new CloudFilesHostFactory(), paths);
         shell.Model = model;
         await model.LaunchAsync();
-        return new DesktopApp(server, directory, paths, shell, model);
+        return new DesktopApp(server, directory, paths, shell, model) { _ownsServer = shared is null };
     }
 
     /// <summary>Signs in through the browser round trip.</summary>
@@ -89,7 +92,7 @@ internal sealed class DesktopApp : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Model.DisposeAsync();
-        await Server.DisposeAsync();
+        if (_ownsServer) await Server.DisposeAsync();
         Assert.Empty(Shell.Errors);
         try { System.IO.Directory.Delete(Directory, recursive: true); }
         catch (IOException) { }

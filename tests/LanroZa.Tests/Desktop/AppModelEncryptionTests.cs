@@ -89,7 +89,7 @@ public sealed class AppModelEncryptionTests
         var denied = await second.Model.KeyManager.StartPairingAsync();
         await DesktopApp.Until(() => first.Model.PairingRequests.Any(r => r.Id == denied.Id), "the request listed");
         await first.Model.DenyPairingAsync(denied.Id);
-        Assert.Empty(first.Model.PairingRequests);
+        await DesktopApp.Until(() => first.Model.PairingRequests.Count == 0, "the denied request gone");
         var refused = await Assert.ThrowsAsync<KeyManagerException>(
             () => second.Model.KeyManager.AdvanceAsync(denied, userId));
         Assert.Equal(KeyManagerError.PairingDenied, refused.Error);
@@ -112,7 +112,7 @@ public sealed class AppModelEncryptionTests
 
         Assert.Equal(EncryptionKind.Ready, second.Model.Encryption.Kind);
         Assert.True(second.Model.IsReady);
-        Assert.Empty(first.Model.PairingRequests);
+        await DesktopApp.Until(() => first.Model.PairingRequests.Count == 0, "the approved request gone");
     }
 
     [Fact]

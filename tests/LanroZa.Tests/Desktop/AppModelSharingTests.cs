@@ -1,3 +1,4 @@
+using LanroZa.Core.Api;
 using LanroZa.Desktop;
 
 namespace LanroZa.Tests.Desktop;
@@ -31,6 +32,33 @@ public sealed class AppModelSharingTests
         Assert.Equal(SharePhase.Revoked, sheet.Phase);
         Assert.Empty(await app.Model.Api.SharesAsync());
         sheet.Close();
+    }
+
+    [Fact]
+    public async Task ALink_IsReused_KeepsItsAddressUnderAPassword_AndIsEmailedUpToTheDailyLimit()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await app.StartAsync();
+        await app.AddFileAsync("plan.txt");
+        var target = (await app.Model.Host!.ShareTargetAsync(Path.Combine(app.Model.SyncRootPath, "plan.txt")))!;
+        var sheet = new ShareController(app.Model, target);
+        await sheet.LoadAsync();
+        var again = new ShareController(app.Model, target);
+        await again.LoadAsync();
+        Assert.Equal(sheet.Link, again.Link);
+
+        await sheet.SetPasswordAsync("correct horse");
+
+        Assert.Null(sheet.Error);
+        Assert.True(sheet.Share!.PasswordProtected);
+        Assert.Equal(again.Link, sheet.Link);
+        var ten = Enumerable.Range(1, 10).Select(i => $"friend{i}@example.test").ToList();
+        Assert.Equal(40, await sheet.SendEmailAsync(ten, null));
+        for (var i = 0; i < 4; i++) await sheet.SendEmailAsync(ten, "Have a look");
+        var refused = await Assert.ThrowsAsync<ApiException>(() => sheet.SendEmailAsync(["late@example.test"], null));
+        Assert.Equal("You can send at most 50 share emails a day. Try again tomorrow.", AppModel.ShareErrorMessage(refused));
+        sheet.Close();
+        again.Close();
     }
 
     [Fact]

@@ -21,7 +21,10 @@ public sealed class CloudFilesHostTests
     public async Task ARemoteFile_AppearsAsAPlaceholderAfterAPull_AndPinningFillsItWithItsBytes()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        var recoveryKey = await StartEncryptedAsync(app);
+        await app.SignInAsync();
+        await app.Model.TurnOnEncryptionAsync();
+        var recoveryKey = app.Model.PendingRecoveryKey!;
+        app.Model.RecoveryKeySaved();
         await using var other = await SecondDevice.StartAsync(app.Server, recoveryKey);
         var content = RandomNumberGenerator.GetBytes(300_000);
         await File.WriteAllBytesAsync(Path.Combine(other.Model.SyncRootPath, "remote.bin"), content);
@@ -42,7 +45,7 @@ public sealed class CloudFilesHostTests
     public async Task AFileWrittenIntoTheFolder_IsUploadedAfterTheSettleDelay_AndAppearsOnTheServer()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var content = RandomNumberGenerator.GetBytes(5000);
         var path = Path.Combine(app.Model.SyncRootPath, "notes.txt");
         await File.WriteAllBytesAsync(path, content);
@@ -57,10 +60,31 @@ public sealed class CloudFilesHostTests
     }
 
     [Fact]
+    public async Task AnEditOfASyncedFile_IsUploadedAsANewVersionOfItsNode()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await app.StartAsync();
+        var path = Path.Combine(app.Model.SyncRootPath, "todo.txt");
+        await File.WriteAllTextAsync(path, "milk");
+        var id = await UploadedAsync(app, path);
+        var first = (await app.Model.Api.NodeAsync(id)).VersionId;
+
+        await File.AppendAllTextAsync(path, ", eggs");
+
+        await DesktopApp.Until(() => Placeholders.TryInspect(path) is { InSync: true } state
+            && PlaceholderIdentity.ReadNode(state.Identity)?.VersionId != first, "the edit uploaded");
+        var node = await app.Model.Api.NodeAsync(id);
+        Assert.NotEqual(first, node.VersionId);
+        Assert.Equal(PlaceholderIdentity.ReadNode(Placeholders.TryInspect(path)!.Identity)?.VersionId, node.VersionId);
+        Assert.Equal("milk, eggs".Length, node.Size);
+        Assert.Equal(id, app.Model.Host!.NodeIdForPath(path));
+    }
+
+    [Fact]
     public async Task ARenameAndADelete_ReachTheServer()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var path = Path.Combine(app.Model.SyncRootPath, "draft.txt");
         await File.WriteAllTextAsync(path, "draft");
         var id = await UploadedAsync(app, path);
@@ -82,7 +106,7 @@ public sealed class CloudFilesHostTests
     public async Task FreeUp_TurnsAFullFileBackIntoAPlaceholder()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var path = Path.Combine(app.Model.SyncRootPath, "photo.jpg");
         await File.WriteAllBytesAsync(path, RandomNumberGenerator.GetBytes(40_000));
         await UploadedAsync(app, path);
@@ -99,7 +123,7 @@ public sealed class CloudFilesHostTests
     public async Task ADownloadFailure_IsReportedAsHostActivity_AndRetryFailuresRetriesIt()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await StartEncryptedAsync(app);
+        await app.StartAsync();
         var content = RandomNumberGenerator.GetBytes(20_000);
         var path = Path.Combine(app.Model.SyncRootPath, "report.pdf");
         await File.WriteAllBytesAsync(path, content);
@@ -112,8 +136,11 @@ public sealed class CloudFilesHostTests
         var blob = TakeBlob(app.Server, versionId);
         await app.Model.Host.PinAsync([path]);
 
-        lock (activity)
-            Assert.Contains(activity, a => a is { Kind: HostActivityKind.DownloadFailed, Name: "report.pdf" });
+        // The fetch reports its outcome after failing the hydration it served.
+        await DesktopApp.Until(() =>
+        {
+            lock (activity) return activity.Any(a => a is { Kind: HostActivityKind.DownloadFailed, Name: "report.pdf" });
+        }, "the failure reported");
         Assert.True(Placeholders.TryInspect(path)!.NeedsRecall);
 
         PutBlob(app.Server, versionId, blob);
@@ -121,17 +148,6 @@ public sealed class CloudFilesHostTests
 
         await DesktopApp.Until(() => Placeholders.TryInspect(path) is { NeedsRecall: false }, "downloaded again");
         Assert.Equal(content, await File.ReadAllBytesAsync(path));
-    }
-
-    /// <summary>Signs in and turns encryption on, which starts the session; returns the recovery key.</summary>
-    private static async Task<string> StartEncryptedAsync(DesktopApp app)
-    {
-        await app.SignInAsync();
-        await app.Model.TurnOnEncryptionAsync();
-        var recoveryKey = app.Model.PendingRecoveryKey!;
-        app.Model.RecoveryKeySaved();
-        Assert.True(app.Model.IsReady);
-        return recoveryKey;
     }
 
     /// <summary>Waits until the file at <paramref name="path"/> is a placeholder of its uploaded node, in sync.</summary>

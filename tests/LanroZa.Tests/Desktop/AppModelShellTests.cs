@@ -6,9 +6,12 @@ namespace LanroZa.Tests.Desktop;
 public sealed class AppModelShellTests
 {
     [Fact]
-    public async Task AShareRequest_OpensASheetPerPath_AndAPathOutsideTheFolderIsRefusedInASentence()
+    public async Task AShareRequest_OpensASheetPerPath_AndNoSessionOrAPathOutsideTheFolderIsRefusedInASentence()
     {
         await using var app = await DesktopApp.LaunchAsync();
+        var early = await Assert.ThrowsAsync<InvalidOperationException>(() => app.Model.HandleShellRequestAsync(
+            new ShellRequest(ShellActions.Share, [Path.Combine(app.Model.SyncRootPath, "one.txt")])));
+        Assert.Equal("Finish setting up LanroZa first.", Formatting.Error(early));
         await app.StartAsync();
         await app.AddFileAsync("one.txt");
         await app.AddFileAsync("two.txt");

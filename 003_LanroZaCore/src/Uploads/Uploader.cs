@@ -333,7 +333,7 @@ public sealed class Uploader(
             ?? throw new UploadException(UploadErrorKind.SnapshotMissing, "The file is no longer on this PC");
         // Dirty is cleared because this snapshot now holds the file's current changes.
         record = Modify(record.Id, r => r.ResetSession() with { Dirty = false, ReplacesUploadId = replaced });
-        payload = EncryptedPayload(record, frozen.Size);
+        payload = _keyRing is { EncryptsWrites: true } ? EncryptedPayload(record, frozen.Size) : PlainPayload(record, frozen.Size);
         created = await _api.CreateUploadAsync(payload, replaces: replaced, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         record = Modify(record.Id, r => r with {
@@ -351,6 +351,15 @@ public sealed class Uploader(
 
         return (record, [.. created.Parts]);
     }
+
+    /// <summary>The session of an account that keeps its files unencrypted: the plain name and type, no file key.</summary>
+    CreateUploadPayload PlainPayload(UploadRecord record, long size) => new CreateUploadPayload {
+        ParentId = ApiParent(record.ParentId),
+        Size = size,
+        NodeId = record.NodeId,
+        BaseVersionId = record.NodeId == null ? null : record.BaseVersionId,
+        MimeType = record.MimeType ?? MimeTypes.ForName(record.Name),
+    }.WithName(record.NodeId == null ? NodeName.Of(record.Name) : null);
 
     CreateUploadPayload EncryptedPayload(UploadRecord record, long size)
     {

@@ -33,7 +33,7 @@ public sealed class AppModelEncryptionTests
     }
 
     [Fact]
-    public async Task KeepingFilesUnencrypted_StartsTheSession_AndIsRememberedAtTheNextSignIn()
+    public async Task KeepingFilesUnencrypted_UploadsThemPlain_AndIsRememberedAtTheNextSignIn()
     {
         await using var app = await DesktopApp.LaunchAsync();
         await app.SignInAsync();
@@ -44,6 +44,10 @@ public sealed class AppModelEncryptionTests
         Assert.True(app.Model.EncryptionStepDone);
         Assert.Equal(EncryptionKind.NotSetUp, app.Model.Encryption.Kind);
         Assert.Contains(app.Model.CurrentUserId, new SettingsStore(app.Paths.Settings).Current.PlaintextChosen);
+        await app.AddFileAsync("plain.txt");
+        var node = await app.Model.Api.NodeAsync(app.Model.Host!.NodeIdForPath(Path.Combine(app.Model.SyncRootPath, "plain.txt"))!);
+        Assert.Equal("plain.txt", node.Name);
+        Assert.Null(node.Enc);
         await app.Model.ConfirmSignOutAsync();
         Assert.False(app.Model.PlaintextChosen);
 

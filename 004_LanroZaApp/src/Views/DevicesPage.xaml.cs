@@ -9,6 +9,6 @@ public sealed record PairingRow(string Id, string Title);
 /// </summary>
 public sealed record UploadRow(
     string Name, string Detail, string Glyph, double Percent,
-    Microsoft.UI.Xaml.Visibility ProgressVisibility, string Error);
+    Microsoft.UI.Xaml.Visibility ProgressVisibility, string? Error);
 
 public sealed record ActivityRow(string Name, string Detail, string Glyph, string When);

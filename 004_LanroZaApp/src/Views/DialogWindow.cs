@@ -77,8 +77,8 @@ sealed class DialogWindow : Window
         root.Loaded += (_, _) => confirmButton.Focus(FocusState.Programmatic);
 
         Content = root;
-        this.UseStandardChrome(title, titleBar, width: 440, defaultHeight: 120,
-            resizable: false, showMinimize: false);
+        this.UseStandardChrome(title, titleBar, width: 440, height: 120,
+            resizable: false, minimizable: false);
 
         // Closing the window any other way reports false; TrySetResult leaves an earlier result
         // from Finish in place.

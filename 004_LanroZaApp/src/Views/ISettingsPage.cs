@@ -8,5 +8,5 @@ internal interface ISettingsPage
     void Shown();
     void Hidden();
 
-    void ModelChanged(string property);
+    void ModelChanged(string? property);
 }

@@ -26,7 +26,7 @@ public sealed partial class OnboardingWindow : Window
         _shell = shell;
 
         InitializeComponent();
-        this.UseStandardChrome("LanroZa", TitleBar, width: 560, height: 600, maximizable: false);
+        this.UseStandardChrome("LanroZa", TitleBar, width: 560, height: 600);
         _model.PropertyChanged += OnModelChanged;
         // Unsubscribing on close stops the model from keeping this window alive and from calling
         // Render on a window that is gone.
@@ -92,7 +92,7 @@ public sealed partial class OnboardingWindow : Window
         var signedIn = _model.IsSignedIn;
         // Right after Turn On is clicked, the model may still report NotSetUp. The local flag
         // keeps the spinner up until that state changes.
-        bool working = encryption.Kind is EncryptionKind.Checking or EncryptionKind.Enabling
+        bool working = encryption.Kind is EncryptionKind.Checking
             || (encryption.Kind == EncryptionKind.NotSetUp && _isTurningOn);
         SetBusy(EncryptionProgress, signedIn && working);
 
@@ -105,9 +105,9 @@ public sealed partial class OnboardingWindow : Window
         // Disabled while a turn-on is running, so a second click can't start another.
         TurnOnButton.IsEnabled = !_isTurningOn;
 
-        Show(SaveKeyButton, signedIn && encryption.Kind == EncryptionKind.AwaitingAcknowledgment);
-        Show(ApproveButton, signedIn && encryption.Kind == EncryptionKind.AwaitingApproval);
-        Show(RetryKeysButton, signedIn && encryption.Kind == EncryptionKind.Failed);
+        Show(SaveKeyButton, signedIn && encryption.Kind == EncryptionKind.Ready && _model.PendingRecoveryKey != null);
+        Show(ApproveButton, signedIn && encryption.Kind == EncryptionKind.NeedsApproval);
+        Show(RetryKeysButton, signedIn && encryption.Kind == EncryptionKind.Error);
     }
 
     private string EncryptionSubtitle(EncryptionStatus encryption)
@@ -119,7 +119,7 @@ public sealed partial class OnboardingWindow : Window
 
         return encryption.Kind switch
         {
-            EncryptionKind.Checking or EncryptionKind.Enabling =>
+            EncryptionKind.Checking =>
                 "Checking your account…",
             EncryptionKind.NotSetUp when encryption.HasFiles && _model.PlaintextChosen =>
                 "Off. You can turn it on later in Settings.",
@@ -127,10 +127,10 @@ public sealed partial class OnboardingWindow : Window
                 "Only your devices will read new files and their names. Existing files stay as they are for now.",
             EncryptionKind.NotSetUp =>
                 "Only your devices will be able to read your files and their names.",
-            EncryptionKind.AwaitingAcknowledgment => _model.PendingRecoveryKey != null
+            EncryptionKind.Ready => _model.PendingRecoveryKey != null
                 ? "Save your recovery key to finish."
                 : "On. Only your devices can read your files.",
-            EncryptionKind.AwaitingApproval =>
+            EncryptionKind.NeedsApproval =>
                 "Approve this PC from another device or with your recovery key.",
             _ => encryption.Message ?? "Couldn't check your encryption keys."
         };

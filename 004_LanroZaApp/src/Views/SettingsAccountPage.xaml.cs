@@ -41,7 +41,7 @@ public sealed partial class SettingsAccountPage : UserControl, ISettingsPage
     {
     }
 
-    public void ModelChanged(string property)
+    public void ModelChanged(string? property)
     {
         if (Watched.Contains(property))
         {

@@ -43,7 +43,7 @@ public sealed partial class SettingsEncryptionPage : UserControl, ISettingsPage
     /// </summary>
     public void Hidden() => _loadedFor = null;
 
-    public void ModelChanged(string property)
+    public void ModelChanged(string? property)
     {
         // A null property name means everything may have changed.
         if (property is null or nameof(AppModel.Encryption))
@@ -99,7 +99,7 @@ public sealed partial class SettingsEncryptionPage : UserControl, ISettingsPage
 
         StatusCard.Description = encryption.Kind switch
         {
-            EncryptionKind.Off =>
+            EncryptionKind.NotSetUp =>
                 "Turn on end-to-end encryption so only your devices can read your files and their names. Files you already have stay as they are for now.",
             EncryptionKind.NeedsApproval =>
                 "Approve this PC from a device that has your keys, or use your recovery key.",
@@ -108,7 +108,7 @@ public sealed partial class SettingsEncryptionPage : UserControl, ISettingsPage
         };
 
         // Shows only while older files and folders are still being protected.
-        if (_bundle is { State: KeyState.Active, Migration: { } migration }
+        if (_bundle is { State: KeyState.Enabled or KeyState.Migrating, Migration: { } migration }
             && migration.Total > migration.Done)
         {
             // For example, Total 120 and Done 45 gives "75 older files and folders".
@@ -130,15 +130,15 @@ public sealed partial class SettingsEncryptionPage : UserControl, ISettingsPage
         NoDevices.Visibility = _model.Devices.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         var kind = encryption.Kind;
-        Show(RecoveryKeyCard, kind == EncryptionKind.Active);
-        Show(TurnOffCard, kind == EncryptionKind.Active);
-        Show(TurnOnCard, kind == EncryptionKind.Off);
+        Show(RecoveryKeyCard, kind == EncryptionKind.Ready);
+        Show(TurnOffCard, kind == EncryptionKind.Ready);
+        Show(TurnOnCard, kind == EncryptionKind.NotSetUp);
         Show(ApproveCard, kind == EncryptionKind.NeedsApproval);
         Show(ResetCard, kind == EncryptionKind.NeedsApproval);
-        Show(RetryCard, kind == EncryptionKind.Failed);
+        Show(RetryCard, kind == EncryptionKind.Error);
 
         // No actions are offered while the status is loading or busy.
-        ActionsPanel.Visibility = kind is EncryptionKind.Loading or EncryptionKind.Busy
+        ActionsPanel.Visibility = kind is EncryptionKind.Unknown or EncryptionKind.Checking
             ? Visibility.Collapsed : Visibility.Visible;
         // While a WorkAsync action runs, Turn On and Try Again stay disabled so they can't be
         // started twice.
@@ -150,28 +150,28 @@ public sealed partial class SettingsEncryptionPage : UserControl, ISettingsPage
 
     private void RenderStatus(EncryptionStatus encryption, bool signedIn)
     {
-        // Active with a Resetting key state shows "Turning off" with the Off glyph. Unknown kinds
+        // Ready with a Disabling key state shows "Turning off" with the Off glyph. Unknown kinds
         // fall back to the status message.
         var (glyph, text, muted) = encryption.Kind switch
         {
-            EncryptionKind.Loading => ((string?)null, signedIn ? "Checking…" : "Not signed in", true),
-            EncryptionKind.Busy => ((string?)null, "", true),
-            EncryptionKind.Off => ("\uE785", "Off", true),
-            EncryptionKind.Active => encryption.State == KeyState.Resetting
+            EncryptionKind.Unknown => ((string?)null, signedIn ? "Checking…" : "Not signed in", true),
+            EncryptionKind.Checking => ((string?)null, "", true),
+            EncryptionKind.NotSetUp => ("\uE785", "Off", true),
+            EncryptionKind.Ready => encryption.State == KeyState.Disabling
                 ? ("\uE785", "Turning off", false)
                 : ("\uE72E", "On", false),
             EncryptionKind.NeedsApproval => ("\uE7BA", "This PC needs approval", false),
             _ => ((string?)null, encryption.Message ?? "Something went wrong", true),
         };
 
-        StatusProgress.IsActive = encryption.Kind == EncryptionKind.Busy;
-        StatusProgress.Visibility = encryption.Kind == EncryptionKind.Busy
+        StatusProgress.IsActive = encryption.Kind == EncryptionKind.Checking;
+        StatusProgress.Visibility = encryption.Kind == EncryptionKind.Checking
             ? Visibility.Visible : Visibility.Collapsed;
 
         StatusIcon.Glyph = glyph ?? "";
         StatusIcon.Visibility = glyph is null ? Visibility.Collapsed : Visibility.Visible;
         StatusText.Text = text;
-        StatusText.Visibility = encryption.Kind == EncryptionKind.Busy ? Visibility.Collapsed : Visibility.Visible;
+        StatusText.Visibility = encryption.Kind == EncryptionKind.Checking ? Visibility.Collapsed : Visibility.Visible;
         StatusText.Style = (Style)Application.Current.Resources[
             muted ? "SecondaryTextStyle" : "BodyTextBlockStyle"];
         // A null style restores the default foreground for prominent states.

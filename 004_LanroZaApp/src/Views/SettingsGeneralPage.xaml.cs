@@ -25,7 +25,7 @@ public sealed partial class SettingsGeneralPage : UserControl, ISettingsPage
     public void Shown() => Render();
     public void Hidden() { }
 
-    public void ModelChanged(string property)
+    public void ModelChanged(string? property)
     {
         // A null property name means anything may have changed, so it also redraws.
         if (property is nameof(AppModel.LaunchAtLogin) or nameof(AppModel.SyncRootPath) or nameof(AppModel.Host) or null) Render();

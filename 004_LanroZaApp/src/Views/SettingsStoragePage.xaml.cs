@@ -48,7 +48,7 @@ public sealed partial class SettingsStoragePage : UserControl, ISettingsPage
         _scan = null;
     }
 
-    public void ModelChanged(string property)
+    public void ModelChanged(string? property)
     {
         if (property is null or nameof(AppModel.IsSignedIn) or nameof(AppModel.Storage) or nameof(AppModel.Billing)
             or nameof(AppModel.Host)) Render();

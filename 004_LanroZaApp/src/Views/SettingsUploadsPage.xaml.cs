@@ -166,7 +166,7 @@ namespace LanroZa.App.Views
             var p = _model.ProgressOf(upload.Id);
             card.Header = upload.Name;
             // A queued record with earlier attempts is a retry.
-            card.Description = upload.Status == UploadStatus.Queued
+            card.Description = upload.Status == UploadStatus.Pending
                 ? (upload.Attempts > 0 ? "Waiting to retry" : "Waiting")
                 : p is null ? "Starting…"
                     : $"{Desktop.Formatting.Bytes(p.BytesSent)} of {Desktop.Formatting.Bytes(p.TotalBytes)}";

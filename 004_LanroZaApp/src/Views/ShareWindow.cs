@@ -10,6 +10,8 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace LanroZa.App.Views;
 
@@ -162,7 +164,7 @@ public sealed partial class ShareWindow : Window
         }
         ToolTipService.SetToolTip(SetPasswordButton, _controller.IsUploading ? "Available when the upload finishes" : null);
         // Emailing is offered only for a share whose status is Shared.
-        EmailButton.IsEnabled = idle && share.Status == ShareStatus.Shared;
+        EmailButton.IsEnabled = idle && share.Status == ShareStatus.Active;
 
         if (_controller.Activity is { } activity)
         {

@@ -135,11 +135,11 @@ public sealed partial class TrayFlyoutWindow : Window
 
         StatusIcon.Glyph = status.Kind switch
         {
-            DriveStatusKind.NotConfigured => "\uE7BA",
-            DriveStatusKind.Mounting => "\uF384",
+            DriveStatusKind.NeedsSetup => "\uE7BA",
+            DriveStatusKind.Syncing => "\uF384",
             DriveStatusKind.Uploading => "\uE898",
             DriveStatusKind.UpToDate => "\uE930",
-            DriveStatusKind.Error => "\uE783",
+            DriveStatusKind.Problem => "\uE783",
             _ => "\uE895",
         };
         StatusIcon.Foreground = (Brush)Application.Current.Resources[
@@ -148,7 +148,7 @@ public sealed partial class TrayFlyoutWindow : Window
         StatusMessage.Text = status.Message ?? "";
         // Only a null message hides this line; an empty one stays visible.
         StatusMessage.Visibility = status.Message is null ? Visibility.Collapsed : Visibility.Visible;
-        SetUpButton.Visibility = status.Kind == DriveStatusKind.NotConfigured ? Visibility.Visible : Visibility.Collapsed;
+        SetUpButton.Visibility = status.Kind == DriveStatusKind.NeedsSetup ? Visibility.Visible : Visibility.Collapsed;
 
         var pairings = _model.PairingRequests.Select(r => new PairingRow(r.Id, $"Approve {r.DeviceName ?? "New Device"}…")).ToList();
         PairingList.ItemsSource = pairings;
@@ -186,7 +186,7 @@ public sealed partial class TrayFlyoutWindow : Window
         var detail = upload.Status switch
         {
             UploadStatus.Failed => "Failed",
-            UploadStatus.Waiting => upload.Attempts > 0 ? "Waiting to retry" : "Waiting",
+            UploadStatus.Pending => upload.Attempts > 0 ? "Waiting to retry" : "Waiting",
             _ => progress is null ? "Starting…" : $"{Formatting.Bytes(progress.BytesSent)} of {Formatting.Bytes(progress.TotalBytes)}",
         };
         // Missing progress or a zero total gives 0. The result is capped at 100, the bar's
@@ -201,7 +201,7 @@ public sealed partial class TrayFlyoutWindow : Window
     {
         ActivityKind.Uploaded => "\uE898",
         ActivityKind.Downloaded => "\uE896",
-        ActivityKind.Shared => "\uE71B",
+        ActivityKind.LinkCopied => "\uE71B",
         _ => "\uE7BA",
     };
 
@@ -216,7 +216,7 @@ public sealed partial class TrayFlyoutWindow : Window
 
     private void SetUp_Click(object sender, RoutedEventArgs e) => Run(() =>
     {
-        if (_model.IsSignedIn && _model.Encryption.Kind == EncryptionKind.Locked)
+        if (_model.IsSignedIn && _model.Encryption.Kind == EncryptionKind.NeedsApproval)
             _shell.ShowUnlock();
         else _shell.ShowOnboarding();
     });

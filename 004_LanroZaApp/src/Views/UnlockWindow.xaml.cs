@@ -141,7 +141,7 @@ public sealed partial class UnlockWindow : Window
             SetPairingPhase(PairingPhase.Waiting);
 
             var userId = _model.CurrentUserId
-                ?? throw new KeyManagerException(KeyManagerError.NotSignedIn);
+                ?? throw new Core.Api.NotSignedInException();
 
             while (!token.IsCancellationRequested)
             {
@@ -180,7 +180,7 @@ public sealed partial class UnlockWindow : Window
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Core.Api.ApiException ex) when (ex.Code == Core.Models.DriveErrorCode.PairingRateLimited)
+        catch (Core.Api.ApiException ex) when (ex.Code == Core.Models.DriveErrorCode.RateLimited)
         {
             Log.Warn("pairing: rate limited");
             SetPairingPhase(PairingPhase.Failed,
@@ -249,7 +249,7 @@ public sealed partial class UnlockWindow : Window
             return (true, null);
         }
         catch (Core.Crypto.E2ECryptoException ex)
-            when (ex.Error == Core.Crypto.E2ECryptoError.InvalidRecoveryKey)
+            when (ex.Error == Core.Crypto.E2ECryptoError.Checksum)
         {
             return (false, TypoMessage);
         }
@@ -322,11 +322,11 @@ public sealed partial class UnlockWindow : Window
             Close();
             return;
         }
-        catch (KeyManagerException ex) when (ex.Error == KeyManagerError.NoEnvelope)
+        catch (KeyManagerException ex) when (ex.Error == KeyManagerError.WrongRecoveryKey)
         {
             message = "This recovery key doesn't belong to your account. Check that it's the latest one you saved.";
         }
-        catch (KeyManagerException ex) when (ex.Error == KeyManagerError.BadRecoveryKey)
+        catch (KeyManagerException ex) when (ex.Error == KeyManagerError.InvalidRecoveryKey)
         {
             message = TypoMessage;
         }

@@ -120,6 +120,47 @@ public sealed partial class ShareWindow : Window
 
     // MARK: Rendering
 
+    /// <summary>Shows the panel for the controller's phase and what goes with it; a new phase
+    /// also moves the focus to its main button.</summary>
+    private void Render()
+    {
+        if (_closed) return;
+        var phase = _controller.Phase;
+        LoadingPanel.Visibility = VisibleIf(phase == SharePhase.Loading);
+        FailedPanel.Visibility = VisibleIf(phase == SharePhase.Failed);
+        RevokedPanel.Visibility = VisibleIf(phase == SharePhase.Revoked);
+        ReadyPanel.Visibility = VisibleIf(phase == SharePhase.Ready);
+        Footer.Visibility = VisibleIf(phase == SharePhase.Ready);
+
+        // A file still uploading has no activity while it loads; its upload status is in the
+        // header instead.
+        LoadingText.Text = _controller.Activity ?? "";
+        LoadingText.Visibility = VisibleIf(_controller.Activity is not null);
+        LoadingProgress.Text = _controller.Progress is { } progress ? $"{progress.Done} of {progress.Total}" : "";
+        HeaderDetail.Text = _controller.UploadStatus ?? "";
+        HeaderDetail.Visibility = VisibleIf(_controller.UploadStatus is not null);
+        FailedText.Text = _controller.Failure ?? "";
+        RetryButton.IsEnabled = !_controller.IsBusy;
+        ErrorText.Text = _controller.Error ?? "";
+        ErrorText.Visibility = VisibleIf(_controller.Error is not null);
+
+        if (phase == SharePhase.Ready && _controller.Share is { } share) RenderShare(share);
+
+        if (phase != _renderedPhase)
+        {
+            _renderedPhase = phase;
+            Control? main = phase switch
+            {
+                SharePhase.Failed => RetryButton,
+                SharePhase.Revoked => RevokedDoneButton,
+                SharePhase.Ready => CopyButton,
+                _ => null,
+            };
+            main?.Focus(FocusState.Programmatic);
+        }
+        QueueFit();
+    }
+
     private void RenderShare(Share share)
     {
         // The box is empty and Copy is disabled until a link exists.
@@ -274,6 +315,26 @@ public sealed partial class ShareWindow : Window
         }
 
         ShowExpiry(share);
+    }
+
+    /// <summary>Selects the chosen option without saving it again; the date and time pickers
+    /// show only for "On a date", and a preset tells its date in its tooltip.</summary>
+    private void ShowExpiry(Share share)
+    {
+        _syncing = true;
+        try
+        {
+            ExpiryBox.SelectedIndex = (int)_expiry;
+        }
+        finally
+        {
+            _syncing = false;
+        }
+        DateRows.Visibility = VisibleIf(_expiry == Expiry.Date);
+        UntilRow.Visibility = VisibleIf(_expiry == Expiry.Date);
+        ToolTipService.SetToolTip(ExpiryBox, _expiry is not (Expiry.Never or Expiry.Date) && share.ExpiresAt is { } expires
+            ? $"{UntilText.Text} {Formatting.DateTime(expires)}"
+            : null);
     }
 
     private void SetPickers(DateTimeOffset date)

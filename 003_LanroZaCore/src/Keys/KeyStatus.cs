@@ -28,6 +28,9 @@ public readonly record struct KeyStatus(KeyStatusKind Kind, KeyState State = Key
 /// </summary>
 public sealed class KeyManagerException : Exception
 {
+    public KeyManagerException(KeyManagerError error, Exception? innerException = null)
+        : base(Describe(error), innerException) => Error = error;
+
     public KeyManagerError Error { get; }
 
     /// <summary>
@@ -48,4 +51,27 @@ public sealed class KeyManagerException : Exception
             KeyManagerError.PairingInvalid => "The request couldn't be verified. Start again.",
             _ => error.ToString(),
         };
+}
+
+/// <summary>What <see cref="KeyStatus"/> tells the UI to show.</summary>
+public enum KeyStatusKind
+{
+    NotSetUp,
+    NeedsApproval,
+    Ready,
+}
+
+/// <summary>The failures of <see cref="KeyManager"/> that a person can act on.</summary>
+public enum KeyManagerError
+{
+    NotSetUp,
+    Locked,
+    InvalidRecoveryKey,
+    WrongRecoveryKey,
+    OwnerProofMismatch,
+    KeysChanged,
+    PairingDenied,
+    PairingExpired,
+    PairingInvalid,
+    PairingNotReadyToApprove,
 }

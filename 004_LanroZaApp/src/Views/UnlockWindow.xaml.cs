@@ -180,7 +180,7 @@ public sealed partial class UnlockWindow : Window
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Core.Api.ApiException ex) when (ex.Code == Core.Models.DriveErrorCode.RateLimited)
+        catch (Core.Api.ApiException ex) when (ex.Code == Core.Models.DriveErrorCode.PairingRateLimited)
         {
             Log.Warn("pairing: rate limited");
             SetPairingPhase(PairingPhase.Failed,

@@ -111,7 +111,7 @@ public sealed partial class ShareController : ObservableObject
     public string? Warning => Share?.Status switch
     {
         ShareStatus.Expired => "This link has expired. Choose a new expiry to turn it back on.",
-        ShareStatus.Trashed => $"“{Name}” is in the trash, so the link doesn't work. Restore it to turn the link back on.",
+        ShareStatus.Unavailable => $"“{Name}” is in the trash, so the link doesn't work. Restore it to turn the link back on.",
         _ => null,
     };
 
@@ -259,7 +259,7 @@ public sealed partial class ShareController : ObservableObject
     /// <summary>
     /// Sets or removes the password, then rebuilds the link from the server's new record.
     /// </summary>
-    public async Task SetPasswordAsync(string password)
+    public async Task SetPasswordAsync(string? password)
     {
         if (Share is not { } share || _model.ShareSealer is not { } sealer) return;
         // An empty field means removing the password; the sealer receives null for that.
@@ -271,7 +271,7 @@ public sealed partial class ShareController : ObservableObject
                 var updated = await sealer.SetPasswordAsync(password, share, progress);
                 Apply(updated);
             }
-            catch (ShareException error) when (error.Error == ShareError.Stale)
+            catch (ShareException error) when (error.Error == ShareError.Changed)
             {
                 // Someone else changed it; show what the server now says.
                 await ReloadAsync();
@@ -285,12 +285,12 @@ public sealed partial class ShareController : ObservableObject
     /// Emails the link. The recipients, an optional note, the name and the address go to
     /// the server. The returned number is what is left of the daily allowance.
     /// </summary>
-    public async Task<int> SendEmailAsync(IReadOnlyList<string> recipients, string message)
+    public async Task<int> SendEmailAsync(IReadOnlyList<string> recipients, string? message)
     {
         // This method does not go through PerformAsync, so every exception, including this one,
         // reaches the caller.
         if (Share is not { } share || Link is not { } link)
-            throw new ShareException(ShareError.NoKey);
+            throw new ShareException(ShareError.KeysUnavailable);
         var response = await _model.Api.EmailShareAsync(share.Id, new ShareEmailPayload
         {
             Recipients = recipients,

@@ -146,8 +146,7 @@ public sealed partial class SearchWindow : Window
     private void Run(SearchRow row, Action<string> action)
     {
         Hide();
-        var parts = _model.Store.PathOf(row.Result.Node.Id);
-        var root = _model.Host?.RootPath ?? _model.SyncRootPath;
-        action(Path.Combine([root, .. parts]));
+        var node = row.Result.Node;
+        action(_model.Host?.PathForNode(node.Id) ?? Path.Combine(row.Result.Location, node.Name));
     }
 }

@@ -96,10 +96,8 @@ public sealed partial class SearchWindow : Window
 
     private void ResultList_SelectionChanged(object sender, SelectionChangedEventArgs e) => RenderButtons();
 
-    private void ResultList_ItemClick(object sender, ItemClickEventArgs e)
-    {
-        if (e.ClickedItem is SearchRow row) Run(row, _shell.OpenPath);
-    }
+    /// <summary>A click selects a result; a double click opens it.</summary>
+    private void ResultList_DoubleTapped(object sender, DoubleTappedRoutedEventArgs e) => RunSelected(_shell.OpenPath);
 
     private void Open_Click(object sender, RoutedEventArgs e) => RunSelected(_shell.OpenPath);
 
@@ -118,7 +116,8 @@ public sealed partial class SearchWindow : Window
             case VirtualKey.Escape:
                 Hide();
                 break;
-            case VirtualKey.Enter:
+            // Enter on a button presses that button instead.
+            case VirtualKey.Enter when e.OriginalSource is not Button:
                 RunSelected(_shell.OpenPath);
                 break;
             // The arrows move through the results while the typing stays in the box.

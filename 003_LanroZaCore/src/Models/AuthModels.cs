@@ -11,8 +11,7 @@ public sealed record User(
     [property: JsonPropertyName("email")] string Email,
     [property: JsonPropertyName("emailVerified")] bool EmailVerified,
     [property: JsonPropertyName("displayName")] string? DisplayName,
-    [property: JsonPropertyName("country")] string? Country,
-    [property: JsonPropertyName("name")] string? Name = null);
+    [property: JsonPropertyName("country")] string? Country);
 
 /// <summary>
 /// Both tokens are required, so a reply missing either fails to deserialize. ExpiresIn is relative

@@ -62,7 +62,7 @@ public sealed partial class SettingsAccountPage : UserControl, ISettingsPage
             return;
         }
 
-        ProfileCard.Header = _model.User?.Name ?? "—";
+        ProfileCard.Header = _model.User?.DisplayName ?? "—";
         ProfileCard.Description = _model.User?.Email ?? "—";
         Usage.Render();
 

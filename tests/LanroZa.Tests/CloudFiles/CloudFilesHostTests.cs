@@ -1,10 +1,8 @@
-using System.Reflection;
 using System.Security.Cryptography;
 using LanroZa.App.Services;
 using LanroZa.CloudFiles;
 using LanroZa.Core.Keys;
 using LanroZa.Desktop;
-using LanroZa.StandInServer;
 using LanroZa.Tests.Desktop;
 using LanroZa.Tests.Support;
 using Windows.Win32.Storage.CloudFilters;
@@ -21,7 +19,7 @@ public sealed class CloudFilesHostTests
     public async Task ARemoteFile_AppearsAsAPlaceholderAfterAPull_AndPinningFillsItWithItsBytes()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await using var other = await SecondDevice.StartAsync(app);
+        await using var other = await SecondDeviceAsync(app);
         var content = RandomNumberGenerator.GetBytes(300_000);
         await File.WriteAllBytesAsync(Path.Combine(other.Model.SyncRootPath, "remote.bin"), content);
 
@@ -41,7 +39,7 @@ public sealed class CloudFilesHostTests
     public async Task ARemoteRenameAndDelete_AreAppliedToTheFolder()
     {
         await using var app = await DesktopApp.LaunchAsync();
-        await using var other = await SecondDevice.StartAsync(app);
+        await using var other = await SecondDeviceAsync(app);
         var there = Path.Combine(other.Model.SyncRootPath, "plan.txt");
         await File.WriteAllTextAsync(there, "plan");
         var id = await UploadedAsync(other.Model, there);
@@ -183,77 +181,34 @@ public sealed class CloudFilesHostTests
     private static string? NameOf(DesktopApp app, string? encryptedName) =>
         new KeyRing(app.Model.KeyStore).DecryptName(encryptedName!);
 
-    /// <summary>Removes a stored object from the stand-in server, as storage that lost it would answer 404;
-    /// the server keeps its objects in internal state, which a test reaches by reflection.</summary>
+    /// <summary>Removes a stored object from the stand-in server, as storage that lost it would answer 404.</summary>
     private static byte[] TakeBlob(StubServer server, string versionId)
     {
-        lock (Gate(server))
+        lock (server.State.Gate)
         {
-            var blobs = Blobs(server);
-            var blob = blobs[versionId];
-            blobs.Remove(versionId);
+            var blob = server.State.Blobs[versionId];
+            server.State.Blobs.Remove(versionId);
             return blob;
         }
     }
 
     private static void PutBlob(StubServer server, string versionId, byte[] blob)
     {
-        lock (Gate(server)) Blobs(server)[versionId] = blob;
+        lock (server.State.Gate) server.State.Blobs[versionId] = blob;
     }
 
-    private static Lock Gate(StubServer server) => (Lock)Field(server, "Gate");
-
-    private static Dictionary<string, byte[]> Blobs(StubServer server) => (Dictionary<string, byte[]>)Field(server, "Blobs");
-
-    private static object Field(StubServer server, string name) =>
-        typeof(StandInState).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(server.State)!;
-
-    /// <summary>A second PC of the same account, launched as <see cref="DesktopApp"/> launches one, on the
-    /// same server, unlocked with the first PC's recovery key.</summary>
-    private sealed class SecondDevice : IAsyncDisposable
+    /// <summary>Starts <paramref name="app"/> with encryption on, then a second PC of the same account on the same
+    /// server, unlocked with the first PC's recovery key.</summary>
+    private static async Task<DesktopApp> SecondDeviceAsync(DesktopApp app)
     {
-        private readonly string _directory;
-
-        private SecondDevice(string directory, AppModel model)
-        {
-            _directory = directory;
-            Model = model;
-        }
-
-        public AppModel Model { get; }
-
-        /// <summary>Starts <paramref name="app"/> with encryption on, then this PC with its recovery key.</summary>
-        public static async Task<SecondDevice> StartAsync(DesktopApp app)
-        {
-            await app.SignInAsync();
-            await app.Model.TurnOnEncryptionAsync();
-            var recoveryKey = app.Model.PendingRecoveryKey!;
-            app.Model.RecoveryKeySaved();
-            var server = app.Server;
-            var directory = Directory.CreateTempSubdirectory("lanroza-second-").FullName;
-            var paths = new AppPaths(Path.Combine(directory, "Data"), Path.Combine(directory, "LanroZa"),
-                "t" + Guid.NewGuid().ToString("N")[..8]);
-            new SettingsStore(paths.Settings).Update(s =>
-            {
-                s.ApiBaseUrl = server.ApiUrl.AbsoluteUri;
-                s.WebUrl = server.WebUrl.AbsoluteUri;
-            });
-            var shell = new TestShell();
-            var model = new AppModel(shell, new CloudFilesHostFactory(), paths);
-            shell.Model = model;
-            await model.LaunchAsync();
-            model.SignIn();
-            await shell.Browsing!;
-            await model.RecoverAsync(recoveryKey);
-            Assert.True(model.IsReady);
-            return new SecondDevice(directory, model);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await Model.DisposeAsync();
-            try { Directory.Delete(_directory, recursive: true); }
-            catch (IOException) { }
-        }
+        await app.SignInAsync();
+        await app.Model.TurnOnEncryptionAsync();
+        var recoveryKey = app.Model.PendingRecoveryKey!;
+        app.Model.RecoveryKeySaved();
+        var other = await DesktopApp.LaunchAsync(app.Server);
+        await other.SignInAsync();
+        await other.Model.RecoverAsync(recoveryKey);
+        Assert.True(other.Model.IsReady);
+        return other;
     }
 }

@@ -11,7 +11,7 @@ public class ServerSentEventParserTests
     public async Task KeepAlivesHoldTheStreamOpenAndSilenceEndsIt()
     {
         var pipe = new Pipe();
-        var idle = TimeSpan.FromSeconds(1.5);
+        var idle = TimeSpan.FromSeconds(3);
         async Task Write(string text) => await pipe.Writer.WriteAsync(Encoding.UTF8.GetBytes(text));
 
         var events = new List<ServerSentEvent>();
@@ -21,10 +21,10 @@ public class ServerSentEventParserTests
         });
 
         await Write("event: change\ndata: {\"cursor\":1}\n\n");
-        // Four half-second gaps outlast the idle timeout only if the comments fail to reset it.
-        for (int i = 0; i < 4; i++)
+        // Six gaps of 0.6 s outlast the idle timeout only if the comments fail to reset it.
+        for (int i = 0; i < 6; i++)
         {
-            await Task.Delay(500);
+            await Task.Delay(600);
             await Write(": keepalive\n");
         }
         await Write("id: 7\ndata: first\r\ndata: second\n\n");

@@ -26,7 +26,7 @@ public sealed class CryptoTests
     }
 
     [Fact]
-    public async Task Content_round_trips_over_several_chunks_and_by_range()
+    public async Task ContentRoundTripsOverSeveralChunksAndByRange()
     {
         var key = AccountKeys.GenerateFileKey();
         var plain = RandomNumberGenerator.GetBytes((int)ThreeChunks);
@@ -47,7 +47,7 @@ public sealed class CryptoTests
     }
 
     [Fact]
-    public async Task Tampered_content_fails_authentication()
+    public async Task TamperedContentFailsAuthentication()
     {
         var key = AccountKeys.GenerateFileKey();
         var plain = RandomNumberGenerator.GetBytes((int)ThreeChunks);
@@ -81,7 +81,7 @@ public sealed class CryptoTests
     }
 
     [Fact]
-    public void Recovery_key_decodes_as_typed_and_a_typo_fails_the_checksum()
+    public void RecoveryKeyDecodesAsTypedAndATypoFailsTheChecksum()
     {
         var key = Enumerable.Range(1, RecoveryKey.Size).Select(i => (byte)(i * 37)).ToArray();
 
@@ -101,7 +101,7 @@ public sealed class CryptoTests
     }
 
     [Fact]
-    public void Recovery_wrap_opens_only_for_its_user()
+    public void RecoveryWrapOpensOnlyForItsUser()
     {
         var recovery = RecoveryKey.Generate();
         var master = AccountKeys.GenerateMasterKey();
@@ -117,7 +117,7 @@ public sealed class CryptoTests
     }
 
     [Fact]
-    public void Sealed_file_keys_and_names_open_only_with_their_key_and_label()
+    public void SealedFileKeysAndNamesOpenOnlyWithTheirKeyAndLabel()
     {
         using var keys = new AccountKeys(AccountKeys.GenerateMasterKey());
         using var stranger = new AccountKeys(AccountKeys.GenerateMasterKey());
@@ -148,7 +148,7 @@ public sealed class CryptoTests
     }
 
     [Fact]
-    public void Share_link_secret_round_trips_to_the_payload()
+    public void ShareLinkSecretRoundTripsToThePayload()
     {
         const string shareId = "65f0a1b2c3d4e5f607182930";
         var secret = ShareLink.GenerateSecret();

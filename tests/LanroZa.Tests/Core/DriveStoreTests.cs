@@ -20,7 +20,7 @@ public sealed class DriveStoreTests : IDisposable
         new() { Id = id, Type = DriveNodeType.File, Name = name, ParentId = parent, Size = 12, VersionId = "v-" + id, CreatedAt = Then, UpdatedAt = Then };
 
     [Fact]
-    public void A_page_of_changes_lands_with_its_cursor()
+    public void APageOfChangesLandsWithItsCursor()
     {
         Assert.Equal(0, _store.SyncCursor());
         // A child before its parent: the page order is the server's, not the tree's.
@@ -57,7 +57,7 @@ public sealed class DriveStoreTests : IDisposable
     }
 
     [Fact]
-    public void An_unreadable_node_is_kept_and_a_gone_folder_takes_its_subtree()
+    public void AnUnreadableNodeIsKeptAndAGoneFolderTakesItsSubtree()
     {
         _store.ApplySyncPage(
             [

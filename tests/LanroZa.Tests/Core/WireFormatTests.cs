@@ -9,7 +9,7 @@ namespace LanroZa.Tests.Core;
 public sealed class WireFormatTests
 {
     [Fact]
-    public void Node_is_written_camel_case_with_wire_enums_and_utc_millisecond_dates()
+    public void NodeIsWrittenCamelCaseWithWireEnumsAndUtcMillisecondDates()
     {
         var node = new DriveNode
         {
@@ -46,7 +46,7 @@ public sealed class WireFormatTests
     }
 
     [Fact]
-    public void Nulls_are_omitted_and_lower_case_enums_read_back()
+    public void NullsAreOmittedAndLowerCaseEnumsReadBack()
     {
         var bundle = new KeyBundle
         {
@@ -70,7 +70,7 @@ public sealed class WireFormatTests
     }
 
     [Fact]
-    public void Error_codes_use_upper_snake_names_and_unknown_codes_fall_back()
+    public void ErrorCodesUseUpperSnakeNamesAndUnknownCodesFallBack()
     {
         Assert.Equal("PAIRING_RATE_LIMITED", WireEnumConverter<DriveErrorCode>.ToWire(DriveErrorCode.PairingRateLimited));
         Assert.Equal("E2E_NOT_ENABLED", WireEnumConverter<DriveErrorCode>.ToWire(DriveErrorCode.E2ENotEnabled));

@@ -554,6 +554,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         Storage = null;
         Billing = null;
         Devices = [];
+        PairingRequests = [];
         IsSigningIn = false;
         IsSignedIn = false;
         KeysResolved = false;

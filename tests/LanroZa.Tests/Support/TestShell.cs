@@ -20,12 +20,6 @@ public sealed class TestShell : IAppShell
     /// <summary>When false, the browser stops at the callback and only records it.</summary>
     public bool HandOverCallback { get; set; } = true;
 
-    /// <summary>The account the sign-in page signs in; null for the server's default.</summary>
-    public string? Email { get; set; }
-
-    /// <summary>The answer to every confirmation.</summary>
-    public bool Confirm { get; set; } = true;
-
     /// <summary>The last sign-in page visit, finished when its callback has been handled.</summary>
     public Task<Uri>? Browsing { get; private set; }
 
@@ -60,8 +54,7 @@ public sealed class TestShell : IAppShell
     private async Task<Uri> BrowseAsync(Uri authorize)
     {
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var page = Email is null ? authorize : new Uri(authorize.AbsoluteUri + "&email=" + Uri.EscapeDataString(Email));
-        using var response = await http.GetAsync(page);
+        using var response = await http.GetAsync(authorize);
         var callback = response.Headers.Location ?? throw new InvalidOperationException($"no redirect: {response.StatusCode}");
         if (HandOverCallback) await Model!.HandleUriAsync(callback);
         return callback;
@@ -76,7 +69,7 @@ public sealed class TestShell : IAppShell
     public Task<bool> ConfirmAsync(string title, string message, string confirm, bool destructive = false)
     {
         Shown.Enqueue("confirm:" + title);
-        return Task.FromResult(Confirm);
+        return Task.FromResult(true);
     }
 
     public void ShowOnboarding() => Shown.Enqueue("onboarding");
@@ -88,10 +81,4 @@ public sealed class TestShell : IAppShell
     public void ShowShare(ShareTarget target) => Shown.Enqueue("share:" + target.Key);
     public void ShowSearch() => Shown.Enqueue("search");
     public void ShowSettings(string? page = null) => Shown.Enqueue("settings:" + page);
-
-    /// <summary>Waits until the posted work queued so far has run.</summary>
-    public Task IdleAsync()
-    {
-        lock (_lock) return _queue;
-    }
 }

@@ -12,11 +12,6 @@ public readonly record struct ExpectedChild(NodeRecord Node, string LocalName);
 /// <summary>An entry of an actual local folder: the name that earlier pass handed out, the identity claim stored there, whatever that is.</summary>
 public readonly record struct LocalEntry(string Name, string? NodeId, bool IsFolder);
 
-/// <summary>
-/// What the local folder is missing: its entry names are the cloud's Windows
-/// names. Node names the node to locate by kind, and is null for a park step:
-/// those move by NodeId alone.
-/// </summary>
 /// <summary>What a folder step does: keep an entry, rename it, park it out of the way, move it in from another
 /// folder, move a foreign entry aside, create a placeholder, or adopt a matching file as the node's.</summary>
 public enum FolderStepKind
@@ -30,6 +25,11 @@ public enum FolderStepKind
     Adopt,
 }
 
+/// <summary>
+/// What the local folder is missing: its entry names are the cloud's Windows
+/// names. Node names the node to locate by kind, and is null for a park step:
+/// those move by NodeId alone.
+/// </summary>
 public sealed record FolderStep(FolderStepKind Kind, string To, string? From = null,
     NodeRecord? Node = null, string? NodeId = null);
 

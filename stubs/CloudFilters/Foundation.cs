@@ -1,4 +1,4 @@
-// Stand-in for the Win32 foundation types (HRESULT, NTSTATUS, HANDLE, PCWSTR, SECURITY_ATTRIBUTES) that the
+// Stand-in for the Win32 foundation types (HRESULT, NTSTATUS, HANDLE, PCWSTR) that the
 // Microsoft.Windows.CsWin32 generator emits on Windows; compiled into LanroZa.CloudFiles everywhere else.
 namespace Windows.Win32.Foundation;
 

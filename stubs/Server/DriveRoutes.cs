@@ -99,6 +99,7 @@ internal static class DriveRoutes
         v1.MapPost("/uploads/{id}/parts", async (HttpContext c, string id) =>
         {
             var body = await Read<UploadPartsPayload>(c);
+            if (body.PartNumbers.Count > 100) throw Fail(400, DriveErrorCode.ValidationError, "At most 100 parts per call.");
             return s.Run(c, u => Json(PartUrls(c, s, Upload(s, u.Account, id), body.PartNumbers)));
         });
         v1.MapPost("/uploads/{id}/renew", async (HttpContext c, string id, string? replaces) =>
@@ -187,7 +188,8 @@ internal static class DriveRoutes
 
     static UploadPartsResponse PartUrls(HttpContext c, StandInState s, UploadEntry upload, IReadOnlyList<int> numbers)
     {
-        if (numbers.Count > 100 || numbers.Any(n => n < 1 || n > upload.PartCount))
+        // Renewing a resumed session asks for all its parts at once, so the 100-part cap is the parts route's alone.
+        if (numbers.Any(n => n < 1 || n > upload.PartCount))
             throw Fail(400, DriveErrorCode.ValidationError, "Part numbers are out of range.");
         var expires = DateTimeOffset.UtcNow + PartUrlLifetime;
         return new([.. numbers.Select(n => new UploadPartUrl(n, StorageUrl(c, s, $"storage/parts/{upload.Id}/{n}", expires)))], expires);
@@ -215,8 +217,16 @@ internal static class DriveRoutes
             conflict = p.NodeId is not null;
             IEnumerable<EncryptedName> fallbacks = conflict ? [.. p.ConflictName is { } cn ? [cn] : Array.Empty<EncryptedName>()]
                 : p.OnConflict == UploadConflictStrategy.Fail ? [] : p.AltNames ?? [];
+            // The client sends fallbacks for encrypted names only; a plain name gets them here, as a server that
+            // reads it would make them.
+            var plain = conflict ? Live(account, p.NodeId!).Name : p.Name;
+            IEnumerable<string> plainFallbacks = plain is null ? []
+                : conflict ? [UploadNames.ConflictCopyName(plain, DateTimeOffset.UtcNow)]
+                : p.OnConflict == UploadConflictStrategy.Fail ? []
+                : Enumerable.Range(1, UploadNames.MaximumAlternatives).Select(n => UploadNames.WithCopySuffix(plain, n));
             var names = (conflict ? [] : new[] { NameOf(p.Name, p.EncryptedName, p.NameHmac) })
-                .Concat(fallbacks.Select(a => NameOf(null, a.Ciphertext, a.NameHmac)));
+                .Concat(fallbacks.Select(a => NameOf(null, a.Ciphertext, a.NameHmac)))
+                .Concat(plainFallbacks.Select(n => NameOf(n, null, null)));
             var (name, encrypted, key) = names.FirstOrDefault(n => !Taken(account, parent, n.Key, null));
             if (key is null) throw Fail(409, DriveErrorCode.NameConflict, "The name is taken.");
             entry = new NodeEntry(new DriveNode

@@ -36,7 +36,9 @@ internal static class ShareRoutes
             });
         });
         v1.MapGet("/nodes/{id}/share", (HttpContext c, string id) => s.Run(c, u =>
-            u.Account.Shares.Values.FirstOrDefault(x => x.NodeId == id) is { } share ? Json(Wire(s, u.Account, share)) : throw NotFound("Share")));
+            // The share create hands out: an expired one only when the node has no other.
+            u.Account.Shares.Values.Where(x => x.NodeId == id).OrderBy(x => Wire(s, u.Account, x).Status == ShareStatus.Expired)
+                .FirstOrDefault() is { } share ? Json(Wire(s, u.Account, share)) : throw NotFound("Share")));
         v1.MapPatch("/shares/{id}", async (HttpContext c, string id) =>
         {
             var body = await Read<UpdateSharePayload>(c);

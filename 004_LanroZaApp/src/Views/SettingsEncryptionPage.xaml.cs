@@ -252,6 +252,23 @@ public sealed partial class SettingsEncryptionPage : UserControl, ISettingsPage
     private async void TurnOn_Click(object sender, RoutedEventArgs e) =>
         await WorkAsync(_model.TurnOnEncryptionAsync, "turn on encryption");
 
+    /// <summary>
+    /// New files are no longer encrypted once confirmed; the status then reads "Turning off".
+    /// </summary>
+    private async void TurnOff_Click(object sender, RoutedEventArgs e)
+    {
+        if (!await _window.Shell.ConfirmAsync(
+                "Turn off encryption?",
+                "New files won't be end-to-end encrypted anymore.",
+                "Turn Off", destructive: true))
+            return;
+        await WorkAsync(async () =>
+        {
+            await _model.KeyManager.DisableAsync();
+            await _model.ResolveKeysAsync();
+        }, "turn off encryption");
+    }
+
     private async void Retry_Click(object sender, RoutedEventArgs e) =>
         await WorkAsync(_model.ResolveKeysAsync, "check your encryption keys");
 

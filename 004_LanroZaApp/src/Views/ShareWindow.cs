@@ -204,7 +204,7 @@ public sealed partial class ShareWindow : Window
             control.IsEnabled &= !_controller.IsUploading;
         }
         ToolTipService.SetToolTip(SetPasswordButton, _controller.IsUploading ? "Available when the upload finishes" : null);
-        // Emailing is offered only for a share whose status is Shared.
+        // Emailing is offered only for a share whose status is Active.
         EmailButton.IsEnabled = idle && share.Status == ShareStatus.Active;
 
         if (_controller.Activity is { } activity)

@@ -92,7 +92,7 @@ public sealed partial class OnboardingWindow : Window
         var signedIn = _model.IsSignedIn;
         // Right after Turn On is clicked, the model may still report NotSetUp. The local flag
         // keeps the spinner up until that state changes.
-        bool working = encryption.Kind is EncryptionKind.Checking
+        bool working = encryption.Kind is EncryptionKind.Unknown or EncryptionKind.Checking
             || (encryption.Kind == EncryptionKind.NotSetUp && _isTurningOn);
         SetBusy(EncryptionProgress, signedIn && working);
 
@@ -119,7 +119,7 @@ public sealed partial class OnboardingWindow : Window
 
         return encryption.Kind switch
         {
-            EncryptionKind.Checking =>
+            EncryptionKind.Unknown or EncryptionKind.Checking =>
                 "Checking your account…",
             EncryptionKind.NotSetUp when encryption.HasFiles && _model.PlaintextChosen =>
                 "Off. You can turn it on later in Settings.",

@@ -91,10 +91,10 @@ internal static class DriveRoutes
             return Results.NoContent();
         }));
 
-        v1.MapPost("/uploads", async (HttpContext c, string? replaces) =>
+        v1.MapPost("/uploads", async (HttpContext c) =>
         {
             var body = await Read<CreateUploadPayload>(c);
-            return s.Run(c, u => CreateUpload(c, s, u.Account, body, replaces ?? body.ReplacesUploadId));
+            return s.Run(c, u => CreateUpload(c, s, u.Account, body));
         });
         v1.MapPost("/uploads/{id}/parts", async (HttpContext c, string id) =>
         {
@@ -143,7 +143,7 @@ internal static class DriveRoutes
         });
     }
 
-    static IResult CreateUpload(HttpContext c, StandInState s, Account account, CreateUploadPayload p, string? replaces)
+    static IResult CreateUpload(HttpContext c, StandInState s, Account account, CreateUploadPayload p)
     {
         if (p.Size < 0) throw Fail(400, DriveErrorCode.ValidationError, "The size is negative.");
         if (p.NodeId is { } nodeId)
@@ -169,7 +169,7 @@ internal static class DriveRoutes
             PartSize = mode == UploadMode.Single ? stored : p.Enc is not null ? ContentLayout.CipherPartSize(plainPart) : plainPart,
         };
         s.Uploads[upload.Id] = upload;
-        if (replaces is not null) Replace(s, account, replaces, upload.Id);
+        if (p.ReplacesUploadId is { } replaces) Replace(s, account, replaces, upload.Id);
         var urls = PartUrls(c, s, upload, [.. Enumerable.Range(1, Math.Min(upload.PartCount, 100))]);
         return Json(new UploadSession
         {

@@ -68,18 +68,16 @@ internal static class AccountRoutes
 
         v1.MapGet("/storage", (HttpContext c) => s.Run(c, u =>
         {
-            long used = s.Used(u.Account), limit = StandInState.Limit(u.Account);
+            long used = s.Used(u.Account), limit = Billing.FreeStorageBytes;
             return Json(new StorageUsage { Used = used, Limit = limit, OverLimit = used > limit });
         }));
         v1.MapGet("/billing/me", (HttpContext c) => s.Run(c, u =>
         {
-            long used = s.Used(u.Account), limit = StandInState.Limit(u.Account);
-            // The free plan, never paid for, unless a test set otherwise. Such an account's status is Unknown,
-            // which has no wire name: the field is left out.
-            var billing = (u.Account.Billing ?? new BillingMe()) with { Used = used, Limit = limit, OverLimit = used > limit };
-            var json = JsonSerializer.SerializeToNode(billing.Status == BillingStatus.Unknown ? billing with { Status = BillingStatus.Active } : billing,
+            long used = s.Used(u.Account), limit = Billing.FreeStorageBytes;
+            // The free plan, never paid for. Its status is Unknown, which has no wire name: the field is left out.
+            var json = JsonSerializer.SerializeToNode(new BillingMe { Status = BillingStatus.Active, Used = used, Limit = limit, OverLimit = used > limit },
                 LanroZaJson.Default.BillingMe)!.AsObject();
-            if (billing.Status == BillingStatus.Unknown) json.Remove("status");
+            json.Remove("status");
             return Results.Text(json.ToJsonString(), "application/json");
         }));
     }

@@ -156,7 +156,7 @@ internal static class DriveRoutes
             NameOf(p.Name, p.EncryptedName, p.NameHmac);
         }
         var stored = p.Enc is not null ? ContentLayout.EncryptedSize(p.Size) : p.Size;
-        if (s.Used(account) + stored > StandInState.Limit(account))
+        if (s.Used(account) + stored > Billing.FreeStorageBytes)
             throw Fail(413, DriveErrorCode.QuotaExceeded, "The file doesn't fit in the storage left.");
         // The client's upload math: one part up to 32 MiB, else whole-MiB parts, counted in cipher chunks when
         // the content is encrypted.

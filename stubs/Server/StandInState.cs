@@ -9,7 +9,7 @@ namespace LanroZa.StandInServer;
 
 /// <summary>
 /// Everything the stand-in server knows, held in memory behind one lock. A test holding this object can read
-/// what the real server would only e-mail (the key reset code) and set what only a payment would (billing).
+/// what the real server would only e-mail (the key reset code).
 /// </summary>
 public sealed class StandInState(string email = StandInState.DefaultEmail)
 {
@@ -34,12 +34,6 @@ public sealed class StandInState(string email = StandInState.DefaultEmail)
 
     /// <summary>The last key reset code, which the real server e-mails and the stand-in writes to its log.</summary>
     public string? LastResetCode { get; internal set; }
-
-    /// <summary>Sets an account's billing state, for tests only; null puts it back on the free plan.</summary>
-    public void SetBilling(BillingMe? billing, string? email = null)
-    {
-        lock (Gate) Account(email ?? Email).Billing = billing;
-    }
 
     internal Account Account(string email)
     {
@@ -96,9 +90,6 @@ public sealed class StandInState(string email = StandInState.DefaultEmail)
         .Where(e => !e.Node.Deleted && e.Node.VersionId is not null)
         .Sum(e => Blobs.TryGetValue(e.Node.VersionId!, out var blob) ? blob.LongLength : 0);
 
-    internal static long Limit(Account account) =>
-        account.Billing?.Tier is { } tier ? tier * Billing.TBBytes : Billing.FreeStorageBytes;
-
     /// <summary>A new id in the server's form, 24 hex digits, which the client's crypto binds to.</summary>
     internal static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
 
@@ -125,7 +116,6 @@ internal sealed class Account(User user)
     public readonly List<(DateTimeOffset At, int Count)> Emails = [];
     public KeyBundle? Bundle { get; set; }
     public (string Code, DateTimeOffset ExpiresAt)? ResetCode { get; set; }
-    public BillingMe? Billing { get; set; }
 
     /// <summary>Sends one event to every open stream of the account except the device that caused it.</summary>
     public void Publish(string name, string data, string? exceptDevice = null)

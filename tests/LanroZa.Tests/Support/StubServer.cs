@@ -31,7 +31,7 @@ public sealed class StubServer : IAsyncDisposable
 
     public LanroZaEnvironment Environment => new(ApiUrl, WebUrl);
 
-    /// <summary>The server's state: <see cref="StandInState.LastResetCode"/>, <see cref="StandInState.SetBilling"/>.</summary>
+    /// <summary>The server's state, e.g. <see cref="StandInState.LastResetCode"/>.</summary>
     public StandInState State { get; }
 
     /// <summary>Starts a server whose sign-in page signs in <paramref name="email"/> unless told another address.</summary>

@@ -9,35 +9,33 @@ using LanroZa.StandInServer;
 using Microsoft.AspNetCore.Builder;
 
 /// <summary>
-/// The stand-in server (stubs/Server), started in-process on 127.0.0.1 with a free port. Its web URL is the base
-/// URL and its API URL the base URL + <c>api/</c>.
+/// The stand-in server (stubs/Server), started in-process on 127.0.0.1 with a free port. Its API URL is its web
+/// URL + <c>api/</c>.
 /// </summary>
 public sealed class StubServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
 
-    private StubServer(WebApplication app, StandInState state, Uri baseUrl)
+    private StubServer(WebApplication app, StandInState state, Uri webUrl)
     {
         _app = app;
         State = state;
-        BaseUrl = baseUrl;
+        WebUrl = webUrl;
     }
 
-    public Uri BaseUrl { get; }
+    public Uri WebUrl { get; }
 
-    public Uri WebUrl => BaseUrl;
-
-    public Uri ApiUrl => new(BaseUrl, StandInServer.ApiPath);
+    public Uri ApiUrl => new(WebUrl, StandInServer.ApiPath);
 
     public LanroZaEnvironment Environment => new(ApiUrl, WebUrl);
 
     /// <summary>The server's state, e.g. <see cref="StandInState.LastResetCode"/>.</summary>
     public StandInState State { get; }
 
-    /// <summary>Starts a server whose sign-in page signs in <paramref name="email"/> unless told another address.</summary>
-    public static async Task<StubServer> StartAsync(string email = StandInState.DefaultEmail)
+    /// <summary>Starts a server whose sign-in page signs in <see cref="StandInState.DefaultEmail"/>.</summary>
+    public static async Task<StubServer> StartAsync()
     {
-        var state = new StandInState(email);
+        var state = new StandInState();
         var app = StandInServer.Build(
             ["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", "--hostBuilder:reloadConfigOnChange=false"], state);
         await app.StartAsync();
@@ -45,18 +43,17 @@ public sealed class StubServer : IAsyncDisposable
     }
 
     /// <summary>A client pointed at this server, with its own in-memory token store.</summary>
-    public ApiClient Client(ITokenStore? tokens = null) => new(Environment, tokens ?? new InMemoryTokenStore());
+    public ApiClient Client() => new(Environment, new InMemoryTokenStore());
 
     /// <summary>
     /// Signs the client in as the app does: the authorize page in place of the browser, its redirect as the
     /// callback, then <see cref="DesktopAuth.CompleteAsync"/>.
     /// </summary>
-    public async Task<AuthResponse> SignInAsync(ApiClient api, string? email = null, string deviceName = "Test PC")
+    public async Task<AuthResponse> SignInAsync(ApiClient api, string deviceName = "Test PC")
     {
         var auth = DesktopAuth.Start(api.Environment, deviceName);
-        var url = email is null ? auth.AuthorizeUrl : new Uri($"{auth.AuthorizeUrl}&email={Uri.EscapeDataString(email)}");
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        using var response = await browser.GetAsync(url);
+        using var response = await browser.GetAsync(auth.AuthorizeUrl);
         if (response.StatusCode != HttpStatusCode.Redirect || response.Headers.Location is not { } callback)
             throw new InvalidOperationException($"The sign-in page answered {(int)response.StatusCode}.");
         return await auth.CompleteAsync(callback, api, "test");

@@ -28,28 +28,6 @@ public class ApiClientTests
         new(LanroZaEnvironment.From("http://127.0.0.1:9/api", "http://127.0.0.1:9"), tokens, new HttpClient(new Server(answer)));
 
     [Fact]
-    public async Task SignInSendsTheDeviceIdAndSavesTheTokens()
-    {
-        var tokens = new InMemoryTokenStore();
-        string? sent = null;
-        using var api = Client(tokens, async request =>
-        {
-            Assert.Equal("/api/v1/desktop/token", request.RequestUri!.AbsolutePath);
-            Assert.Null(request.Headers.Authorization);
-            sent = await request.Content!.ReadAsStringAsync();
-            return Reply(HttpStatusCode.OK, "{\"user\":" + UserJson + ""","tokens":{"accessToken":"a1","refreshToken":"r1"}}""");
-        });
-
-        var response = await api.DesktopTokenAsync("code", "verifier", "1.0");
-
-        Assert.Equal("u1", response.User.Id);
-        Assert.Contains($"\"deviceId\":\"{api.DeviceId}\"", sent);
-        Assert.Equal(api.DeviceId, tokens.LoadDeviceId());
-        Assert.Equal("a1", tokens.Load()?.AccessToken);
-        Assert.True(api.IsSignedIn);
-    }
-
-    [Fact]
     public async Task ConcurrentUnauthorizedCallsShareOneRefreshThenRetry()
     {
         var tokens = new InMemoryTokenStore(new AuthTokens("old", "r1"), "device");

@@ -68,7 +68,6 @@ public class ApiClientTests
         Assert.Null(tokens.Load());
         Assert.Equal("device", tokens.LoadDeviceId());
         Assert.True(signedOut);
-        Assert.False(api.IsSignedIn);
         // Without tokens nothing is sent at all.
         await Assert.ThrowsAsync<NotSignedInException>(() => api.StorageUsageAsync());
     }

@@ -54,7 +54,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     private int _uploadsRefreshQueued;
 
     private ICloudFilesHost? _host;
-    private bool _isSignedIn, _isSigningIn, _isReady;
+    private bool _isSignedIn, _isSigningIn;
     private User? _user;
     private string? _hostError;
     private DriveStatus _status = new(DriveStatusKind.NeedsSetup);
@@ -82,7 +82,11 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public DriveStore Store { get; private set; } = null!;
 
     /// <summary>The running folder; null while no session runs.</summary>
-    public ICloudFilesHost? Host { get => _host; private set => Set(ref _host, value); }
+    public ICloudFilesHost? Host
+    {
+        get => _host;
+        private set { if (Set(ref _host, value)) Raise(nameof(IsReady)); }
+    }
 
     public bool IsSignedIn { get => _isSignedIn; private set => Set(ref _isSignedIn, value); }
     public bool IsSigningIn { get => _isSigningIn; private set => Set(ref _isSigningIn, value); }
@@ -90,7 +94,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public string? CurrentUserId { get; private set; }
 
     /// <summary>The session runs: the folder is registered and syncing.</summary>
-    public bool IsReady { get => _isReady; private set => Set(ref _isReady, value); }
+    public bool IsReady => Host is not null;
     /// <summary>Why the folder couldn't start, in words; null once it runs.</summary>
     public string? HostError { get => _hostError; private set => Set(ref _hostError, value); }
     public bool OnboardingCompleted => Settings.Current.OnboardingCompleted;
@@ -310,7 +314,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
             Host = host;
             Status = new(DriveStatusKind.Syncing);
             sync.Start();
-            IsReady = true;
             RefreshUploads();
             Log.Info("session started");
         }
@@ -351,7 +354,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
             _progress.Clear();
             ShareSealer = null;
             Host = null;
-            IsReady = false;
             Status = new(DriveStatusKind.NeedsSetup);
             if (host is not null) Log.Info(remove ? "session stopped, folder removed" : "session stopped");
         }

@@ -62,7 +62,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     private StorageUsage? _storage;
     private BillingMe? _billing;
     private IReadOnlyList<Device> _devices = [];
-    private string _syncRootPath;
 
     /// <summary>Reads the settings and nothing else; the services start in <see cref="LaunchAsync"/>.</summary>
     public AppModel(IAppShell shell, ICloudFilesHostFactory hostFactory, AppPaths paths)
@@ -71,7 +70,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         _hostFactory = hostFactory;
         Paths = paths;
         Settings = new SettingsStore(paths.Settings);
-        _syncRootPath = Settings.Current.SyncRootPath ?? paths.DefaultSyncRoot;
     }
 
     public AppPaths Paths { get; }
@@ -111,7 +109,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public BillingMe? Billing { get => _billing; private set => Set(ref _billing, value); }
     public IReadOnlyList<Device> Devices { get => _devices; private set => Set(ref _devices, value); }
 
-    public string SyncRootPath { get => _syncRootPath; private set => Set(ref _syncRootPath, value); }
+    public string SyncRootPath => Settings.Current.SyncRootPath ?? Paths.DefaultSyncRoot;
 
     public bool LaunchAtLogin
     {
@@ -591,7 +589,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         if (path == SyncRootPath) return;
         await StopSessionAsync(remove: true);
         Settings.Update(s => s.SyncRootPath = path);
-        SyncRootPath = path;
+        Raise(nameof(SyncRootPath));
         await StartSessionAsync();
     }
 

@@ -8,8 +8,6 @@ namespace LanroZa.Desktop;
 /// </summary>
 public static class Log
 {
-    /// <summary>A log past this size is moved aside to <c>LanroZa.old.log</c> when logging starts.</summary>
-    private const long MaxBytes = 4 * 1024 * 1024;
     private static readonly Lock Gate = new();
     private static string? _file;
 
@@ -22,10 +20,7 @@ public static class Log
             try
             {
                 Directory.CreateDirectory(logsDirectory);
-                var file = Path.Combine(logsDirectory, "LanroZa.log");
-                if (File.Exists(file) && new FileInfo(file).Length > MaxBytes)
-                    File.Move(file, Path.Combine(logsDirectory, "LanroZa.old.log"), overwrite: true);
-                _file = file;
+                _file = Path.Combine(logsDirectory, "LanroZa.log");
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         }

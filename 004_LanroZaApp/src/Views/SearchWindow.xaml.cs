@@ -103,10 +103,10 @@ public sealed partial class SearchWindow : Window
 
     private void Reveal_Click(object sender, RoutedEventArgs e) => RunSelected(_shell.RevealPath);
 
-    private void Share_Click(object sender, RoutedEventArgs e) => RunSelected(path =>
+    private void Share_Click(object sender, RoutedEventArgs e)
     {
-        if (ResultList.SelectedItem is SearchRow row) _shell.ShowShare(new ShareTarget(row.Result.Node.Id, null, path));
-    });
+        if (ResultList.SelectedItem is SearchRow row) Run(row, path => _shell.ShowShare(new ShareTarget(row.Result.Node.Id, null, path)));
+    }
 
     private void Root_PreviewKeyDown(object sender, KeyRoutedEventArgs e)
     {

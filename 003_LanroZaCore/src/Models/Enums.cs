@@ -154,7 +154,6 @@ public enum BillingStatus
     [JsonStringEnumMemberName("active")] Active = 1,
     [JsonStringEnumMemberName("past_due")] PastDue = 2,
     [JsonStringEnumMemberName("unpaid")] Unpaid = 3,
-    [JsonStringEnumMemberName("canceled")] Canceled = 4,
 }
 
 [JsonConverter(typeof(WireEnumConverter<BillingRedirectKind>))]

@@ -88,7 +88,8 @@ internal static unsafe class Engine
         }
     }
 
-    public static HRESULT Win32(int error) => HRESULT.FromWin32(error);
+    /// <summary>HRESULT_FROM_WIN32: 183 becomes 0x800700B7.</summary>
+    public static HRESULT Win32(int error) => new(unchecked((int)0x80070000) | error);
 
     #region State
 

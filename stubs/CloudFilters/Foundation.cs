@@ -12,10 +12,6 @@ internal readonly struct HRESULT(int value) : IEquatable<HRESULT>
     public bool Succeeded => Value >= 0;
     public bool Failed => Value < 0;
 
-    /// <summary>HRESULT_FROM_WIN32: 183 becomes 0x800700B7.</summary>
-    public static HRESULT FromWin32(int error) => new(error <= 0 ? error : unchecked((int)0x80070000) | (error & 0xFFFF));
-
-    public static implicit operator HRESULT(int value) => new(value);
     public static bool operator ==(HRESULT a, HRESULT b) => a.Value == b.Value;
     public static bool operator !=(HRESULT a, HRESULT b) => a.Value != b.Value;
     public bool Equals(HRESULT other) => Value == other.Value;
@@ -29,7 +25,6 @@ internal readonly struct NTSTATUS(int value) : IEquatable<NTSTATUS>
 {
     public readonly int Value = value;
 
-    public static implicit operator NTSTATUS(int value) => new(value);
     public static bool operator ==(NTSTATUS a, NTSTATUS b) => a.Value == b.Value;
     public static bool operator !=(NTSTATUS a, NTSTATUS b) => a.Value != b.Value;
     public bool Equals(NTSTATUS other) => Value == other.Value;
@@ -39,19 +34,13 @@ internal readonly struct NTSTATUS(int value) : IEquatable<NTSTATUS>
 }
 
 /// <summary>An open handle; here a file descriptor.</summary>
-internal readonly struct HANDLE(IntPtr value) : IEquatable<HANDLE>
+internal readonly struct HANDLE(IntPtr value)
 {
     public readonly IntPtr Value = value;
 
     public static HANDLE Null => default;
 
     public static explicit operator IntPtr(HANDLE handle) => handle.Value;
-    public static explicit operator HANDLE(IntPtr value) => new(value);
-    public static bool operator ==(HANDLE a, HANDLE b) => a.Value == b.Value;
-    public static bool operator !=(HANDLE a, HANDLE b) => a.Value != b.Value;
-    public bool Equals(HANDLE other) => Value == other.Value;
-    public override bool Equals(object? obj) => obj is HANDLE other && Equals(other);
-    public override int GetHashCode() => Value.GetHashCode();
 }
 
 /// <summary>A pointer to a NUL-terminated UTF-16 string.</summary>

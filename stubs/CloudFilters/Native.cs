@@ -7,7 +7,7 @@ namespace Windows.Win32.Storage.CloudFilters;
 internal static unsafe partial class Native
 {
     public const int O_RDONLY = 0, O_WRONLY = 1, O_CREAT = 0x40, O_EXCL = 0x80, O_CLOEXEC = 0x80000;
-    public const int ENOENT = 2, EACCES = 13, EEXIST = 17, ENOTDIR = 20, ENODATA = 61;
+    public const int ENOENT = 2, EACCES = 13, EEXIST = 17, ENOTDIR = 20;
     const int AT_FDCWD = -100, AT_EMPTY_PATH = 0x1000, STATX_BASIC_STATS = 0x7ff;
     const long UTIME_OMIT = (1L << 30) - 2;
 

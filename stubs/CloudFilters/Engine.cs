@@ -40,7 +40,6 @@ internal static unsafe class Engine
         public Dictionary<CF_CALLBACK_TYPE, nint> Callbacks { get; } = callbacks;
         public nint Context { get; } = context;
         public CF_CONNECT_FLAGS Flags { get; } = flags;
-        public CF_SYNC_PROVIDER_STATUS Status { get; set; }
     }
 
     /// <summary>A callback the engine waits on: a fetch (filled by transfers) or a delete/rename (acked).</summary>
@@ -239,14 +238,9 @@ internal static unsafe class Engine
         return HRESULT.S_OK;
     }
 
-    public static HRESULT SetStatus(long key, CF_SYNC_PROVIDER_STATUS status)
-    {
-        if (!Connections.TryGetValue(key, out var connection)) return Win32(ErrorInvalidParameter);
-        connection.Status = status;
-        return HRESULT.S_OK;
-    }
-
-    public static HRESULT ReportProgress(long key) =>
+    /// <summary>A provider's status or progress report: there is no file manager here to show it, so only the
+    /// connection is checked.</summary>
+    public static HRESULT Report(long key) =>
         Connections.ContainsKey(key) ? HRESULT.S_OK : Win32(ErrorInvalidParameter);
 
     static Connection? ConnectionFor(string path) => Connections.Values.FirstOrDefault(c =>
@@ -517,7 +511,6 @@ internal static unsafe class Engine
         var dehydrate = false;
         var result = Change(handle, (fd, state, stat) =>
         {
-            if ((flags & CF_UPDATE_FLAGS.CF_UPDATE_FLAG_VERIFY_IN_SYNC) != 0 && !state.InSync) return Win32(ErrorNotInSync);
             if (identity != null) state.Identity = new ReadOnlySpan<byte>(identity, (int)identityLength).ToArray();
             if (metadata != null)
             {

@@ -82,10 +82,10 @@ internal static unsafe partial class PInvoke
     public static HRESULT CfDisconnectSyncRoot(CF_CONNECTION_KEY ConnectionKey) => Engine.Disconnect(ConnectionKey.Internal);
 
     public static HRESULT CfUpdateSyncProviderStatus(CF_CONNECTION_KEY ConnectionKey, CF_SYNC_PROVIDER_STATUS ProviderStatus)
-        => Engine.SetStatus(ConnectionKey.Internal, ProviderStatus);
+        => Engine.Report(ConnectionKey.Internal);
 
     public static HRESULT CfReportProviderProgress(CF_CONNECTION_KEY ConnectionKey, long TransferKey, long ProviderProgressTotal,
-        long ProviderProgressCompleted) => Engine.ReportProgress(ConnectionKey.Internal);
+        long ProviderProgressCompleted) => Engine.Report(ConnectionKey.Internal);
 
     public static HRESULT CfExecute(CF_OPERATION_INFO* OpInfo, CF_OPERATION_PARAMETERS* OpParams) => Engine.Execute(OpInfo, OpParams);
 

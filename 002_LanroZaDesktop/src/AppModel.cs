@@ -537,6 +537,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         KeyStore.DeleteAccountKeys();
         _keyRing.Reload();
         Store.ResetServerState();
+        RefreshUploads();
         Settings.Update(s => s.LastUserId = null);
         await SignOutLocallyAsync();
         Raise(null);

@@ -54,7 +54,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     private int _uploadsRefreshQueued;
 
     private ICloudFilesHost? _host;
-    private bool _isSignedIn, _isSigningIn, _isReady;
+    private bool _isSignedIn, _isSigningIn;
     private User? _user;
     private string? _hostError;
     private DriveStatus _status = new(DriveStatusKind.NeedsSetup);
@@ -62,7 +62,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     private StorageUsage? _storage;
     private BillingMe? _billing;
     private IReadOnlyList<Device> _devices = [];
-    private string _syncRootPath;
 
     /// <summary>Reads the settings and nothing else; the services start in <see cref="LaunchAsync"/>.</summary>
     public AppModel(IAppShell shell, ICloudFilesHostFactory hostFactory, AppPaths paths)
@@ -71,7 +70,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         _hostFactory = hostFactory;
         Paths = paths;
         Settings = new SettingsStore(paths.Settings);
-        _syncRootPath = Settings.Current.SyncRootPath ?? paths.DefaultSyncRoot;
     }
 
     public AppPaths Paths { get; }
@@ -82,7 +80,11 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public DriveStore Store { get; private set; } = null!;
 
     /// <summary>The running folder; null while no session runs.</summary>
-    public ICloudFilesHost? Host { get => _host; private set => Set(ref _host, value); }
+    public ICloudFilesHost? Host
+    {
+        get => _host;
+        private set { if (Set(ref _host, value)) Raise(nameof(IsReady)); }
+    }
 
     public bool IsSignedIn { get => _isSignedIn; private set => Set(ref _isSignedIn, value); }
     public bool IsSigningIn { get => _isSigningIn; private set => Set(ref _isSigningIn, value); }
@@ -90,7 +92,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public string? CurrentUserId { get; private set; }
 
     /// <summary>The session runs: the folder is registered and syncing.</summary>
-    public bool IsReady { get => _isReady; private set => Set(ref _isReady, value); }
+    public bool IsReady => Host is not null;
     /// <summary>Why the folder couldn't start, in words; null once it runs.</summary>
     public string? HostError { get => _hostError; private set => Set(ref _hostError, value); }
     public bool OnboardingCompleted => Settings.Current.OnboardingCompleted;
@@ -107,7 +109,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public BillingMe? Billing { get => _billing; private set => Set(ref _billing, value); }
     public IReadOnlyList<Device> Devices { get => _devices; private set => Set(ref _devices, value); }
 
-    public string SyncRootPath { get => _syncRootPath; private set => Set(ref _syncRootPath, value); }
+    public string SyncRootPath => Settings.Current.SyncRootPath ?? Paths.DefaultSyncRoot;
 
     public bool LaunchAtLogin
     {
@@ -310,7 +312,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
             Host = host;
             Status = new(DriveStatusKind.Syncing);
             sync.Start();
-            IsReady = true;
             RefreshUploads();
             Log.Info("session started");
         }
@@ -351,7 +352,6 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
             _progress.Clear();
             ShareSealer = null;
             Host = null;
-            IsReady = false;
             Status = new(DriveStatusKind.NeedsSetup);
             if (host is not null) Log.Info(remove ? "session stopped, folder removed" : "session stopped");
         }
@@ -537,6 +537,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         KeyStore.DeleteAccountKeys();
         _keyRing.Reload();
         Store.ResetServerState();
+        RefreshUploads();
         Settings.Update(s => s.LastUserId = null);
         await SignOutLocallyAsync();
         Raise(null);
@@ -589,7 +590,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         if (path == SyncRootPath) return;
         await StopSessionAsync(remove: true);
         Settings.Update(s => s.SyncRootPath = path);
-        SyncRootPath = path;
+        Raise(nameof(SyncRootPath));
         await StartSessionAsync();
     }
 

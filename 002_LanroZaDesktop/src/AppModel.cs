@@ -583,7 +583,10 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
 
     public void OpenFolder() => _shell.OpenPath(Host?.RootPath ?? SyncRootPath);
 
-    /// <summary>Moves the folder: the old one is removed and the session starts again at <paramref name="path"/>.</summary>
+    /// <summary>
+    /// Moves the folder: the old one is removed and the session starts again at <paramref name="path"/>, where the
+    /// files kept on this PC download again once the first pull has laid the folder out.
+    /// </summary>
     public async Task ChangeFolderAsync(string path)
     {
         path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
@@ -592,6 +595,10 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         Settings.Update(s => s.SyncRootPath = path);
         Raise(nameof(SyncRootPath));
         await StartSessionAsync();
+        if (Host is not { } host || _sync is not { } sync) return;
+        await sync.PullAsync();
+        var kept = Store.Pins().Select(pin => host.PathForNode(pin.NodeId)).OfType<string>().ToList();
+        if (kept.Count > 0) await host.PinAsync(kept);
     }
 
     /// <summary>
@@ -621,13 +628,21 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     /// <summary>FILE_ATTRIBUTE_RECALL_ON_OPEN and FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS.</summary>
     private const FileAttributes OnlineOnly = (FileAttributes)0x40000 | (FileAttributes)0x400000;
 
-    /// <summary>Makes every downloaded file that isn't kept on this PC online-only again.</summary>
+    /// <summary>
+    /// Makes every downloaded file that isn't kept on this PC online-only again. A folder that holds something kept
+    /// is gone through entry by entry.
+    /// </summary>
     public async Task FreeUpSpaceAsync()
     {
         var host = Host ?? throw new InvalidOperationException("Finish setting up LanroZa first.");
-        var entries = Directory.EnumerateFileSystemEntries(host.RootPath)
-            .Where(path => host.NodeIdForPath(path) is { } id && !Store.IsPinned(id))
-            .ToList();
+        var kept = Store.Pins().Select(pin => host.PathForNode(pin.NodeId)).OfType<string>().ToList();
+        var entries = new List<string>();
+        var folders = new Stack<string>([host.RootPath]);
+        while (folders.TryPop(out var folder))
+            foreach (var path in Directory.EnumerateFileSystemEntries(folder))
+                if (kept.Any(k => k.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+                    folders.Push(path);
+                else if (host.NodeIdForPath(path) is { } id && !Store.IsPinned(id)) entries.Add(path);
         if (entries.Count > 0) await host.FreeUpAsync(entries);
     }
 

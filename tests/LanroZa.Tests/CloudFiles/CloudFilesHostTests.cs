@@ -120,20 +120,31 @@ public sealed class CloudFilesHostTests
     }
 
     [Fact]
-    public async Task FreeUp_TurnsAFullFileBackIntoAPlaceholder()
+    public async Task FreeUpSpace_TurnsDownloadedFilesBackIntoPlaceholders_AndLeavesKeptFilesAlone()
     {
         await using var app = await DesktopApp.LaunchAsync();
         await app.StartAsync();
-        var path = Path.Combine(app.Model.SyncRootPath, "photo.jpg");
-        await File.WriteAllBytesAsync(path, RandomNumberGenerator.GetBytes(40_000));
-        await UploadedAsync(app, path);
-        Assert.Equal(40_000, Placeholders.TryInspect(path)!.OnDiskDataSize);
+        var root = app.Model.SyncRootPath;
+        Directory.CreateDirectory(Path.Combine(root, "docs"));
+        string[] freed = [Path.Combine(root, "photo.jpg"), Path.Combine(root, "docs", "other.txt")];
+        var kept = Path.Combine(root, "docs", "keep.txt");
+        foreach (var path in freed.Append(kept))
+        {
+            await File.WriteAllBytesAsync(path, RandomNumberGenerator.GetBytes(40_000));
+            await UploadedAsync(app, path);
+        }
+        await app.Model.Host!.PinAsync([kept]);
 
-        await app.Model.Host!.FreeUpAsync([path]);
+        await app.Model.FreeUpSpaceAsync();
 
-        var state = Placeholders.TryInspect(path)!;
-        Assert.True(state is { NeedsRecall: true, OnDiskDataSize: 0, Unpinned: true, InSync: true }, state.ToString());
-        Assert.Equal(40_000, new FileInfo(path).Length);
+        foreach (var path in freed)
+        {
+            var state = Placeholders.TryInspect(path)!;
+            Assert.True(state is { NeedsRecall: true, OnDiskDataSize: 0, Unpinned: true, InSync: true }, state.ToString());
+            Assert.Equal(40_000, new FileInfo(path).Length);
+        }
+        var keptState = Placeholders.TryInspect(kept)!;
+        Assert.True(keptState is { Pinned: true, OnDiskDataSize: 40_000 }, keptState.ToString());
     }
 
     [Fact]

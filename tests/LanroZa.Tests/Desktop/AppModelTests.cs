@@ -1,5 +1,6 @@
 using Xunit;
 using System.Text.RegularExpressions;
+using LanroZa.CloudFiles;
 using LanroZa.Core.Api;
 using LanroZa.Desktop;
 using LanroZa.StandInServer;
@@ -121,12 +122,14 @@ public sealed class AppModelTests
     }
 
     [Fact]
-    public async Task ChangingTheFolder_MovesTheSessionToTheNewRoot()
+    public async Task ChangingTheFolder_MovesTheSessionToTheNewRoot_AndKeptFilesDownloadAgain()
     {
         await using var app = await DesktopApp.LaunchAsync();
         await app.StartAsync();
         await app.AddFileAsync("moved.txt");
+        await app.AddFileAsync("kept.txt", 4960);
         var oldRoot = app.Model.SyncRootPath;
+        await app.Model.Host!.PinAsync([Path.Combine(oldRoot, "kept.txt")]);
         var newRoot = Path.Combine(app.Directory, "Elsewhere");
 
         await app.Model.ChangeFolderAsync(newRoot);
@@ -137,6 +140,8 @@ public sealed class AppModelTests
         Assert.True(app.Model.IsReady);
         await DesktopApp.Until(() => File.Exists(Path.Combine(newRoot, "moved.txt")), "the file in the new folder");
         Assert.False(File.Exists(Path.Combine(oldRoot, "moved.txt")));
+        var kept = Placeholders.TryInspect(Path.Combine(newRoot, "kept.txt"))!;
+        Assert.True(kept is { Pinned: true, NeedsRecall: false, OnDiskDataSize: 4960 }, kept.ToString());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
-using System.Text.Json;
+// Part of the stand-in for the LanroZa server (see Program.cs): the account routes.
+using System.Text.Json.Nodes;
 using LanroZa.Core.Auth;
 using LanroZa.Core.Models;
 using static LanroZa.StandInServer.StandInServer;
@@ -74,11 +75,9 @@ internal static class AccountRoutes
         v1.MapGet("/billing/me", (HttpContext c) => s.Run(c, u =>
         {
             long used = s.Used(u.Account), limit = Billing.FreeStorageBytes;
-            // The free plan, never paid for. Its status is Unknown, which has no wire name: the field is left out.
-            var json = JsonSerializer.SerializeToNode(new BillingMe { Status = BillingStatus.Active, Used = used, Limit = limit, OverLimit = used > limit },
-                LanroZaJson.Default.BillingMe)!.AsObject();
-            json.Remove("status");
-            return Results.Text(json.ToJsonString(), "application/json");
+            // The free plan, never paid for: no tier and no status.
+            return Results.Text(new JsonObject { ["used"] = used, ["limit"] = limit, ["overLimit"] = used > limit }
+                .ToJsonString(), "application/json");
         }));
     }
 }

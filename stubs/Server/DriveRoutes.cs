@@ -1,3 +1,4 @@
+// Part of the stand-in for the LanroZa server (see Program.cs): the drive routes.
 using LanroZa.Core.Crypto;
 using LanroZa.Core.Models;
 using LanroZa.Core.Uploads;

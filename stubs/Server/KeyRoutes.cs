@@ -1,3 +1,4 @@
+// Part of the stand-in for the LanroZa server (see Program.cs): the key and pairing routes.
 using System.Security.Cryptography;
 using System.Text.Json;
 using LanroZa.Core.Crypto;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the LanroZa server (see Program.cs): the share routes.
 using LanroZa.Core.Models;
 using static LanroZa.StandInServer.StandInServer;
 

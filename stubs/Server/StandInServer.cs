@@ -1,3 +1,4 @@
+// Part of the stand-in for the LanroZa server (see Program.cs): the app, its sign-in page and storage URLs.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the LanroZa server (see Program.cs): the in-memory state it serves.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
@@ -105,7 +106,7 @@ internal sealed record SignInCode(string Email, string Challenge, string DeviceN
 /// <summary>One user's drive, keys, shares and devices.</summary>
 internal sealed class Account(User user)
 {
-    public User User { get; set; } = user;
+    public User User { get; } = user;
     public readonly Dictionary<string, DeviceEntry> Devices = new(StringComparer.Ordinal);
     public readonly Dictionary<string, NodeEntry> Nodes = new(StringComparer.Ordinal);
     public readonly Dictionary<string, ShareEntry> Shares = new(StringComparer.Ordinal);

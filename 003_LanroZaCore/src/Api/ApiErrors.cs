@@ -8,7 +8,6 @@ public class ApiException(
     int status,
     string message,
     DriveErrorCode code = DriveErrorCode.Unknown,
-    string? wireCode = null,
     TimeSpan? retryAfter = null,
     int? remainingToday = null,
     Exception? innerException = null) : Exception(message, innerException)
@@ -18,9 +17,6 @@ public class ApiException(
 
     /// <summary>The body's code; Unknown when the body had none or one this client doesn't know.</summary>
     public DriveErrorCode Code { get; } = code;
-
-    /// <summary>The body's code as sent, kept even when <see cref="Code"/> is Unknown.</summary>
-    public string? WireCode { get; } = wireCode;
 
     /// <summary>How long the server asked to wait, from the Retry-After header.</summary>
     public TimeSpan? RetryAfter { get; } = retryAfter;

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 
 /// <summary>One event off a text/event-stream: its type ("message" when unnamed) and its data lines joined by '\n'.</summary>
-public sealed record ServerSentEvent(string Event, string Data, string? Id = null);
+public sealed record ServerSentEvent(string Event, string Data);
 
 /// <summary>
 /// Reads a text/event-stream. Unlike System.Net.ServerSentEvents it sees comment lines, which the
@@ -23,7 +23,6 @@ public static class ServerSentEventParser
         using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, leaveOpen: true);
         using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         string type = "";
-        string? lastId = null;
         var data = new StringBuilder();
         bool hasData = false;
 
@@ -43,10 +42,10 @@ public static class ServerSentEventParser
 
             if (line.Length == 0)
             {
-                // A blank line dispatches; an event without data lines is only a type or id update.
+                // A blank line dispatches; an event without data lines is dropped.
                 if (hasData)
                 {
-                    yield return new ServerSentEvent(type.Length == 0 ? "message" : type, data.ToString(), lastId);
+                    yield return new ServerSentEvent(type.Length == 0 ? "message" : type, data.ToString());
                 }
                 type = "";
                 data.Clear();
@@ -69,9 +68,6 @@ public static class ServerSentEventParser
                     if (hasData) data.Append('\n');
                     data.Append(value);
                     hasData = true;
-                    break;
-                case "id" when !value.Contains('\0'):
-                    lastId = value.Length == 0 ? null : value;
                     break;
             }
         }

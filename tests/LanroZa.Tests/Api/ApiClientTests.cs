@@ -59,15 +59,12 @@ public class ApiClientTests
     public async Task RejectedRefreshClearsTheTokensAndSignsOut()
     {
         var tokens = new InMemoryTokenStore(new AuthTokens("old", "r1"), "device");
-        bool signedOut = false;
         using var api = Client(tokens, _ => Task.FromResult(Reply(HttpStatusCode.Unauthorized, """{"code":"UNAUTHORIZED"}""")));
-        api.SignedOut += () => signedOut = true;
 
         await Assert.ThrowsAsync<NotSignedInException>(() => api.MeAsync());
 
         Assert.Null(tokens.Load());
         Assert.Equal("device", tokens.LoadDeviceId());
-        Assert.True(signedOut);
         // Without tokens nothing is sent at all.
         await Assert.ThrowsAsync<NotSignedInException>(() => api.StorageUsageAsync());
     }

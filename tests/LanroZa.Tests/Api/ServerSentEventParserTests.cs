@@ -27,7 +27,7 @@ public class ServerSentEventParserTests
             await Task.Delay(600);
             await Write(": keepalive\n");
         }
-        await Write("id: 7\ndata: first\r\ndata: second\n\n");
+        await Write("data: first\r\ndata: second\n\n");
         // Half an event, then silence: the enumeration ends without an error and drops it.
         await Write("event: pairing\ndata: {}\n");
 
@@ -35,7 +35,7 @@ public class ServerSentEventParserTests
 
         Assert.Equal(2, events.Count);
         Assert.Equal(new ServerSentEvent("change", "{\"cursor\":1}"), events[0]);
-        Assert.Equal(new ServerSentEvent("message", "first\nsecond", "7"), events[1]);
+        Assert.Equal(new ServerSentEvent("message", "first\nsecond"), events[1]);
     }
 
     [Fact]

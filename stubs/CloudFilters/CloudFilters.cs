@@ -1,5 +1,5 @@
 // Stand-in for the Windows.Win32.Storage.CloudFilters types (cfapi.h) that CsWin32 generates on Windows: only the
-// structs, unions, enums and members the cloud files provider uses, with the same names and layouts.
+// structs, unions, enums and members the cloud files provider uses, with the same names.
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 using Windows.Win32.Storage.FileSystem;
@@ -35,7 +35,6 @@ internal unsafe struct CF_CALLBACK_REGISTRATION
 [Flags]
 internal enum CF_CONNECT_FLAGS
 {
-    CF_CONNECT_FLAG_NONE = 0,
     CF_CONNECT_FLAG_REQUIRE_PROCESS_INFO = 2,
     CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH = 4,
 }
@@ -45,10 +44,6 @@ internal unsafe struct CF_PROCESS_INFO
     public uint StructSize;
     public uint ProcessId;
     public PCWSTR ImagePath;
-    public PCWSTR PackageName;
-    public PCWSTR ApplicationId;
-    public PCWSTR CommandLine;
-    public uint SessionId;
 }
 
 internal unsafe struct CF_CALLBACK_INFO
@@ -56,19 +51,12 @@ internal unsafe struct CF_CALLBACK_INFO
     public uint StructSize;
     public CF_CONNECTION_KEY ConnectionKey;
     public void* CallbackContext;
-    public PCWSTR VolumeGuidName;
     public PCWSTR VolumeDosName;
-    public uint VolumeSerialNumber;
-    public long SyncRootFileId;
-    public void* SyncRootIdentity;
-    public uint SyncRootIdentityLength;
-    public long FileId;
     public long FileSize;
     public void* FileIdentity;
     public uint FileIdentityLength;
     public PCWSTR NormalizedPath;
     public long TransferKey;
-    public byte PriorityHint;
     public CF_PROCESS_INFO* ProcessInfo;
     public long RequestKey;
 }
@@ -76,14 +64,12 @@ internal unsafe struct CF_CALLBACK_INFO
 [Flags]
 internal enum CF_CALLBACK_DELETE_FLAGS
 {
-    CF_CALLBACK_DELETE_FLAG_NONE = 0,
     CF_CALLBACK_DELETE_FLAG_IS_DIRECTORY = 1,
 }
 
 [Flags]
 internal enum CF_CALLBACK_RENAME_FLAGS
 {
-    CF_CALLBACK_RENAME_FLAG_NONE = 0,
     CF_CALLBACK_RENAME_FLAG_IS_DIRECTORY = 1,
     CF_CALLBACK_RENAME_FLAG_SOURCE_IN_SCOPE = 2,
     CF_CALLBACK_RENAME_FLAG_TARGET_IN_SCOPE = 4,
@@ -129,8 +115,6 @@ internal struct CF_CALLBACK_PARAMETERS
             public long RequiredLength;
             public long OptionalFileOffset;
             public long OptionalLength;
-            public long LastDehydrationTime;
-            public uint LastDehydrationReason;
         }
 
         internal struct _ValidateData_e__Struct
@@ -173,8 +157,6 @@ internal unsafe struct CF_OPERATION_INFO
     public CF_OPERATION_TYPE Type;
     public CF_CONNECTION_KEY ConnectionKey;
     public long TransferKey;
-    public void* CorrelationVector;
-    public void* SyncStatus;
     public long RequestKey;
 }
 
@@ -231,7 +213,6 @@ internal enum CF_SYNC_PROVIDER_STATUS : uint
 [Flags]
 internal enum CF_PLACEHOLDER_CREATE_FLAGS
 {
-    CF_PLACEHOLDER_CREATE_FLAG_NONE = 0,
     CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION = 1,
     CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC = 2,
 }
@@ -255,7 +236,6 @@ internal unsafe struct CF_PLACEHOLDER_CREATE_INFO
     public uint FileIdentityLength;
     public CF_PLACEHOLDER_CREATE_FLAGS Flags;
     public HRESULT Result;
-    public long CreateUsn;
 }
 
 internal struct CF_FILE_RANGE
@@ -296,7 +276,6 @@ internal enum CF_DEHYDRATE_FLAGS
 [Flags]
 internal enum CF_CONVERT_FLAGS
 {
-    CF_CONVERT_FLAG_NONE = 0,
     CF_CONVERT_FLAG_MARK_IN_SYNC = 1,
     CF_CONVERT_FLAG_DEHYDRATE = 2,
 }
@@ -344,11 +323,8 @@ internal unsafe struct CF_PLACEHOLDER_STANDARD_INFO
     public long OnDiskDataSize;
     public long ValidatedDataSize;
     public long ModifiedDataSize;
-    public long PropertiesSize;
     public CF_PIN_STATE PinState;
     public CF_IN_SYNC_STATE InSyncState;
-    public long FileId;
-    public long SyncRootFileId;
     public uint FileIdentityLength;
     public fixed byte FileIdentity[1];
 }

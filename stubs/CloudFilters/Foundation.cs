@@ -3,7 +3,7 @@
 namespace Windows.Win32.Foundation;
 
 /// <summary>A COM/Win32 result code; negative values are failures.</summary>
-internal readonly struct HRESULT(int value) : IEquatable<HRESULT>
+internal readonly struct HRESULT(int value)
 {
     public readonly int Value = value;
 
@@ -14,23 +14,19 @@ internal readonly struct HRESULT(int value) : IEquatable<HRESULT>
 
     public static bool operator ==(HRESULT a, HRESULT b) => a.Value == b.Value;
     public static bool operator !=(HRESULT a, HRESULT b) => a.Value != b.Value;
-    public bool Equals(HRESULT other) => Value == other.Value;
-    public override bool Equals(object? obj) => obj is HRESULT other && Equals(other);
+    public override bool Equals(object? obj) => obj is HRESULT other && Value == other.Value;
     public override int GetHashCode() => Value;
-    public override string ToString() => $"0x{Value:X8}";
 }
 
 /// <summary>A kernel status code, as the cloud files engine takes it back in CfExecute.</summary>
-internal readonly struct NTSTATUS(int value) : IEquatable<NTSTATUS>
+internal readonly struct NTSTATUS(int value)
 {
     public readonly int Value = value;
 
     public static bool operator ==(NTSTATUS a, NTSTATUS b) => a.Value == b.Value;
     public static bool operator !=(NTSTATUS a, NTSTATUS b) => a.Value != b.Value;
-    public bool Equals(NTSTATUS other) => Value == other.Value;
-    public override bool Equals(object? obj) => obj is NTSTATUS other && Equals(other);
+    public override bool Equals(object? obj) => obj is NTSTATUS other && Value == other.Value;
     public override int GetHashCode() => Value;
-    public override string ToString() => $"0x{Value:X8}";
 }
 
 /// <summary>An open handle; here a file descriptor.</summary>

@@ -12,8 +12,8 @@ namespace LanroZa.App.Views;
 public sealed record SearchRow(string Name, string Location, string Glyph, SearchResult Result);
 
 /// <summary>
-/// Finds files and folders in the LanroZa folder by name, from the local listing, and opens,
-/// reveals or shares the one picked. Created once and kept: the hot key and the flyout's
+/// Finds files and folders in the LanroZa folder by name, from the local listing, and opens or
+/// reveals the one picked. Created once and kept: the hot key and the flyout's
 /// Search button toggle it.
 /// </summary>
 public sealed partial class SearchWindow : Window
@@ -91,7 +91,6 @@ public sealed partial class SearchWindow : Window
         var selected = ResultList.SelectedItem is SearchRow;
         OpenButton.IsEnabled = selected;
         RevealButton.IsEnabled = selected;
-        ShareButton.IsEnabled = selected;
     }
 
     private void ResultList_SelectionChanged(object sender, SelectionChangedEventArgs e) => RenderButtons();
@@ -102,11 +101,6 @@ public sealed partial class SearchWindow : Window
     private void Open_Click(object sender, RoutedEventArgs e) => RunSelected(_shell.OpenPath);
 
     private void Reveal_Click(object sender, RoutedEventArgs e) => RunSelected(_shell.RevealPath);
-
-    private void Share_Click(object sender, RoutedEventArgs e)
-    {
-        if (ResultList.SelectedItem is SearchRow row) Run(row, path => _shell.ShowShare(new ShareTarget(row.Result.Node.Id, null, path)));
-    }
 
     private void Root_PreviewKeyDown(object sender, KeyRoutedEventArgs e)
     {
@@ -135,15 +129,11 @@ public sealed partial class SearchWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>Hides first, so what opens is not behind the window, then acts on the selected
+    /// item's path in the folder.</summary>
     private void RunSelected(Action<string> action)
     {
-        if (ResultList.SelectedItem is SearchRow row) Run(row, action);
-    }
-
-    /// <summary>Hides first, so what opens is not behind the window, then acts on the item's
-    /// path in the folder.</summary>
-    private void Run(SearchRow row, Action<string> action)
-    {
+        if (ResultList.SelectedItem is not SearchRow row) return;
         Hide();
         var node = row.Result.Node;
         action(_model.Host?.PathForNode(node.Id) ?? Path.Combine(row.Result.Location, node.Name));

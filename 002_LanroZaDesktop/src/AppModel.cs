@@ -597,7 +597,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
         await StartSessionAsync();
         if (Host is not { } host || _sync is not { } sync) return;
         await sync.PullAsync();
-        var kept = Store.Pins().Select(pin => host.PathForNode(pin.NodeId)).OfType<string>().ToList();
+        var kept = KeptPaths(host);
         if (kept.Count > 0) await host.PinAsync(kept);
     }
 
@@ -635,7 +635,7 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
     public async Task FreeUpSpaceAsync()
     {
         var host = Host ?? throw new InvalidOperationException("Finish setting up LanroZa first.");
-        var kept = Store.Pins().Select(pin => host.PathForNode(pin.NodeId)).OfType<string>().ToList();
+        var kept = KeptPaths(host);
         var entries = new List<string>();
         var folders = new Stack<string>([host.RootPath]);
         while (folders.TryPop(out var folder))
@@ -645,6 +645,10 @@ public sealed partial class AppModel : ObservableObject, IAsyncDisposable
                 else if (host.NodeIdForPath(path) is { } id && !Store.IsPinned(id)) entries.Add(path);
         if (entries.Count > 0) await host.FreeUpAsync(entries);
     }
+
+    /// <summary>Where the files and folders kept on this PC are in the folder, for those placed there.</summary>
+    private List<string> KeptPaths(ICloudFilesHost host) =>
+        Store.Pins().Select(pin => host.PathForNode(pin.NodeId)).OfType<string>().ToList();
 
     /// <summary>Files and folders whose names match, each with the folder it is in.</summary>
     public IReadOnlyList<SearchResult> Search(string query)

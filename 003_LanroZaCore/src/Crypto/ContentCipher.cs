@@ -201,7 +201,7 @@ public sealed class ContentCipher : IDisposable
         return ProcessAsync(
             source, destination, span, encrypt: true,
             keepStart: span.PlainStart, keepEnd: ContentLayout.Chunk(Size, lastChunk).PlainEnd,
-            cancellationToken);
+            toEnd: lastChunk == ChunkCount - 1, cancellationToken);
     }
 
     /// <summary>Decrypts a whole file from <paramref name="source"/> to <paramref name="destination"/>.</summary>
@@ -217,7 +217,7 @@ public sealed class ContentCipher : IDisposable
         return ProcessAsync(
             source, destination, span, encrypt: false,
             keepStart: span.PlainStart, keepEnd: ContentLayout.Chunk(Size, lastChunk).PlainEnd,
-            cancellationToken);
+            toEnd: lastChunk == ChunkCount - 1, cancellationToken);
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ public sealed class ContentCipher : IDisposable
     {
         var span = ContentLayout.CipherRange(Size, start, end);
         // keepStart/keepEnd trim the first and last chunk to the requested range.
-        return ProcessAsync(cipherBody, destination, span, encrypt: false, keepStart: start, keepEnd: end, cancellationToken);
+        return ProcessAsync(cipherBody, destination, span, encrypt: false, keepStart: start, keepEnd: end, toEnd: true, cancellationToken);
     }
 
     public void Dispose() => _aes.Dispose();
@@ -346,7 +346,7 @@ public sealed class ContentCipher : IDisposable
     }
 
     private async Task ProcessAsync(
-        Stream source, Stream destination, CipherRange span, bool encrypt, long keepStart, long keepEnd,
+        Stream source, Stream destination, CipherRange span, bool encrypt, long keepStart, long keepEnd, bool toEnd,
         CancellationToken cancellationToken)
     {
         // Bad input lengths count as Invalid when encrypting and as Authentication when
@@ -388,8 +388,9 @@ public sealed class ContentCipher : IDisposable
             }
 
             // A stream longer than the span is as wrong as one shorter: ciphertext appended after the
-            // last chunk would otherwise be ignored silently.
-            if (await source.ReadAsync(input.AsMemory(0, 1), cancellationToken).ConfigureAwait(false) > 0)
+            // last chunk would otherwise be ignored silently. A run that stops short of the file's last
+            // chunk leaves the following chunks in the source.
+            if (toEnd && await source.ReadAsync(input.AsMemory(0, 1), cancellationToken).ConfigureAwait(false) > 0)
             {
                 throw new E2ECryptoException(failure, "stream longer than expected");
             }

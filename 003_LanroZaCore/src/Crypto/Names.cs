@@ -75,8 +75,12 @@ public static class Names
         }
     }
 
-    public static byte[] Encrypt(ReadOnlySpan<byte> nameKey, string name) =>
-        Seal.Encrypt(nameKey, SealLabel.Name, Pad(name));
+    public static byte[] Encrypt(ReadOnlySpan<byte> nameKey, string name)
+    {
+        var encrypted = Seal.Encrypt(nameKey, SealLabel.Name, Pad(name));
+        // Refused here too, or the name would be stored where Decrypt can never read it back.
+        return encrypted.Length > MaxEncryptedSize ? throw E2ECryptoException.Invalid("name too long") : encrypted;
+    }
 
     public static string Decrypt(ReadOnlySpan<byte> nameKey, ReadOnlySpan<byte> encryptedName)
     {

@@ -145,13 +145,15 @@ public sealed class KeyRing
         }
 
         // Unwrap is safe outside the lock: it only reads the immutable derived keys.
-        var fileKey = RequireKeys().UnwrapFileKey(Base64Url.Decode(enc.WrappedKey));
+        var keys = RequireKeys();
+        var fileKey = keys.UnwrapFileKey(Base64Url.Decode(enc.WrappedKey));
 
         using (_lock.EnterScope())
         {
             // Two threads missing on the same wrapped key both unwrap it; TryAdd keeps the first,
-            // and each caller still gets a correct copy.
-            if (_fileKeys.TryAdd(enc.WrappedKey, fileKey))
+            // and each caller still gets a correct copy. A key unwrapped under keys that a Reload
+            // has dropped since is handed out but not cached.
+            if (ReferenceEquals(keys, _keys) && _fileKeys.TryAdd(enc.WrappedKey, fileKey))
             {
                 _fileKeyOrder.AddLast(enc.WrappedKey);
                 // Eviction is by insertion order: a cache hit does not move an entry, so at most

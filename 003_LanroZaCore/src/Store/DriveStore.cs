@@ -384,11 +384,14 @@ public sealed class DriveStore : IDisposable
         return path;
     }
 
-    /// <summary>Every descendant of `id`, shallowest first.</summary>
+    /// <summary>
+    /// Every descendant of `id`, shallowest first. Each node has one parent, so a parent cycle reached
+    /// from `id` passes through `id` itself; not entering `id` again ends it.
+    /// </summary>
     public IReadOnlyList<NodeRecord> Descendants(string id) => Read(db => db.Query("""
         WITH RECURSIVE subtree(id, depth) AS (
             SELECT $id, 0 UNION ALL
-            SELECT n.id, s.depth + 1 FROM nodes n JOIN subtree s ON n.parentId = s.id
+            SELECT n.id, s.depth + 1 FROM nodes n JOIN subtree s ON n.parentId = s.id AND n.id != $id
         )
         SELECT nodes.* FROM nodes JOIN subtree ON nodes.id = subtree.id
         WHERE subtree.depth > 0 ORDER BY subtree.depth, nodes.nameKey, nodes.id

@@ -44,9 +44,10 @@ internal sealed class SyncPlanner
         // skipped before it enters.
         foreach (var node in page)
         {
-            // A node that appears more than once in the page keeps its first record; later records
-            // for the same id are ignored, so Final reflects the first appearance.
-            if (node.Id == "root" || _touched.ContainsKey(node.Id))
+            // A node that appears more than once in the page keeps its place from its first record,
+            // and a later record replaces its entry, so Final reflects the last appearance; the
+            // stored state comes from the same cached row each time.
+            if (node.Id == "root")
             {
                 continue;
             }

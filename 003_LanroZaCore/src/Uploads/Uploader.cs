@@ -39,7 +39,7 @@ public sealed class Uploader(
     readonly HashSet<long> _inFlight = [];
     /// <summary>Ids whose transfer session exists in the current run.</summary>
     readonly HashSet<long> _sessionReady = [];
-    /// <summary>Snapshots an in-flight upload is reading right now; a sweep must not delete them out from under it.</summary>
+    /// <summary>Snapshots an upload has made and not yet stored in its record; a sweep must not delete them out from under it.</summary>
     readonly HashSet<string> _liveSnapshots = new(StringComparer.Ordinal);
     /// <summary>
     /// At most one wake is pending, so several Wake calls between passes collapse into one extra
@@ -58,8 +58,11 @@ public sealed class Uploader(
         // this is the default token, which never cancels.
         _running = cancellationToken;
         while (!cancellationToken.IsCancellationRequested) {
+            // Read before the pass, so an attempt that falls due while the pass runs is still found
+            // below instead of being taken as neither due nor scheduled.
+            var passStarted = _time.GetUtcNow();
             await ProcessPendingAsync(cancellationToken).ConfigureAwait(false);
-            var nextAttempt = _store.NextUploadAttempt(_time.GetUtcNow());
+            var nextAttempt = _store.NextUploadAttempt(passStarted);
             // A due time already in the past waits zero rather than a negative span; with nothing
             // scheduled only Wake or cancellation ends the wait.
             var wait = nextAttempt is { } due ? Max(due - _time.GetUtcNow(), TimeSpan.Zero) : Timeout.InfiniteTimeSpan;
@@ -151,6 +154,8 @@ public sealed class Uploader(
             using (_lock.EnterScope()) {
                 _inFlight.Remove(id);
             }
+            // The run loop may be waiting without a due time; a retry scheduled here needs it to look again.
+            Wake();
         }
     }
 
@@ -315,7 +320,7 @@ public sealed class Uploader(
         CreateUploadPayload payload;
         UploadSession created;
 
-        var replaced = record is { UploadId: { } anchored } && record.ReplacesUploadId == null ? anchored : null;
+        var replaced = record is { UploadId: { } anchored } && record.ReplacesUploadId == null ? anchored : record.ReplacesUploadId;
 
         // With all four fields stored the session is reused and only its part URLs are renewed,
         // one part for single mode.
@@ -331,23 +336,33 @@ public sealed class Uploader(
         // the live file.
         var frozen = await _local.CreateSnapshotAsync(record, cancellationToken).ConfigureAwait(false)
             ?? throw new UploadException(UploadErrorKind.SnapshotMissing, "The file is no longer on this PC");
-        // Dirty is cleared because this snapshot now holds the file's current changes.
-        record = Modify(record.Id, r => r.ResetSession() with { Dirty = false, ReplacesUploadId = replaced });
-        payload = _keyRing is { EncryptsWrites: true } ? EncryptedPayload(record, frozen.Size) : PlainPayload(record, frozen.Size);
-        created = await _api.CreateUploadAsync(payload, replaces: replaced, cancellationToken: cancellationToken)
-            .ConfigureAwait(false);
-        record = Modify(record.Id, r => r with {
-            Size = payload.Size,
-            UploadId = created.UploadId,
-            VersionId = created.VersionId,
-            Mode = created.Mode,
-            PartSize = created.PartSize,
-            PartCount = created.PartCount,
-            SessionExpiresAt = created.ExpiresAt,
-            CompletedParts = [],
-            Enc = payload.Enc,
-            SnapshotName = frozen.Name,
-        });
+        // Live until the record names it, so a sweep in between leaves it alone.
+        using (_lock.EnterScope()) {
+            _liveSnapshots.Add(frozen.Name);
+        }
+        try {
+            // Dirty is cleared because this snapshot now holds the file's current changes.
+            record = Modify(record.Id, r => r.ResetSession() with { Dirty = false, ReplacesUploadId = replaced });
+            payload = _keyRing is { EncryptsWrites: true } ? EncryptedPayload(record, frozen.Size) : PlainPayload(record, frozen.Size);
+            created = await _api.CreateUploadAsync(payload, replaces: replaced, cancellationToken: cancellationToken)
+                .ConfigureAwait(false);
+            record = Modify(record.Id, r => r with {
+                Size = payload.Size,
+                UploadId = created.UploadId,
+                VersionId = created.VersionId,
+                Mode = created.Mode,
+                PartSize = created.PartSize,
+                PartCount = created.PartCount,
+                SessionExpiresAt = created.ExpiresAt,
+                CompletedParts = [],
+                Enc = payload.Enc,
+                SnapshotName = frozen.Name,
+            });
+        } finally {
+            using (_lock.EnterScope()) {
+                _liveSnapshots.Remove(frozen.Name);
+            }
+        }
 
         return (record, [.. created.Parts]);
     }
@@ -622,12 +637,14 @@ public sealed class Uploader(
             return;
         }
 
-        // Any snapshot a stored record names is kept, whatever that record's status.
-        var referenced = _store.Uploads().Select(u => u.SnapshotName).OfType<string>()
-            .ToHashSet(StringComparer.Ordinal);
+        // Any snapshot a stored record names is kept, whatever that record's status. The live set is
+        // read first: a snapshot that leaves it after that is named by its record by the time the
+        // store is read.
+        HashSet<string> referenced;
         using (_lock.EnterScope()) {
-            referenced.UnionWith(_liveSnapshots);
+            referenced = new(_liveSnapshots, StringComparer.Ordinal);
         }
+        referenced.UnionWith(_store.Uploads().Select(u => u.SnapshotName).OfType<string>());
         // A delete that fails now is tried again by the next sweep.
         foreach (var name in names.Where(n => !referenced.Contains(n))) {
             try { _local.DeleteSnapshot(name); } catch (IOException) { }

@@ -44,6 +44,13 @@ public sealed class CryptoTests
         var written = cipher.DecryptRange(start, end, body.AsSpan((int)span.CipherStart, (int)span.Length), range);
         Assert.Equal(10, written);
         Assert.Equal(plain.AsSpan((int)start, 10).ToArray(), range);
+
+        // A run of chunks is read from a source that still holds the chunks after it.
+        var source = new MemoryStream(body);
+        var runs = new MemoryStream();
+        await cipher.DecryptAsync(source, runs, 0, 0);
+        await cipher.DecryptAsync(source, runs, 1, 2);
+        Assert.Equal(plain, runs.ToArray());
     }
 
     [Fact]

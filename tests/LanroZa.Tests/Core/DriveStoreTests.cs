@@ -1,5 +1,6 @@
 using LanroZa.Core.Models;
 using LanroZa.Core.Store;
+using LanroZa.Core.Sync;
 using Xunit;
 
 namespace LanroZa.Tests.Core;
@@ -38,15 +39,18 @@ public sealed class DriveStoreTests : IDisposable
         // Local state survives a server update of the same node.
         _store.SetLocalState("f1", NodeLocalState.Modified);
 
-        _store.ApplySyncPage(
+        // f2 is renamed and then trashed in the same page: its last record is its state after the page.
+        var second = _store.ApplySyncPage(
             [
                 File("f1", "renamed.txt", "d1") with { Seq = 2 },
+                File("f2", "new.txt"),
                 File("f2", "old.txt") with { TrashedAt = Then.AddDays(1) },
                 File("f3", "b.txt", "d1") with { Deleted = true },
             ],
             cursor: 9, plan: true);
 
         Assert.Equal(9, _store.SyncCursor());
+        Assert.Equal([SyncOperationKind.Remove], second!.Operations.Where(o => o.NodeId == "f2").Select(o => o.Kind));
         Assert.Equal(["Docs"], _store.Children(NodeRecord.RootId).Select(n => n.Name));
         Assert.Null(_store.Node("f2"));
         Assert.Null(_store.Node("f3"));
@@ -77,7 +81,11 @@ public sealed class DriveStoreTests : IDisposable
         _store.ApplySyncPage([Folder("d1", "Photos") with { TrashedAt = Then }], cursor: 4, plan: true);
 
         Assert.Empty(_store.Descendants(NodeRecord.RootId));
+
+        // Two folders that name each other as parent: the walk down from either ends.
+        _store.ApplySyncPage([Folder("c1", "Loop", "c2"), Folder("c2", "Back", "c1")], cursor: 5, plan: false);
+        Assert.Equal(["c2"], _store.Descendants("c1").Select(n => n.Id));
         Assert.False(_store.HasEncryptedNodes());
-        Assert.Equal(4, _store.SyncCursor());
+        Assert.Equal(5, _store.SyncCursor());
     }
 }

@@ -81,6 +81,8 @@ public sealed class AppModelSharingTests
         Assert.True(sheet.IsUploading);
         Assert.Null(sheet.Share!.NodeId);
         Assert.NotNull(sheet.Link);
+        // Storage drops the session before the file is sent: the next session takes the link over.
+        lock (app.Server.State.Gate) app.Server.State.Uploads.Remove(sheet.Share.UploadId!);
         await DesktopApp.Until(() => sheet.NodeId is not null, "the sheet on the uploaded node");
         Assert.Equal(app.Model.Host.NodeIdForPath(path), sheet.NodeId);
         sheet.Close();

@@ -465,9 +465,15 @@ public sealed partial class DriveFolder
     /// <summary>Drops every queued upload at or under a path that no longer exists.</summary>
     private void DropPendingUploads(string path)
     {
-        // Uploads are matched by the key their file is known by now, after any renames.
+        // Uploads are matched by the key their file is known by now, after any renames, and the
+        // rename mappings that lead there go with them.
         foreach (var upload in _store.Uploads().Where(u => IsSameOrBelow(CurrentKey(u.LocalKey), path)))
+        {
+            var key = CurrentKey(upload.LocalKey);
+            foreach (var old in _renamedKeys.Keys.Where(k => string.Equals(CurrentKey(k), key, StringComparison.OrdinalIgnoreCase)).ToList())
+                _renamedKeys.TryRemove(old, out _);
             _store.DeleteUpload(upload.Id);
+        }
     }
 
     /// <summary>Moves every queued upload at or under a renamed path along with it.</summary>
@@ -479,6 +485,8 @@ public sealed partial class DriveFolder
             // "C:\D\b\x.txt". The old-to-new mapping lets UploadedAsync find the file.
             var key = to + upload.LocalKey[from.Length..];
             _renamedKeys[upload.LocalKey] = key;
+            // What the file looked like at its snapshot moves with it, so UploadedAsync finds it.
+            if (_snapshotted.TryRemove(upload.LocalKey, out var stamp)) _snapshotted[key] = stamp;
             // An upload of an existing node keeps its server name; only a new file takes the new
             // name.
             _store.ModifyUpload(upload.Id, u => u.NodeId is not null
@@ -744,8 +752,10 @@ public sealed partial class DriveFolder
         {
             // A rename may have moved the file while we waited for the tree.
             path = CurrentKey(upload.LocalKey);
-            // The rename mapping is consumed; the file's current key is already in hand.
-            _renamedKeys.TryRemove(upload.LocalKey, out _);
+            // Every rename mapping that leads to the file is consumed; the file's current key is
+            // already in hand.
+            foreach (var old in _renamedKeys.Keys.Where(k => string.Equals(CurrentKey(k), path, StringComparison.OrdinalIgnoreCase)).ToList())
+                _renamedKeys.TryRemove(old, out _);
 
             (long Size, DateTime LastWrite)? seen = _snapshotted.TryRemove(path, out var stamp) ? stamp : null;
             var conversion = new Conversion(node, conflict, conflict ? upload.NodeId : null, seen,

@@ -120,6 +120,29 @@ public sealed class CloudFilesHostTests
     }
 
     [Fact]
+    public async Task AFileRenamedTwiceWhileUploading_LeavesANameItHadFreeForANewFile()
+    {
+        await using var app = await DesktopApp.LaunchAsync();
+        await app.StartAsync();
+        app.Model.UploadLimitBytesPerSecond = 100_000;
+        // The first file leaves six seconds of the allowance owed, which the next one waits out.
+        await app.AddFileAsync("big.bin", 600_000);
+        var root = app.Model.SyncRootPath;
+        await File.WriteAllTextAsync(Path.Combine(root, "a.txt"), "first");
+        await DesktopApp.Until(() => app.Model.Store.Uploads().Any(u => u.SnapshotName is not null), "the snapshot taken");
+
+        var middle = Path.Combine(root, "b.txt");
+        File.Move(Path.Combine(root, "a.txt"), middle);
+        File.Move(middle, Path.Combine(root, "c.txt"));
+        await DesktopApp.Until(() => app.Model.Store.Uploads().Count == 0, "the renamed file uploaded");
+        await File.WriteAllTextAsync(middle, "second file");
+
+        var id = await UploadedAsync(app, middle);
+        Assert.Equal("second file".Length, (await app.Model.Api.NodeAsync(id)).Size);
+        Assert.Equal("second file", await File.ReadAllTextAsync(middle));
+    }
+
+    [Fact]
     public async Task FreeUpSpace_TurnsDownloadedFilesBackIntoPlaceholders_AndLeavesKeptFilesAlone()
     {
         await using var app = await DesktopApp.LaunchAsync();

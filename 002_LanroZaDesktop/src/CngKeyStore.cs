@@ -46,8 +46,8 @@ public sealed class CngKeyStore : IKeyStore
 
     public ECDiffieHellman? LoadDeviceKey()
     {
-        // The caller owns and disposes the returned key.
-        lock (_lock) return Open() is { } key ? new ECDiffieHellmanCng(key) : null;
+        // The caller owns and disposes the returned key, which holds its own handle; the opened one is disposed.
+        lock (_lock) return Open() is { } key ? Dispose(key, new ECDiffieHellmanCng(key)) : null;
     }
 
     public ECDiffieHellman CreateDeviceKey()
@@ -66,7 +66,7 @@ public sealed class CngKeyStore : IKeyStore
                 if (SupportsGrants(tpm))
                 {
                     Log.Info("device key created in the TPM");
-                    return new ECDiffieHellmanCng(tpm);
+                    return Dispose(tpm, new ECDiffieHellmanCng(tpm));
                 }
                 Log.Warn("the TPM can't derive grant keys; using the software key provider");
                 // Open checks the platform provider first, so a TPM key left in place here would
@@ -77,7 +77,7 @@ public sealed class CngKeyStore : IKeyStore
             var software = TryCreate(CngProvider.MicrosoftSoftwareKeyStorageProvider)
                 ?? throw new CryptographicException("Couldn't create a device key");
             Log.Info("device key created in the software key provider");
-            return new ECDiffieHellmanCng(software);
+            return Dispose(software, new ECDiffieHellmanCng(software));
         }
     }
 

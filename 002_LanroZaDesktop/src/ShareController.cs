@@ -128,7 +128,7 @@ public sealed partial class ShareController : ObservableObject
         // it.
         Phase = SharePhase.Loading;
         // A folder has a node id before it uploads anything, so a link can be made at once.
-        await PerformAsync(IsFolder ? "Creating link…" : null, async progress =>
+        await PerformAsync(IsUploading ? null : "Creating link…", async progress =>
         {
             if (Target.UploadRowId is { } rowId)
                 try

@@ -97,8 +97,10 @@ public static class ShellClient
             {
                 return "LanroZa didn't respond. Try again in a moment.";
             }
-            var response = JsonSerializer.Deserialize(line, ShellJson.Default.WireResponse);
             // An unparseable or null response, or one without Ok, becomes a failure message.
+            ShellPipeServer.WireResponse? response = null;
+            try { response = JsonSerializer.Deserialize(line, ShellJson.Default.WireResponse); }
+            catch (JsonException) { }
             return response is { Ok: true } ? null : response?.Error ?? "LanroZa couldn't do that.";
         }
     }

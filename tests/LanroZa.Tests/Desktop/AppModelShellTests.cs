@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using LanroZa.Desktop;
 
 namespace LanroZa.Tests.Desktop;
@@ -27,5 +28,23 @@ public sealed class AppModelShellTests
             new ShellRequest(ShellActions.Share, [paths[0], outside])));
         Assert.Equal("“elsewhere.txt” isn't in your LanroZa folder.", Formatting.Error(refused));
         Assert.Equal(2, app.Shell.Shown.Count(shown => shown.StartsWith("share:", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public async Task AnInstanceThatClosesThePipeWithoutAnAnswer_IsReportedAsAFailure()
+    {
+        var name = "lanroza-test-" + Guid.NewGuid().ToString("N")[..8];
+        using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var closing = Task.Run(async () =>
+        {
+            await server.WaitForConnectionAsync();
+            await server.ReadAsync(new byte[4096]);
+            server.Disconnect();
+        });
+
+        var error = await ShellClient.SendAsync(name, new ShellRequest(ShellActions.Share, ["one.txt"]), () => { });
+
+        await closing;
+        Assert.Equal("LanroZa couldn't do that.", error);
     }
 }

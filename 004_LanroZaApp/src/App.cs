@@ -216,12 +216,16 @@ public partial class App : Application
         // Detached before the tray is disposed so status changes during shutdown can't reach it.
         _model.PropertyChanged -= OnModelChanged;
         _tray.Dispose();
+        // Each wait is capped (3 s for the pipe, 15 s for the session); a timeout throws, is
+        // logged, and the app exits anyway. A pipe that times out still lets the session stop.
         try
         {
-            // Each wait is capped (3 s for the pipe, 15 s for the session); a timeout throws, is
-            // logged, and the app exits anyway.
             if (_pipe is not null) await _pipe.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(3));
             Log.Info("quit: shell pipe closed");
+        }
+        catch (Exception e) { Log.Error("quit: closing the shell pipe failed", e); }
+        try
+        {
             await _model.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(15));
             Log.Info("quit: session stopped");
         }

@@ -48,6 +48,11 @@ public sealed partial class OnboardingWindow : Window
         {
             Log.Error("onboarding: loading the account failed", ex);
         }
+        finally
+        {
+            // Cleared once the load ends, so a failed one is tried again on a later model change.
+            _isLoadingAccount = false;
+        }
     }
 
     private void Render()

@@ -208,6 +208,8 @@ namespace LanroZa.App.Views
                 {
                     Desktop.Log.Error("settings: couldn't save the upload limit", ex);
                     _window.Shell.ShowAlert("Couldn't change the upload speed: " + ex.Message);
+                    // Back to the stored limit, which the failed save left unchanged.
+                    RenderLimit();
                 }
             }
         }

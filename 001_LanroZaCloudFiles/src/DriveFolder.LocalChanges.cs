@@ -469,9 +469,7 @@ public sealed partial class DriveFolder
         // rename mappings that lead there go with them.
         foreach (var upload in _store.Uploads().Where(u => IsSameOrBelow(CurrentKey(u.LocalKey), path)))
         {
-            var key = CurrentKey(upload.LocalKey);
-            foreach (var old in _renamedKeys.Keys.Where(k => string.Equals(CurrentKey(k), key, StringComparison.OrdinalIgnoreCase)).ToList())
-                _renamedKeys.TryRemove(old, out _);
+            ForgetRenamesTo(CurrentKey(upload.LocalKey));
             _store.DeleteUpload(upload.Id);
         }
     }
@@ -754,8 +752,7 @@ public sealed partial class DriveFolder
             path = CurrentKey(upload.LocalKey);
             // Every rename mapping that leads to the file is consumed; the file's current key is
             // already in hand.
-            foreach (var old in _renamedKeys.Keys.Where(k => string.Equals(CurrentKey(k), path, StringComparison.OrdinalIgnoreCase)).ToList())
-                _renamedKeys.TryRemove(old, out _);
+            ForgetRenamesTo(path);
 
             (long Size, DateTime LastWrite)? seen = _snapshotted.TryRemove(path, out var stamp) ? stamp : null;
             var conversion = new Conversion(node, conflict, conflict ? upload.NodeId : null, seen,
@@ -872,6 +869,14 @@ public sealed partial class DriveFolder
         for (var i = 0; i < 8 && _renamedKeys.TryGetValue(key, out var moved); i++) key = moved;
 
         return key;
+    }
+
+    /// <summary>Drops every rename mapping whose chain ends at <paramref name="key"/>.</summary>
+    private void ForgetRenamesTo(string key)
+    {
+        // Collected before removing, so a removed hop doesn't break the chain of a key not yet looked at.
+        foreach (var old in _renamedKeys.Keys.Where(k => string.Equals(CurrentKey(k), key, StringComparison.OrdinalIgnoreCase)).ToList())
+            _renamedKeys.TryRemove(old, out _);
     }
 
     private sealed record Conversion(NodeRecord Node, bool Conflict, string? OriginalId, (long Size, DateTime LastWrite)? Seen, bool Requeued);

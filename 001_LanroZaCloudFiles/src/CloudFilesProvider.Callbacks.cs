@@ -87,8 +87,7 @@ public sealed partial class CloudFilesProvider
 
             string path = FullPath(info, info->NormalizedPath);
             bool isFolder = (parameters->Anonymous.Delete.Flags & CF_CALLBACK_DELETE_FLAGS.CF_CALLBACK_DELETE_FLAG_IS_DIRECTORY) != 0;
-            string process = ProcessName(info);
-            provider._log($"delete {path} by {process}");
+            provider._log($"delete {path} by {ProcessName(info)}");
             provider.Answer(ack, () => provider._changes.DeletingAsync(path, node.Value, isFolder), path);
         }
         catch (Exception) {}
@@ -240,10 +239,10 @@ public sealed partial class CloudFilesProvider
                 {
                     Transfer(request, segment.Offset, segment.Data.Span, Status.SUCCESS);
                 }
-                catch (Win32Exception hr) when (segment.Offset >= requiredEnd)
+                catch (Win32Exception e) when (segment.Offset >= requiredEnd)
                 {
                     // Past the required range a refused transfer only ends the fetch early.
-                    outcome = $"optional range stopped: 0x{unchecked((uint)hr.NativeErrorCode):X8}";
+                    outcome = $"optional range stopped: 0x{unchecked((uint)e.NativeErrorCode):X8}";
                     break;
                 }
                 // This is the extent reached from the aligned start, not a sum of segment sizes.

@@ -85,8 +85,8 @@ public sealed partial class DriveFolder
         var now = DateTimeOffset.UtcNow;
         // A given-up failure is never requeued here. A due one is backdated by SettleDelay so the
         // next pass treats it as settled; an entry already pending is left as it is.
-        foreach (var (path, what) in _failures)
-            if (what is { GaveUp: false } && what.NextAttempt <= now && !_pending.ContainsKey(path)) _pending[path] = now - _options.SettleDelay; 
+        foreach (var (path, failure) in _failures)
+            if (failure is { GaveUp: false } && failure.NextAttempt <= now && !_pending.ContainsKey(path)) _pending[path] = now - _options.SettleDelay; 
     }
 
     /// <summary>The user acted on it themselves: A failure that was given up on is theirs to retry now.</summary>
@@ -498,8 +498,8 @@ public sealed partial class DriveFolder
         // never travel.
         name.StartsWith("~$", StringComparison.Ordinal)
         || name.StartsWith(".~lock.", StringComparison.Ordinal)
-        || name.StartsWith(".lanroza-moving-", StringComparison.Ordinal)
-        || name.StartsWith(".lanroza-stale-", StringComparison.Ordinal)
+        || name.StartsWith(LocalLayout.ParkPrefix, StringComparison.Ordinal)
+        || name.StartsWith(LocalLayout.StalePrefix, StringComparison.Ordinal)
         || name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)
         || name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)
         || name.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase);

@@ -93,7 +93,7 @@ public sealed partial class DriveFolder
 
             // Top-down through a queue that each folder's subfolders feed into, so parents come before children,
             // until the queue drains.
-            var queue = new Queue<(string DriveId, string RelativePath)>();
+            var queue = new Queue<(string FolderId, string RelativePath)>();
             queue.Enqueue(("root", ""));
             var reconciled = 0;
 
@@ -101,7 +101,7 @@ public sealed partial class DriveFolder
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 reconciled++;
-                foreach (var child in ReconcileFolder(folder.DriveId, folder.RelativePath, recurse: true))
+                foreach (var child in ReconcileFolder(folder.FolderId, folder.RelativePath, recurse: true))
                     queue.Enqueue(child);
             }
 
@@ -147,7 +147,7 @@ public sealed partial class DriveFolder
         foreach (var (path, isFolder) in Walk(Root))
         {
             // Set aside by an earlier run: still ours to delete.
-            if (Path.GetFileName(path).StartsWith(".lanroza-stale-", StringComparison.Ordinal))
+            if (Path.GetFileName(path).StartsWith(LocalLayout.StalePrefix, StringComparison.Ordinal))
             {
                 // Set aside files are neither indexed nor queued.
                 lock (_setAside) _setAside.Add(path);
@@ -260,7 +260,7 @@ public sealed partial class DriveFolder
     }
 
     /// <summary>Makes one folder's direct contents agree with the store, returning the server folders inside it.</summary>
-    private List<(string DriveId, string RelativePath)> ReconcileFolder(string folderId, string relativeDir, bool recurse)
+    private List<(string FolderId, string RelativePath)> ReconcileFolder(string folderId, string relativeDir, bool recurse)
     {
         var expected = LocalLayout.Children(_store.Children(folderId));
 
@@ -272,7 +272,7 @@ public sealed partial class DriveFolder
         {
             // Set aside by us: never part of the folder's contents.
             var name = Path.GetFileName(path);
-            if (name.StartsWith(".lanroza-stale-", StringComparison.Ordinal)) continue;
+            if (name.StartsWith(LocalLayout.StalePrefix, StringComparison.Ordinal)) continue;
 
             string? knownId;
             lock (_indexLock)
@@ -298,7 +298,7 @@ public sealed partial class DriveFolder
             local.Add(new LocalEntry(name, knownId, Directory.Exists(path)));
         }
 
-        var queued = new List<(string DriveId, string RelativePath)>();
+        var queued = new List<(string FolderId, string RelativePath)>();
 
         // A local entry counts as the node's when kinds agree and it's a folder, or a file of the
         // same size within 2 s with no queued upload, or one being converted or uploaded as this
@@ -402,7 +402,7 @@ public sealed partial class DriveFolder
     private void SetAside(string path)
     {
         // The hidden name uses the first 12 hex digits of a new GUID.
-        var destination = Path.Combine(Path.GetDirectoryName(path)!, ".lanroza-stale-" + Guid.NewGuid().ToString("N")[..12]);
+        var destination = Path.Combine(Path.GetDirectoryName(path)!, LocalLayout.StalePrefix + Guid.NewGuid().ToString("N")[..12]);
         File.Move(path, destination);
         Unindex(Relative(path));
         File.SetAttributes(destination, File.GetAttributes(destination) | FileAttributes.Hidden);
@@ -436,7 +436,7 @@ public sealed partial class DriveFolder
         var destination = Full(to);
 
         // Read before the move clears the in-sync state.
-        var pinned = placeholder && Placeholders.TryInspect(source) is { InSync: true };
+        var wasInSync = placeholder && Placeholders.TryInspect(source) is { InSync: true };
 
         if (Directory.Exists(source)) Directory.Move(source, destination);
         else File.Move(source, destination);
@@ -445,7 +445,7 @@ public sealed partial class DriveFolder
         if (placeholder)
         {
             Reindex(from, to);
-            if (pinned) Placeholders.SetInSync(destination, true);
+            if (wasInSync) Placeholders.SetInSync(destination, true);
         }
         else MovePendingUploads(source, destination);
     }

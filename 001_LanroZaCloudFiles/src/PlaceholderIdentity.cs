@@ -19,10 +19,9 @@ public static class PlaceholderIdentity
     public static byte[] For(NodeRecord node)
     {
         // A file with no version gets the same id-only blob as a folder.
-        var blob = !node.IsFolder && node.VersionId is not null
+        return !node.IsFolder && node.VersionId is not null
             ? ForFile(new RemoteFile(node.Id, node.VersionId, node.Size, node.Enc), node.UpdatedAt)
             : JsonSerializer.SerializeToUtf8Bytes(new Blob(node.Id), Options);
-        return blob;
     }
 
     /// <summary>Identity for a file the engine described and the
@@ -139,5 +138,5 @@ public sealed record PlaceholderState(
 
     /// <summary>RECALL_ON_DATA_ACCESS bit (not named in
     /// FileAttributes' typed enum).</summary>
-    public bool NeedsRecall => (Attributes & (FileAttributes)0x400000) != 0;
+    public bool NeedsRecall => (Attributes & (FileAttributes)Placeholders.FileAttributeRecallOnDataAccess) != 0;
 }

@@ -27,7 +27,8 @@ public sealed partial class AppModel
     /// <summary>
     /// The link of a new file still uploading, attached to its upload so that it works as soon
     /// as the upload finishes. An upload that has no session to attach to (it is gone, or it
-    /// replaces an existing file) throws <see cref="UploadErrorKind.NoDestination"/>.
+    /// replaces an existing file) throws an <see cref="UploadException"/> of kind
+    /// <see cref="UploadErrorKind.NoDestination"/>.
     /// </summary>
     public async Task<Share> ActiveUploadShareAsync(long uploadRowId)
     {
@@ -68,7 +69,7 @@ public sealed partial class AppModel
         ApiException { Code: DriveErrorCode.ShareChanged } => "This link was just changed on another device. Check it and try again.",
         ApiException { Code: DriveErrorCode.ShareUploading } => "This file is still uploading. Try again when it's done.",
         ApiException { Code: DriveErrorCode.RateLimited } => "Too many requests. Wait a moment and try again.",
-        ApiException { Status: 404 } => "This item is no longer in your LanroZa.",
+        ApiException { IsNotFound: true } => "This item is no longer in your LanroZa.",
         NotSignedInException => "You're signed out. Sign in to LanroZa again to share.",
         UploadException => "The upload didn't finish, so there's no link yet. Try again.",
         HttpRequestException or TimeoutException => "Couldn't reach LanroZa. Check your connection and try again.",

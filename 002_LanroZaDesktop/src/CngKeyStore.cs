@@ -13,7 +13,7 @@ namespace LanroZa.Desktop;
 [SupportedOSPlatform("windows")]
 public sealed class CngKeyStore : IKeyStore
 {
-    private static readonly CngProvider PlatformProvider = new("Microsoft Platform Crypto Provider");
+    private static readonly CngProvider PlatformProvider = CngProvider.MicrosoftPlatformCryptoProvider;
 
     /// <summary>
     /// Protect and Unprotect must use the same entropy; changing it makes existing files fail to
@@ -22,14 +22,14 @@ public sealed class CngKeyStore : IKeyStore
     private static readonly byte[] Entropy =
         Encoding.UTF8.GetBytes("LanroZa master key v1");
 
-    private readonly string keyPath;
+    private readonly string masterKeyPath;
     private readonly string keyName;
     private readonly Lock _lock = new();
 
     public CngKeyStore(string keyName, string masterKeyPath)
     {
         this.keyName = keyName;
-        keyPath = masterKeyPath;
+        this.masterKeyPath = masterKeyPath;
     }
 
     public DeviceKeyProvider Provider
@@ -87,8 +87,8 @@ public sealed class CngKeyStore : IKeyStore
         {
             try
             {
-                if (!File.Exists(keyPath)) return null;
-                var bytes = ProtectedData.Unprotect(File.ReadAllBytes(keyPath), Entropy,
+                if (!File.Exists(masterKeyPath)) return null;
+                var bytes = ProtectedData.Unprotect(File.ReadAllBytes(masterKeyPath), Entropy,
                     DataProtectionScope.CurrentUser);
                 try
                 {
@@ -121,7 +121,7 @@ public sealed class CngKeyStore : IKeyStore
                     keys.EncryptsWrites),
                 JsonSerializerOptions.Web);
             // CurrentUser scope: only the same Windows user can decrypt the file.
-            AtomicFile.Write(keyPath, ProtectedData.Protect(json, Entropy,
+            AtomicFile.Write(masterKeyPath, ProtectedData.Protect(json, Entropy,
                 DataProtectionScope.CurrentUser));
             CryptographicOperations.ZeroMemory(json);
         }
@@ -130,14 +130,14 @@ public sealed class CngKeyStore : IKeyStore
     public void DeleteAccountKeys()
     {
         // File.Delete doesn't throw when the file is already gone.
-        lock (_lock) File.Delete(keyPath);
+        lock (_lock) File.Delete(masterKeyPath);
     }
 
     public void DeleteAll()
     {
         lock (_lock)
         {
-            File.Delete(keyPath);
+            File.Delete(masterKeyPath);
             DeleteKey();
         }
     }
@@ -155,8 +155,8 @@ public sealed class CngKeyStore : IKeyStore
         return null;
     }
 
-    /// <summary>Deletes the device key wherever it lives — a leftover in the software
-    /// provider would shadow a fresh key in the TPM.</summary>
+    /// <summary>Deletes the device key wherever it lives — a leftover in the TPM would shadow
+    /// a fresh key in the software provider.</summary>
     private void DeleteKey()
     {
         while (Open() is { } key) key.Delete();

@@ -57,7 +57,7 @@ public sealed record AppPaths
     public static AppPaths Current()
     {
         // An installed build is single-instance — no profile. The dev profile comes from the
-        // environment (set by run.ps1 -Profile), or from a `LanroZa.profile` file beside
+        // environment, or from a `LanroZa.profile` file beside
         // the executable — for an exe launched outside the terminal, like a taskbar shortcut.
         string? profile = Environment.GetEnvironmentVariable("LANROZA_PROFILE");
         string marker = Path.Combine(AppContext.BaseDirectory, "LanroZa.profile");

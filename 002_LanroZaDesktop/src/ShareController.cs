@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using LanroZa.Core;
 using LanroZa.Core.Api;
+using LanroZa.Core.Crypto;
 using LanroZa.Core.Models;
 using LanroZa.Core.Shares;
 using LanroZa.Core.Store;
@@ -17,7 +18,7 @@ namespace LanroZa.Desktop;
 public sealed partial class ShareController : ObservableObject
 {
     /// <summary>The website allows at most this many characters in a share password.</summary>
-    public const int PasswordMaxLength = 128;
+    public const int PasswordMaxLength = ShareLink.PasswordMaxLength;
 
     private readonly AppModel _model;
     private SharePhase _phase;
@@ -248,8 +249,7 @@ public sealed partial class ShareController : ObservableObject
         // Only Share is replaced, not Link: an expiry change does not alter the address.
         await PerformAsync("Saving…", async progress =>
         {
-            var updated = await _model.Api.UpdateShareAsync(share.Id, date);
-            Share = updated;
+            Share = await _model.Api.UpdateShareAsync(share.Id, date);
         });
         // Raised even when saving failed, because Warning depends on the record's status, which an
         // expiry can move into or out of Expired.
@@ -456,10 +456,10 @@ public sealed partial class ShareController : ObservableObject
         // and the message is measured in UTF-16 units, unlike PasswordLength.
         if (recipients.FirstOrDefault(r => !IsValidEmail(r)) is { } bad)
             return $"“{bad}” isn't a valid email address.";
-        if (recipients.Count > 10)
-            return $"Send to at most {10} people at a time.";
-        if (message.Length > 1000)
-            return $"Keep the message under {1000} characters.";
+        if (recipients.Count > ShareLimits.EmailMaxRecipients)
+            return $"Send to at most {ShareLimits.EmailMaxRecipients} people at a time.";
+        if (message.Length > ShareLimits.EmailMessageMax)
+            return $"Keep the message under {ShareLimits.EmailMessageMax} characters.";
         return null;
     }
 

@@ -140,9 +140,9 @@ public sealed class ContentFetcher
             {
                 continue;
             }
-            ReadOnlySpan<byte> splits = segment.Data.Span.Slice(
+            ReadOnlySpan<byte> slice = segment.Data.Span.Slice(
                 (int)(from - segment.Offset), (int)(to - from));
-            splits.CopyTo(result.AsSpan((int)(from - offset)));
+            slice.CopyTo(result.AsSpan((int)(from - offset)));
         }
         return result;
     }

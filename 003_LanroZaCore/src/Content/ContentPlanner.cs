@@ -49,7 +49,7 @@ public static class ContentPlanner
         if (offset < 0 || length <= 0 || offset >= size)
             return Array.Empty<SegmentPlan>();
 
-        var unit = encrypted ? 1_048_576L : PlainAlignment;
+        long unit = encrypted ? ContentLayout.ChunkSize : PlainAlignment;
         // The step is segmentSize rounded up to whole units, and is at least one unit. For
         // example, encrypted with a segmentSize of 3,000,000 gives a step of 3,145,728.
         var step = Math.Max(unit, (segmentSize + unit - 1) / unit * unit);

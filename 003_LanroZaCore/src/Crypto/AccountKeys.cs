@@ -17,7 +17,7 @@ public sealed class AccountKeys : IDisposable
     public AccountKeys(ReadOnlySpan<byte> masterKey)
     {
         // The length is checked before any sub-key is derived from it.
-        MasterKey = E2E.Expect(masterKey, 32, "master key");
+        MasterKey = E2E.Expect(masterKey, E2E.KeySize, "master key");
         // Each label yields an independent key. Changing a label changes that key, and data
         // already sealed under the old one no longer opens.
         WrapKey = E2E.Hkdf(masterKey, "wrap");
@@ -41,10 +41,10 @@ public sealed class AccountKeys : IDisposable
     public byte[] OwnerProofHash => ComputeOwnerProofHash(OwnerProof);
 
     /// <summary>New random 32-byte master key.</summary>
-    public static byte[] GenerateMasterKey() => E2E.RandomBytes(32);
+    public static byte[] GenerateMasterKey() => E2E.RandomBytes(E2E.KeySize);
 
     /// <summary>New random 32-byte file key.</summary>
-    public static byte[] GenerateFileKey() => E2E.RandomBytes(32);
+    public static byte[] GenerateFileKey() => E2E.RandomBytes(E2E.KeySize);
 
     /// <summary>Host-side hash a caller is compared against. See <see cref="OwnerProof"/>.</summary>
     public static byte[] ComputeOwnerProofHash(ReadOnlySpan<byte> ownerProof) =>
@@ -54,16 +54,16 @@ public sealed class AccountKeys : IDisposable
     public static byte[] WrapFileKey(ReadOnlySpan<byte> wrapKey, ReadOnlySpan<byte> fileKey)
     {
         // Only 32-byte file keys are wrapped; the unwrap side enforces the same length.
-        E2E.ExpectLength(fileKey, 32, "file key");
+        E2E.ExpectLength(fileKey, E2E.KeySize, "file key");
         return Seal.Encrypt(wrapKey, SealLabel.FileKey, fileKey);
     }
 
     /// <summary>Opens a file key wrapped with <see cref="WrapFileKey(ReadOnlySpan{byte},ReadOnlySpan{byte})"/>.</summary>
     public static byte[] UnwrapFileKey(ReadOnlySpan<byte> wrapKey, ReadOnlySpan<byte> wrapped) =>
-        E2E.ExpectUnwrapped(Seal.Decrypt(wrapKey, SealLabel.FileKey, wrapped), 32, "file key");
+        E2E.ExpectUnwrapped(Seal.Decrypt(wrapKey, SealLabel.FileKey, wrapped), E2E.KeySize, "file key");
 
-    public byte[] WrapFileKey(ReadOnlySpan<byte> fileKey) => WrapFileKey((ReadOnlySpan<byte>)WrapKey, fileKey);
-    public byte[] UnwrapFileKey(ReadOnlySpan<byte> wrapped) => UnwrapFileKey((ReadOnlySpan<byte>)WrapKey, wrapped);
+    public byte[] WrapFileKey(ReadOnlySpan<byte> fileKey) => WrapFileKey(WrapKey, fileKey);
+    public byte[] UnwrapFileKey(ReadOnlySpan<byte> wrapped) => UnwrapFileKey(WrapKey, wrapped);
 
     /// <summary>Encrypts a file name under the account's name key. See <see cref="Names"/> for the envelope.</summary>
     public byte[] EncryptName(string name) => Names.Encrypt(NameKey, name);

@@ -10,7 +10,7 @@ namespace LanroZa.Core.Crypto;
 /// <remarks>Chunks hold at most 1 MiB of plaintext, each followed by a 16-byte tag.</remarks>
 public sealed class ContentCipher : IDisposable
 {
-    private const int TagSize = 16;
+    private const int TagSize = E2E.TagSize;
     /// <summary>
     /// Every chunk uses the same associated data; a chunk's position is bound only through its
     /// nonce.
@@ -46,7 +46,7 @@ public sealed class ContentCipher : IDisposable
         }
 
         using var aes = Seal.CreateAes(fileKey);
-        var output = new byte[plaintext.Length + 16];
+        var output = new byte[plaintext.Length + TagSize];
         // isLast comes from the caller here, not from a Size, so the opening side must pass the
         // same flag or authentication fails.
         Encrypt(aes, index, isLast, plaintext, output);
@@ -276,13 +276,13 @@ public sealed class ContentCipher : IDisposable
         {
             // Example: Size 2.5 MiB, firstChunk 1, overhead 16. Chunk 1 adds 1 MiB+16 and chunk 2
             // adds 0.5 MiB+16, so a length of 1.5 MiB+32 returns 2.
-            var segment = accumulated + PlainLength(index) + overhead;
-            if (segment > length)
+            var total = accumulated + PlainLength(index) + overhead;
+            if (total > length)
             {
                 break;
             }
 
-            accumulated = segment;
+            accumulated = total;
             if (accumulated == length)
             {
                 return index;

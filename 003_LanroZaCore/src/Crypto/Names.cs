@@ -34,7 +34,7 @@ public static class Names
 
     public static string Hmac(ReadOnlySpan<byte> nameIndexKey, string name)
     {
-        E2E.ExpectLength(nameIndexKey, Padding, "name index key");
+        E2E.ExpectLength(nameIndexKey, E2E.KeySize, "name index key");
         return E2E.ToHex(HMACSHA256.HashData(nameIndexKey, Encoding.UTF8.GetBytes(Fold(name))));
     }
 

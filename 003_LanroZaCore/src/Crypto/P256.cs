@@ -29,15 +29,15 @@ public static class P256
     public static byte[] ExportPublicKey(ECDiffieHellman key)
     {
         var point = key.ExportParameters(includePrivateParameters: false).Q;
-        var compressed = new byte[PublicKeySize];
+        var uncompressed = new byte[PublicKeySize];
         // This is the SEC1 uncompressed prefix. ParsePoint rejects any other first byte, so
         // exported keys round-trip through ImportPublicKey.
-        compressed[0] = 0x04;
+        uncompressed[0] = 0x04;
         // Coordinates can come back shorter than 32 bytes when they have leading zeros. Padding
         // keeps X and Y at the fixed offsets 1 and 33.
-        LeftPad(point.X!, compressed.AsSpan(1, CoordinateSize));
-        LeftPad(point.Y!, compressed.AsSpan(1 + CoordinateSize, CoordinateSize));
-        return compressed;
+        LeftPad(point.X!, uncompressed.AsSpan(1, CoordinateSize));
+        LeftPad(point.Y!, uncompressed.AsSpan(1 + CoordinateSize, CoordinateSize));
+        return uncompressed;
     }
 
     /// <summary>The 32-byte big-endian private scalar.</summary>
@@ -47,7 +47,7 @@ public static class P256
         try
         {
             if (parameters.D is null) throw E2ECryptoException.Invalid("not a private key");
-            var scalar = new byte[CoordinateSize];
+            var scalar = new byte[PrivateScalarSize];
             LeftPad(parameters.D, scalar);
             return scalar;
         }
@@ -111,7 +111,7 @@ public static class P256
         byte[] ikm = privateKey.DeriveKeyFromHmac(peer.PublicKey, HashAlgorithmName.SHA256, realSalt);
         try
         {
-            var key = new byte[32];
+            var key = new byte[E2E.KeySize];
             HKDF.Expand(HashAlgorithmName.SHA256, ikm, key, E2E.Label(info));
             return key;
         }

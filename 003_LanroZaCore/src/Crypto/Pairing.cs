@@ -57,14 +57,14 @@ public static class Pairing
 
     public static DeviceGrant CreateGrant(ReadOnlySpan<byte> masterKey, string deviceId, ReadOnlySpan<byte> devicePublicKey, ECDiffieHellman ephemeral)
     {
-        Span<byte> nonce = stackalloc byte[12];
+        Span<byte> nonce = stackalloc byte[E2E.NonceSize];
         RandomNumberGenerator.Fill(nonce);
         return CreateGrant(masterKey, deviceId, devicePublicKey, ephemeral, nonce);
     }
 
     internal static DeviceGrant CreateGrant(ReadOnlySpan<byte> masterKey, string deviceId, ReadOnlySpan<byte> devicePublicKey, ECDiffieHellman ephemeral, ReadOnlySpan<byte> nonce)
     {
-        E2E.ExpectLength(masterKey, NonceSize, "master key");
+        E2E.ExpectLength(masterKey, E2E.KeySize, "master key");
         var objectId = E2E.ObjectId(deviceId);
         var approverPublicKey = P256.ExportPublicKey(ephemeral);
         // The salt is the approver key followed by the device key. OpenGrant builds it in the same
@@ -93,7 +93,7 @@ public static class Pairing
         try
         {
             var masterKey = Seal.Decrypt(key, SealLabel.DeviceGrant, grant.Wrap, objectId);
-            return E2E.ExpectUnwrapped(masterKey, NonceSize, "master key");
+            return E2E.ExpectUnwrapped(masterKey, E2E.KeySize, "master key");
         }
         finally
         {

@@ -108,14 +108,14 @@ public static class RecoveryKey
 
     public static byte[] WrapMasterKey(ReadOnlySpan<byte> recoveryKey, string userId, ReadOnlySpan<byte> masterKey)
     {
-        Span<byte> nonce = stackalloc byte[12];
+        Span<byte> nonce = stackalloc byte[E2E.NonceSize];
         RandomNumberGenerator.Fill(nonce);
         return WrapMasterKey(recoveryKey, userId, masterKey, nonce);
     }
 
     internal static byte[] WrapMasterKey(ReadOnlySpan<byte> recoveryKey, string userId, ReadOnlySpan<byte> masterKey, ReadOnlySpan<byte> nonce)
     {
-        E2E.ExpectLength(masterKey, 32, "master key");
+        E2E.ExpectLength(masterKey, E2E.KeySize, "master key");
         var objectId = E2E.ObjectId(userId);
         var kek = DeriveKek(recoveryKey);
         try
@@ -137,7 +137,7 @@ public static class RecoveryKey
         try
         {
             var masterKey = Seal.Decrypt(kek, SealLabel.MkRecovery, recoveryWrap, objectId);
-            return E2E.ExpectUnwrapped(masterKey, 32, "master key");
+            return E2E.ExpectUnwrapped(masterKey, E2E.KeySize, "master key");
         }
         finally
         {

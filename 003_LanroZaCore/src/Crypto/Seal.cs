@@ -14,7 +14,7 @@ public static class Seal
     /// The overhead is one format byte, a 12-byte nonce and a 16-byte GCM tag, so every envelope is
     /// plaintext length + 29 bytes.
     /// </summary>
-    public const int Overhead = 1 + 12 + 16;
+    public const int Overhead = 1 + E2E.NonceSize + E2E.TagSize;
 
     /// <summary>The fixed AEAD label for an envelope kind.</summary>
     public static string LabelName(SealLabel label) => label switch
@@ -37,7 +37,7 @@ public static class Seal
     /// the envelope's label followed by <paramref name="context"/>.</summary>
     public static byte[] Encrypt(ReadOnlySpan<byte> key, SealLabel label, ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> context = default)
     {
-        Span<byte> nonce = stackalloc byte[12];
+        Span<byte> nonce = stackalloc byte[E2E.NonceSize];
         // Each call uses a fresh random 96-bit nonce, because GCM nonces must never repeat under
         // the same key.
         RandomNumberGenerator.Fill(nonce);
@@ -46,14 +46,14 @@ public static class Seal
 
     internal static byte[] EncryptWithNonce(ReadOnlySpan<byte> key, SealLabel label, ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> context, ReadOnlySpan<byte> nonce)
     {
-        E2E.ExpectLength(nonce, 12, nameof(nonce));
+        E2E.ExpectLength(nonce, E2E.NonceSize, nameof(nonce));
         using var aes = CreateAes(key);
         var output = new byte[Overhead + plaintext.Length];
         output[0] = Format;
         nonce.CopyTo(output.AsSpan(1));
         // The ciphertext starts at offset 13 and the tag fills the last 16 bytes. The body length
         // equals plaintext length + 16.
-        var body = output.AsSpan(Overhead - 16);
+        var body = output.AsSpan(Overhead - E2E.TagSize);
         aes.Encrypt(
             nonce: nonce,
             plaintext: plaintext,
@@ -70,11 +70,11 @@ public static class Seal
         // failure.
         if (sealedBlob[0] != Format) throw new E2ECryptoException(E2ECryptoError.UnsupportedFormat, $"format byte {sealedBlob[0]}");
         using var aes = CreateAes(key);
-        var nonce = sealedBlob.Slice(1, 12);
-        var body = sealedBlob.Slice(1 + 12);
+        var nonce = sealedBlob.Slice(1, E2E.NonceSize);
+        var body = sealedBlob.Slice(1 + E2E.NonceSize);
         // This is never negative because of the length check above. A 29-byte blob yields an empty
         // plaintext.
-        var ciphertextLength = body.Length - 16;
+        var ciphertextLength = body.Length - E2E.TagSize;
         var plaintext = new byte[ciphertextLength];
         try
         {
@@ -97,9 +97,9 @@ public static class Seal
 
     internal static AesGcm CreateAes(ReadOnlySpan<byte> key)
     {
-        E2E.ExpectLength(key, 32, "AES key");
+        E2E.ExpectLength(key, E2E.KeySize, "AES key");
         // The key must be exactly 32 bytes for AES-256, and the tag size is fixed at 16.
-        return new AesGcm(key, 16);
+        return new AesGcm(key, E2E.TagSize);
     }
 
     private static byte[] Aad(SealLabel label, ReadOnlySpan<byte> context)

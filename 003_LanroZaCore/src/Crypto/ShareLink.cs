@@ -99,7 +99,7 @@ public static class ShareLink
             ];
             var saltBytes = E2E.Concat(salt);
             return Rfc2898DeriveBytes.Pbkdf2(
-                passwordBytes, saltBytes, PasswordIterations, HashAlgorithmName.SHA256, 32);
+                passwordBytes, saltBytes, PasswordIterations, HashAlgorithmName.SHA256, E2E.KeySize);
         }
         finally
         {
@@ -138,14 +138,14 @@ public static class ShareLink
 
     public static byte[] WrapKey(ReadOnlySpan<byte> wrapKey, string shareId, ReadOnlySpan<byte> shareKey)
     {
-        E2E.ExpectLength(shareKey, 32, "share key");
+        E2E.ExpectLength(shareKey, E2E.KeySize, "share key");
         return Seal.Encrypt(wrapKey, SealLabel.ShareKey, shareKey, E2E.ObjectId(shareId));
     }
 
     public static byte[] UnwrapKey(ReadOnlySpan<byte> wrapKey, string shareId, ReadOnlySpan<byte> keyWrap) =>
         E2E.ExpectUnwrapped(
             Seal.Decrypt(wrapKey, SealLabel.ShareKey, keyWrap, E2E.ObjectId(shareId)),
-            32,
+            E2E.KeySize,
             "share key");
 
     internal static byte[] EncodePayload(SharePayload payload)
@@ -159,7 +159,7 @@ public static class ShareLink
         }
         else
         {
-            E2E.ExpectLength(payload.FileKey, 32, "file key");
+            E2E.ExpectLength(payload.FileKey, E2E.KeySize, "file key");
             AppendJsonString(builder, Base64Url.Encode(payload.FileKey));
         }
         builder.Append(",\"name\":");
@@ -202,7 +202,7 @@ public static class ShareLink
             if (keyElement.ValueKind == JsonValueKind.String)
             {
                 fileKey = Base64Url.Decode(keyElement.GetString()!);
-                E2E.ExpectUnwrapped(fileKey, 32, "file key");
+                E2E.ExpectUnwrapped(fileKey, E2E.KeySize, "file key");
             }
             return new SharePayload(fileKey, nameElement.GetString()!, mimeType);
         }

@@ -1,4 +1,4 @@
 namespace LanroZa.Core.Crypto;
 
-/// <summary>The cleartext a recipient parses out of the URL fragment.</summary>
+/// <summary>The cleartext sealed for a recipient: the file key, name and media type.</summary>
 public sealed record SharePayload(byte[] FileKey, string Name, string? MimeType);

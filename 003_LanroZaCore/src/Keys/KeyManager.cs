@@ -307,7 +307,7 @@ public sealed class KeyManager
             throw new KeyManagerException(KeyManagerError.PairingInvalid);
         // This runs only for its checks against the current read (commitment and own ephemeral
         // key); the returned code is discarded.
-        var sas = ApproverSas(approval with { Request = current });
+        _ = ApproverSas(approval with { Request = current });
         if (!Base64Url.TryDecode(current.DevicePublicKey, out var devicePublicKey))
             throw new KeyManagerException(KeyManagerError.PairingInvalid);
         // The same ephemeral key is rebuilt so that the grant's approver key is the one the SAS

@@ -45,7 +45,7 @@ public sealed class KeyRing
 
     public void Reload()
     {
-        using var g = _lock.EnterScope();
+        using var scope = _lock.EnterScope();
         _loaded = false;
         _stored = null;
         _keys = null;
@@ -59,18 +59,18 @@ public sealed class KeyRing
     /// while a long-lived client with no keys doesn't pay one store read per operation.
     /// <see cref="Reload"/> bypasses the throttle.
     /// </summary>
-    public AccountKeys? AccountKeys { get { using var g = _lock.EnterScope(); Load(); return _keys; } }
+    public AccountKeys? AccountKeys { get { using var scope = _lock.EnterScope(); Load(); return _keys; } }
 
     /// <summary>
     /// The full stored value (keys plus policy), or null in the same cases as
     /// <see cref="AccountKeys"/>.
     /// </summary>
-    public StoredAccountKeys? StoredKeys { get { using var g = _lock.EnterScope(); Load(); return _stored; } }
+    public StoredAccountKeys? StoredKeys { get { using var scope = _lock.EnterScope(); Load(); return _stored; } }
 
     /// <summary>
     /// True when account keys are loaded and the stored policy says writes are encrypted.
     /// </summary>
-    public bool EncryptsWrites { get { using var g = _lock.EnterScope(); Load(); return _keys != null && _stored?.EncryptsWrites == true; } }
+    public bool EncryptsWrites { get { using var scope = _lock.EnterScope(); Load(); return _keys != null && _stored?.EncryptsWrites == true; } }
 
     private void Load()
     {

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace LanroZa.Core.Models;
 
 /// <summary>
-/// ETag загруженной части.
+/// The ETag of an uploaded part.
 /// </summary>
 public sealed record CompletedPart(int PartNumber, string Etag);
 
 /// <summary>
-/// Завершение блочной загрузки.
+/// Completes a multipart upload.
 /// </summary>
 public sealed record CompleteUploadPayload
 {
@@ -23,7 +23,7 @@ public sealed record CompleteUploadPayload
 }
 
 /// <summary>
-/// Ответ после завершения загрузки.
+/// The answer to completing an upload.
 /// </summary>
 public sealed record CompleteUploadResponse
 {

@@ -1,7 +1,7 @@
 namespace LanroZa.Core.Models;
 
-// FBKEY1 setup state for a Core. The fields are opaque to Core: recoveryWrap/dev/drop* are
-// client-produced ciphertext, ownerProofHash is a hash of a client-derived proof. Core only gates
+// The account's key setup state on the server. The fields are opaque to the server: recoveryWrap/drop* are
+// client-produced ciphertext, ownerProofHash is a hash of a client-derived proof. The server only gates
 // visibility on them.
 public sealed record KeyBundle
 {
@@ -26,7 +26,7 @@ public sealed record KeyBundle
 /// </summary>
 public sealed record KeyMigration(int Total, int Done);
 
-// First-time setup payload (POST /v1/keys/setup, recover-to-new-device).
+// First-time setup payload (POST /v1/keys/setup).
 public sealed record KeySetupPayload
 {
     public required string RecoveryWrap { get; init; }

@@ -25,16 +25,16 @@ public sealed record PairingRequest
     /// <summary>Hash of the device's reveal nonce.</summary>
     public required string Commitment { get; init; }
 
-    /// <summary>Absent until the guard has approved.</summary>
+    /// <summary>Absent until the approver has responded.</summary>
     public string? ApproverDeviceId { get; init; }
 
-    /// <summary>Absent until the guard has approved.</summary>
+    /// <summary>Absent until the approver has responded.</summary>
     public string? ApproverPublicKey { get; init; }
 
     /// <summary>Plaintext nonce, set once it verifies.</summary>
     public string? Nonce { get; init; }
 
-    /// <summary>The wrapped capability, present once the guard has approved.</summary>
+    /// <summary>The wrapped capability, present once the approver has approved.</summary>
     public DeviceGrantPayload? Grant { get; init; }
 
     /// <summary>Current lifecycle position.</summary>
@@ -57,11 +57,10 @@ public sealed record PairingRequest
         // the serialized shape, so it can never disagree with the Status a payload carries.
         get
         {
-            PairingStatus value = Status;
             // Only these three statuses count as open, so any other value, including one added to
             // PairingStatus later without updating this list, reads as closed.
             return
-                value is PairingStatus.Pending or PairingStatus.Responded or
+                Status is PairingStatus.Pending or PairingStatus.Responded or
                     PairingStatus.Revealed;
         }
     }

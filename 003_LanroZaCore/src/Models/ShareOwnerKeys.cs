@@ -13,7 +13,7 @@ public abstract record ShareOwnerKeys
 
     /// <summary>Pre-wrapped by the client.</summary>
     public sealed record Wrapped(string OwnerWrap, string KeyWrap) : ShareOwnerKeys;
-    /// <summary>Plain secrets — the daemon wraps them.</summary>
+    /// <summary>Plain secrets — the server wraps them.</summary>
     public sealed record Plain(string OwnerSecret, string OwnerShareKey) : ShareOwnerKeys;
 }
 

@@ -35,10 +35,10 @@ public sealed record SharePendingShare
     public IReadOnlyList<SharePendingNode> Nodes { get; set; } = [];
 }
 
-/// <summary>GET /shares/pending</summary>
+/// <summary>GET /v1/shares/pending</summary>
 public sealed record SharePendingResponse(IReadOnlyList<SharePendingShare> Shares);
 
-/// <summary>POST /share-email</summary>
+/// <summary>POST /v1/shares/{id}/share-email</summary>
 public sealed record ShareEmailPayload
 {
     public required IReadOnlyList<string> Recipients { get; init; }
@@ -47,5 +47,5 @@ public sealed record ShareEmailPayload
     public string? Message { get; init; }
 }
 
-/// <summary>POST /share-email → 200</summary>
+/// <summary>POST /v1/shares/{id}/share-email → 200</summary>
 public sealed record ShareEmailResponse(int Sent, int RemainingToday);

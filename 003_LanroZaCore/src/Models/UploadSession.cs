@@ -10,7 +10,7 @@ public sealed record UploadPartUrl(
     string Url);
 
 /// <summary>
-/// Session dto для upload.
+/// An upload session.
 /// </summary>
 public sealed record UploadSession
 {

@@ -6,11 +6,11 @@ using LanroZa.Core.Store;
 
 namespace LanroZa.Core.Shares;
 
-/// <summary>An editable upload's encryption locator, enough to seal its share payload before version publish (goal 1599).</summary>
+/// <summary>An editable upload's encryption locator, enough to seal its share payload before version publish.</summary>
 public sealed record UploadShareSubject(string UploadId, string VersionId, string Name, string MimeType, FileEncryption? Enc);
 
 /// <summary>
-/// Creates, maintains and seals public shares (goals 1399 and 1485).
+/// Creates, maintains and seals public shares.
 /// </summary>
 public sealed class ShareSealer
 {
@@ -36,7 +36,7 @@ public sealed class ShareSealer
         WebLinks.Share(share.Id, ShareLink.EncodeFragment(Secret(share)), api.Environment);
 
     /// <summary>
-    /// The raw secret (goal 1485), unwrapped from the account-wrapped copy when one exists.
+    /// The raw secret, unwrapped from the account-wrapped copy when one exists.
     /// </summary>
     public byte[] Secret(Share share)
     {
@@ -48,9 +48,9 @@ public sealed class ShareSealer
             return ShareLink.UnwrapSecret(keys.WrapKey, share.Id, Base64Url.Decode(wrapped));
         }
         // A share with neither copy has never been sealed by an owner.
-        if (share.OwnerSecret is not { } sealed_)
+        if (share.OwnerSecret is not { } plain)
             throw new ShareException(ShareError.NotSealed);
-        return Base64Url.Decode(sealed_);
+        return Base64Url.Decode(plain);
     }
 
     /// <summary>The subtree key shares are sealed with (wrapped copy preferred, like <see cref="Secret"/>).</summary>
@@ -61,9 +61,9 @@ public sealed class ShareSealer
             var keys = keyRing.AccountKeys ?? throw new ShareException(ShareError.KeysUnavailable);
             return ShareLink.UnwrapKey(keys.WrapKey, share.Id, Base64Url.Decode(wrapped));
         }
-        if (share.OwnerShareKey is not { } sealed_)
+        if (share.OwnerShareKey is not { } plain)
             throw new ShareException(ShareError.NotSealed);
-        return Base64Url.Decode(sealed_);
+        return Base64Url.Decode(plain);
     }
 
     /// <summary>Reuses the node's active share, or creates one and seals it (whole tree for a folder).</summary>
@@ -84,17 +84,17 @@ public sealed class ShareSealer
         catch (ApiException error) when (error.Code == DriveErrorCode.ShareChanged)
         {
             // Another device sealed simultaneously; its link works too, reuse it instead of failing.
-            var sealed_ = await api.ShareForNodeAsync(nodeId, cancellationToken).ConfigureAwait(false);
+            var current = await api.ShareForNodeAsync(nodeId, cancellationToken).ConfigureAwait(false);
             // The re-read may return null or a still-unsealed share; then the original
             // ShareChanged error is rethrown.
-            if (sealed_ is not null && sealed_.IsSealed)
-                return sealed_;
+            if (current is not null && current.IsSealed)
+                return current;
             throw;
         }
     }
 
     /// <summary>
-    /// An editable upload share's link creation (goal 1599). The payload is sealed from the upload's own
+    /// An editable upload share's link creation. The payload is sealed from the upload's own
     /// locator before the version is published. If another device sealed the share concurrently, its
     /// sealed share is returned instead.
     /// </summary>
@@ -112,15 +112,15 @@ public sealed class ShareSealer
         {
             // Calling create again re-reads the upload's share. If it is still unsealed, the
             // change was not a concurrent seal.
-            var sealed_ = await api.CreateShareForUploadAsync(upload.UploadId, cancellationToken).ConfigureAwait(false);
-            if (!sealed_.IsSealed)
+            var current = await api.CreateShareForUploadAsync(upload.UploadId, cancellationToken).ConfigureAwait(false);
+            if (!current.IsSealed)
                 throw new ShareException(ShareError.Changed, error);
-            return sealed_;
+            return current;
         }
     }
 
     /// <summary>
-    /// Re-seals every share of an upload against its just-published version (goal 1599): same share key,
+    /// Re-seals every share of an upload against its just-published version: same share key,
     /// fresh payload. Returns the count re-sealed; unsealed, unreadable or vanished shares are skipped.
     /// </summary>
     public async Task<int> ResealUploadSharesAsync(UploadShareSubject upload, CancellationToken cancellationToken = default)
@@ -133,7 +133,7 @@ public sealed class ShareSealer
         foreach (var item in shares.Where(s => s.UploadId == upload.UploadId))
         {
             var share = item;
-            // Bounded retry (goal 1708): when the share changed concurrently, re-read it and retry once.
+            // Bounded retry: when the share changed concurrently, re-read it and retry once.
             for (var attempt = 0; share.IsSealed; attempt++)
             {
                 byte[] shareKey;
@@ -181,7 +181,7 @@ public sealed class ShareSealer
         MimeType = upload.Enc is null ? upload.MimeType : null,
     };
 
-    /// <summary>Sets or removes the owner-side password gate by re-sealing the payload (goal 1399).</summary>
+    /// <summary>Sets or removes the owner-side password gate by re-sealing the payload.</summary>
     public async Task<Share> SetPasswordAsync(
         string? password,
         Share share,
@@ -244,7 +244,7 @@ public sealed class ShareSealer
         {
             // Up to 500 sealed items ride along with the seal request. Skipped nodes don't count
             // toward the 500, so more of the plan may be scanned.
-            if (firstBatch.Count >= 500)
+            if (firstBatch.Count >= ShareLimits.MaxItems)
                 break;
             cancellationToken.ThrowIfCancellationRequested();
             if (TryItem(descendant, secrets.ShareKey) is { } item)
@@ -310,7 +310,7 @@ public sealed class ShareSealer
             report(stored);
             // A page under 500 means the queue is exhausted. A round that seals nothing would only
             // see the same unsealable nodes again.
-            if (sealedNow == 0 || remaining < 500)
+            if (sealedNow == 0 || remaining < ShareLimits.MaxItems)
                 return;
         }
     }
@@ -379,7 +379,7 @@ public sealed class ShareSealer
     private byte[]? FileKeyOf(FileEncryption? enc) => enc is null ? null : keyRing.FileKey(enc);
 
     /// <summary>
-    /// One pending pass (goal 1485): seals every pending item this device can decrypt and re-seals stale
+    /// One pending pass: seals every pending item this device can decrypt and re-seals stale
     /// payloads. Loops until the queue is empty or a round seals nothing.
     /// </summary>
     public async Task<ShareMaintenanceReport> SealPendingAsync(CancellationToken cancellationToken = default)
@@ -387,7 +387,7 @@ public sealed class ShareSealer
         var report = new ShareMaintenanceReport();
         var shares = new Dictionary<string, Share>(StringComparer.Ordinal);
         var skipped = new HashSet<string>(StringComparer.Ordinal);
-        // One payload reseal per share per pass (goal 1600).
+        // One payload reseal per share per pass.
         var handledPayloads = new HashSet<string>(StringComparer.Ordinal);
         for (var round = 0; round < MaxPendingRounds; round++)
         {
@@ -462,13 +462,13 @@ public sealed class ShareSealer
             }
             // Another round is needed only if some share returned a full page of 500 and this
             // round stored something.
-            if (!pending.Any(entry => entry.Nodes.Count >= 500) || storedThisRound == 0)
+            if (!pending.Any(entry => entry.Nodes.Count >= ShareLimits.MaxItems) || storedThisRound == 0)
                 break;
         }
         return report;
     }
 
-    /// <summary>Re-seals one share's synthetic payload from the node's current metadata (goal 1600 upkeep).</summary>
+    /// <summary>Re-seals one share's synthetic payload from the node's current metadata.</summary>
     private async Task ResealPayloadAsync(
         Share share,
         int generation,
@@ -488,7 +488,7 @@ public sealed class ShareSealer
     }
 
     /// <summary>
-    /// Seals a batch of pending nodes and stores them in batches; returns how many the server accepted (goal 1485).
+    /// Seals a batch of pending nodes and stores them in batches; returns how many the server accepted.
     /// </summary>
     private async Task<int> SealItemsAsync(
         IReadOnlyList<SharePendingNode> nodes,
@@ -500,7 +500,7 @@ public sealed class ShareSealer
         // Nodes that cannot be sealed here are dropped before batching and are not counted.
         var items = nodes.Select(node => TryPendingItem(node, shareKey)).OfType<ShareItemSeal>().ToList();
         var stored = 0;
-        foreach (var batch in items.Chunk(500))
+        foreach (var batch in items.Chunk(ShareLimits.MaxItems))
         {
             // The server returns the ids it rejected, so only accepted items count as stored.
             var rejected = (await api.PutShareItemsAsync(shareId, generation, batch, cancellationToken)
@@ -513,7 +513,7 @@ public sealed class ShareSealer
     /// <summary>One item from the server copy of a pending node, or null when it cannot be sealed here.</summary>
     private ShareItemSeal? TryPendingItem(SharePendingNode node, byte[] shareKey)
     {
-        // The name comes from the server, its decrypted encrypted name, or the local mirror (goal 1488).
+        // The name comes from the server, its decrypted encrypted name, or the local mirror.
         var cached = store.Node(node.Id);
         var name = node.Name
             ?? (node.EncryptedName is { } enc ? keyRing.DecryptName(enc) : null)

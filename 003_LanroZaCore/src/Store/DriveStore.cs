@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace LanroZa.Core.Store;
 
 /// <summary>
-/// Local drive.sqlite: the cached half of drive.json (cursor, nodes, encrypted
+/// The local SQLite store: the cached half of the drive (cursor, nodes, encrypted
 /// names), the upload queue, and pins. Everything the UI reads is served from
 /// here; the network never sits between the user and a directory listing.
 /// </summary>
@@ -41,10 +41,8 @@ public sealed class DriveStore : IDisposable
     }
 
     /// <summary>
-    /// A store that exists nowhere on disk once Dispose runs: the Apple file
-    /// provider keeps change bookkeeping on its server, and anchors pagination
-    /// to it, so there is nothing to persist and no state to collide between
-    /// launches.
+    /// A store that exists nowhere on disk once Dispose runs, so there is
+    /// nothing to persist and no state to collide between launches.
     /// </summary>
     public static DriveStore Temporary() =>
         new DriveStore(
@@ -303,7 +301,7 @@ public sealed class DriveStore : IDisposable
         Seq = r.GetInt64(r.GetOrdinal("seq")),
         CreatedAt = Db.ReadTime(r, "createdAt"),
         UpdatedAt = Db.ReadTime(r, "updatedAt"),
-        LocalState = (NodeLocalState)(int)r.GetInt64(r.GetOrdinal("localState")),
+        LocalState = (NodeLocalState)r.GetInt64(r.GetOrdinal("localState")),
     };
 
     public NodeRecord Root() => Node("root");
@@ -521,14 +519,14 @@ public sealed class DriveStore : IDisposable
         // The plan is built before any item is applied, so the planner reads the tree as it stood
         // before this page. Its lookups go through the same Db and transaction as the writes
         // below.
-        var plan2 = plan
+        var result = plan
             ? new SyncPlanner(id => Node(db, id), parentId => Children(db, parentId)).Plan(items)
             : null;
         foreach (var item in items) Apply(db, item);
         // The cursor moves in the same transaction as the items. If the page fails, neither is
         // stored and the same page is fetched again.
         SetSyncCursor(db, cursor);
-        return plan2;
+        return result;
     });
 
     /////////////////////////////////////////////////////////////////////////////// uploads
@@ -542,7 +540,7 @@ public sealed class DriveStore : IDisposable
         Size = r.GetInt64(r.GetOrdinal("size")),
         MimeType = Db.ReadString(r, "mimeType"),
         BaseVersionId = Db.ReadString(r, "baseVersionId"),
-        Status = (UploadStatus)(int)r.GetInt64(r.GetOrdinal("status")),
+        Status = (UploadStatus)r.GetInt64(r.GetOrdinal("status")),
         Dirty = r.GetInt64(r.GetOrdinal("dirty")) != 0,
         QueuedContent = Db.ReadOptionalLong(r, "queuedLength") is { } len && Db.ReadOptionalLong(r, "queuedWriteTicks") is { } ticks
             ? new LocalContentStamp(len, new DateTime(ticks, DateTimeKind.Utc))
@@ -568,7 +566,7 @@ public sealed class DriveStore : IDisposable
     /// QueuedContent is split into a length column and a tick column. ReadUpload rebuilds it only
     /// when both are non-null.
     /// </summary>
-    static (string, object)[] UploadArgs(UploadRecord u) =>
+    static (string Name, object? Value)[] UploadArgs(UploadRecord u) =>
     [
         ("$id", u.Id),
         ("$localKey", u.LocalKey),
@@ -604,7 +602,7 @@ public sealed class DriveStore : IDisposable
     internal static UploadRecord InsertUpload(Db db, UploadRecord upload)
     {
         // id is AUTOINCREMENT, so $id is left out and the new value comes back from RETURNING.
-        var args = UploadArgs(upload).Where(a => a.Item1 != "$id").ToArray();
+        var args = UploadArgs(upload).Where(a => a.Name != "$id").ToArray();
         var id = db.Scalar<long>("""
             INSERT INTO uploads (localKey, nodeId, parentId, name, size, mimeType, baseVersionId, status, dirty, queuedLength, queuedWriteTicks, uploadId, versionId, replacesUploadId, enc, snapshotName,
                 mode, partSize, partCount, sessionExpiresAt, completedParts, attempts, lastError, nextAttemptAt, createdAt, updatedAt)
@@ -641,8 +639,8 @@ public sealed class DriveStore : IDisposable
         var existing = db.QueryOne("SELECT * FROM uploads WHERE localKey = $key ORDER BY id DESC LIMIT 1",
             ReadUpload, ("$key", localKey));
 
-        // The common case while a file is being written: the provider fires
-        // didModifyItem for each burst, and resetting the entry each time would
+        // The common case while a file is being written: the folder reports
+        // a change for each burst, and resetting the entry each time would
         // put the unchanged file straight back into the set the provider
         // re-presents. Only a newly exposed snapshot should touch anything.
         if (existing is not null && content is not null && existing.QueuedContent == content &&
@@ -694,8 +692,8 @@ public sealed class DriveStore : IDisposable
 
         // The node shows Uploading only when the entry targets an existing node. A brand-new file
         // has no node to mark yet.
-        if (upload.NodeId is { } nodeId2)
-            db.Execute("UPDATE nodes SET localState = $state WHERE id = $id", ("$id", nodeId2), ("$state", (int)NodeLocalState.Uploading));
+        if (upload.NodeId is { } uploadNodeId)
+            db.Execute("UPDATE nodes SET localState = $state WHERE id = $id", ("$id", uploadNodeId), ("$state", (int)NodeLocalState.Uploading));
 
         // Re-read so the caller gets the row as stored.
         return Upload(db, upload.Id);

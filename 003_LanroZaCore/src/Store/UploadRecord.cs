@@ -3,7 +3,7 @@ using LanroZa.Core.Models;
 namespace LanroZa.Core.Store;
 
 
-/// <summary>The row, new as `Upload.Row`.</summary>
+/// <summary>One row of the uploads table.</summary>
 public sealed record UploadRecord
 {
     public long Id { get; init; }

@@ -297,11 +297,11 @@ internal sealed class SyncPlanner
             }
             // The holder's current name plus its id, e.g. name "a.txt" with id "x7" gives
             // "a.txt.lanroza-x7", in the holder's current folder.
-            var taken = holder.Name + ".lanroza-" + holder.Id;
-            if (NameHolder(holder.ParentId, NodeRecord.Key(taken), holder.Id) is null)
+            var temporaryName = holder.Name + ".lanroza-" + holder.Id;
+            if (NameHolder(holder.ParentId, NodeRecord.Key(temporaryName), holder.Id) is null)
             {
                 // The name is set before PathOf runs, so Destination carries the temporary name.
-                holder.Name = taken;
+                holder.Name = temporaryName;
                 operations.Add(new SyncOperation
                 {
                     Kind = SyncOperationKind.Move,

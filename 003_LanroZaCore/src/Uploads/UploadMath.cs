@@ -34,7 +34,7 @@ public static class UploadMath
         var step = Math.Max(partSize, 1);
         var count = (int)CeilDiv(size, step);
         return [.. Enumerable.Range(0, count)
-            .Select(i => { long offset = (long)i * step; return new UploadPart(i + 1, offset, Math.Min(step, size - offset)); })];
+            .Select(i => { long offset = i * step; return new UploadPart(i + 1, offset, Math.Min(step, size - offset)); })];
     }
 
     private static long CeilDiv(long value, long divisor) => (value + divisor - 1) / divisor;

@@ -17,12 +17,12 @@ public sealed class Uploader(
     UploaderOptions? options = null, TimeProvider? time = null
 )
 {
-    const long PlainChunk = 1024 * 1024;
+    const long PlainChunk = ContentLayout.ChunkSize;
     /// <summary>
     /// Each encrypted chunk is 16 bytes longer than its plain chunk, so server part sizes are
     /// counted in these units.
     /// </summary>
-    const long CipherChunk = PlainChunk + 16;
+    const long CipherChunk = ContentLayout.CipherChunkSize;
 
     readonly ApiClient _api = api;
     readonly DriveStore _store = store;
@@ -387,7 +387,7 @@ public sealed class Uploader(
             Size = size,
             NodeId = record.NodeId,
             BaseVersionId = baseVersion,
-            Enc = keyRing.NewFileKey().Item2,
+            Enc = keyRing.NewFileKey().Encryption,
             AltNames = UploadNames.Alternatives(record.Name, taken, DriveNodeType.File)
                 .Select(n => keyRing.EncryptedName(n)).ToList(),
             ConflictName = baseVersion == null
@@ -483,7 +483,7 @@ public sealed class Uploader(
             // Reported as its own kind so the failure can be told apart from a storage error.
             throw new UploadException(UploadErrorKind.SnapshotMissing, "The upload snapshot is missing");
         }
-        await using ((stream.ConfigureAwait(false)))
+        await using (stream.ConfigureAwait(false))
         {
             stream.Seek(part.Offset, SeekOrigin.Begin);
             var buffer = new byte[part.Length];

@@ -15,7 +15,7 @@ public enum UploadFailureKind
     Permanent,   // forbidden, bad request, lost file
 }
 
-/// Name and size of a local file as seen when its upload was planned.
+/// Name and size of the snapshot (frozen copy) of a local file, taken when its upload session is created.
 public sealed record LocalSnapshot(string Name, long Size);
 
 /// One file's situation in the queue.

@@ -162,7 +162,7 @@ public partial class App : Application
                 var uri = firstLaunch ? _launchUri : ShellIntegration.ProtocolUri(launchArguments);
                 if (uri is not null)
                     _ = _model.HandleUriAsync(uri);
-                else if (!firstLaunch ? launchArguments?.Contains("--background", StringComparison.OrdinalIgnoreCase) == true : false)
+                else if (!firstLaunch && launchArguments?.Contains("--background", StringComparison.OrdinalIgnoreCase) == true)
                 { }
                 else if (!firstLaunch) { if (!_model.IsReady || !_model.OnboardingCompleted) _shell.ShowOnboarding(); else ShowFlyout(null); }
                 else if (firstLaunch && !_background && _model.IsReady && _model.OnboardingCompleted) ShowFlyout(null);

@@ -69,7 +69,7 @@ sealed class Updater : ObservableObject
         // An empty variable is treated as unset and falls through.
         if (!string.IsNullOrEmpty(env)) return env;
         if (settings.UpdateFeedUrl is not null)
-            return settings.UpdateFeedUrl!;
+            return settings.UpdateFeedUrl;
         // Arm64 gives FeedBase + "arm64/"; every other architecture, x86 included, gives FeedBase
         // + "x64/".
         return FeedBase + (RuntimeInformation.ProcessArchitecture == Architecture.Arm64
@@ -77,7 +77,7 @@ sealed class Updater : ObservableObject
     }
 
     /// Installs any update that finished downloading on the previous run. Startup
-    /// only, and only once the window is up: stopping a running app would destroy
+    /// only, before any window is up: stopping a running app would destroy
     /// its view and spill XAML's failure into the native startup handler. Once
     /// shut down, Velopack replays the original command line of this process,
     /// waits for it to exit, installs, and launches the new version.

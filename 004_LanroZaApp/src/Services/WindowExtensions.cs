@@ -4,7 +4,7 @@ using WinRT.Interop;
 
 namespace LanroZa.App.Services;
 
-/// Window chrome helpers shared by the Photos reveal window and the Pulse popup.
+/// Window chrome helpers shared by the app's windows.
 static class WindowExtensions
 {
     public static nint Hwnd(this Microsoft.UI.Xaml.Window window) =>
@@ -15,8 +15,8 @@ static class WindowExtensions
         Native.GetDpiForWindow(window.Hwnd()) / 96.0;
 
     /// Mica app window with extended content into the title bar, a title-bar
-    /// drag region and standard min/max/close buttons. Used by the Reveal and
-    /// the Settings window.
+    /// drag region and standard min/max/close buttons. Used by the dialog, setup
+    /// and settings windows.
     public static void UseStandardChrome(
         this Microsoft.UI.Xaml.Window window, string title, Microsoft.UI.Xaml.UIElement? titleBar,
         double width, double height, bool resizable = false, bool minimizable = false)
@@ -41,8 +41,8 @@ static class WindowExtensions
         window.CenterOnPointerMonitor();
     }
 
-    /// Borderless, always-on-top popup chrome for the Pulse panel. The owner
-    /// (PulseWindow) owns dismissal: Esc and outside click.
+    /// Borderless, always-on-top popup chrome for the tray flyout and the search
+    /// window. The owning window handles dismissal.
     public static void UsePopupChrome(
         this Microsoft.UI.Xaml.Window window, string title, SystemBackdrop? backdrop)
     {
@@ -78,7 +78,7 @@ static class WindowExtensions
     /// bias (0 = top edge … 1 = bottom edge).
     public static void CenterOnPointerMonitor(this Microsoft.UI.Xaml.Window window, double verticalBias = 0.5)
     {
-        var area = Native.MonitorUnderPointer().Item1;
+        var area = Native.MonitorUnderPointer().Work;
         var size = window.AppWindow.Size;
         // Integer division: a 600-pixel window on a 0–1920 area gets x = 660.
         var x = area.Left + (area.Right - area.Left - size.Width) / 2;

@@ -154,8 +154,7 @@ public sealed partial class RecoveryKeyWindow : Window
             {
                 return;
             }
-            var identity = _model.User?.Email;
-            var text = DocumentText(key, identity, DateTime.Now);
+            var text = DocumentText(key, _model.User?.Email, DateTime.Now);
             // The encoding is UTF-8 without a byte order mark.
             await File.WriteAllTextAsync(file.Path, text, new System.Text.UTF8Encoding(false));
             ShowError(null);

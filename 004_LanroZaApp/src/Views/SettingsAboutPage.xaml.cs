@@ -48,7 +48,7 @@ public sealed partial class SettingsAboutPage : UserControl, ISettingsPage
     public void ModelChanged(string? property)
     {
         // A null property means everything may have changed.
-        if (property is null or "Encryption")
+        if (property is null or nameof(AppModel.Encryption))
         {
             RenderKeyStoreAsync();
         }

@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace LanroZa.App.Views;
 
 /// <summary>
-/// Security ▸ Encryption — where end-to-end encryption is set up and managed.
+/// Settings ▸ Encryption — where end-to-end encryption is set up and managed.
 ///
 /// Shows the encryption status, the progress of protecting older files and the
 /// account's devices, and offers the actions that fit the current state. The key

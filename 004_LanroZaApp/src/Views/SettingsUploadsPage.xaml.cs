@@ -10,7 +10,7 @@ namespace LanroZa.App.Views
 {
     public sealed partial class SettingsUploadsPage : UserControl, ISettingsPage
     {
-        // Section body limits (§6.10).
+        // At most this many active uploads are listed.
         private const int MaxActiveRows = 50;
 
         // Common upload-speed limits. 0 = unlimited; others bytes/second. A
@@ -60,7 +60,7 @@ namespace LanroZa.App.Views
         public void ModelChanged(string? property)
         {
             // A null property is treated as a change to everything.
-            if (property is null or "Uploads" or "UploadLimitBytesPerSecond")
+            if (property is null or nameof(Desktop.AppModel.Uploads) or nameof(Desktop.AppModel.UploadLimitBytesPerSecond))
             {
                 Render();
             }
@@ -85,7 +85,7 @@ namespace LanroZa.App.Views
 
             // Only non-failed records create or update rows, so a record that
             // moves to Failed while this page is up leaves the active section at
-            // the next ModelChanged. The active section is bounded (§6.10).
+            // the next ModelChanged. The active section is bounded.
             var active = _model.Uploads
                 .Where(u => u.Status != UploadStatus.Failed)
                 .ToList();

@@ -120,7 +120,7 @@ public sealed partial class SettingsWindow
             };
             // Every page type must be both a UserControl and an ISettingsPage; otherwise this cast
             // throws.
-            cached = ((UIElement)page, (ISettingsPage)page);
+            cached = (page, (ISettingsPage)page);
             _pages[tag] = cached;
         }
         return cached;

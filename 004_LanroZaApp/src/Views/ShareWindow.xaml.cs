@@ -459,7 +459,6 @@ public sealed partial class ShareWindow : Window
     {
         if (_controller.Share is not { } share) return;
         var changing = share.PasswordProtected;
-        const int max = 128;
 
         var password = new PasswordBox { Header = "Password" };
         var confirmation = new PasswordBox { Header = "Confirm" };
@@ -492,12 +491,12 @@ public sealed partial class ShareWindow : Window
             var length = ShareController.PasswordLength(password.Password);
             // The length limit comes first. A mismatch is reported only once something is typed in
             // the confirmation.
-            var error = length > max ? $"Use at most {max} characters." :
+            var error = length > ShareController.PasswordMaxLength ? $"Use at most {ShareController.PasswordMaxLength} characters." :
                 confirmation.Password.Length > 0 && !matches ? "The passwords don't match." : null;
             validation.Text = error ?? "";
             validation.Visibility = VisibleIf(error is not null);
             // Saving needs a non-empty password within the limit and a matching confirmation.
-            dialog.IsPrimaryButtonEnabled = length > 0 && length <= max && matches;
+            dialog.IsPrimaryButtonEnabled = length > 0 && length <= ShareController.PasswordMaxLength && matches;
         }
         password.PasswordChanged += Validate;
         confirmation.PasswordChanged += Validate;

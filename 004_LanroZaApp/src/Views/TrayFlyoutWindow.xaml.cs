@@ -192,9 +192,9 @@ public sealed partial class TrayFlyoutWindow : Window
         // Missing progress or a zero total gives 0. The result is capped at 100, the bar's
         // maximum.
         var percent = progress is { TotalBytes: > 0 } p ? Math.Min(100.0, 100.0 * p.BytesSent / p.TotalBytes) : 0;
-        var pulsing = upload.Status == UploadStatus.Uploading;
+        var uploading = upload.Status == UploadStatus.Uploading;
         return new UploadRow(upload.Name, detail, upload.Status == UploadStatus.Failed ? "\uE7BA" : "\uE898", percent,
-            pulsing ? Visibility.Visible : Visibility.Collapsed, upload.LastError);
+            uploading ? Visibility.Visible : Visibility.Collapsed, upload.LastError);
     }
 
     private static string ActivityGlyph(ActivityKind kind) => kind switch

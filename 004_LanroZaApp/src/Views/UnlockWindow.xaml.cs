@@ -258,8 +258,8 @@ public sealed partial class UnlockWindow : Window
             // A count hint appears only when every character could belong to a key and the count
             // isn't 52, e.g. 40 typed gives "40 of 52 characters". Anything else gets the general
             // message.
-            if (typed != 52 && input.All(c => char.IsAsciiLetterOrDigit(c) || c == '-' || char.IsAscii(c) && char.IsWhiteSpace(c)))
-                return (false, $"{typed} of 52 characters");
+            if (typed != Core.Crypto.RecoveryKey.CharacterCount && input.All(c => char.IsAsciiLetterOrDigit(c) || c == '-' || char.IsAscii(c) && char.IsWhiteSpace(c)))
+                return (false, $"{typed} of {Core.Crypto.RecoveryKey.CharacterCount} characters");
 
             return (false, "This key has characters a recovery key never contains. Check for typos.");
         }

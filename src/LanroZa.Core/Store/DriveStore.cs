@@ -41,8 +41,8 @@ public sealed class DriveStore : IDisposable
     }
 
     /// <summary>
-    /// A store that exists nowhere on disk once Dispose runs, so there is
-    /// nothing to persist and no state to collide between launches.
+    /// A store that exists nowhere on disk once Dispose runs: nothing
+    /// persists, and no state collides between launches.
     /// </summary>
     public static DriveStore Temporary() =>
         new DriveStore(
